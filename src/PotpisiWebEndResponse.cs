@@ -1,6 +1,5 @@
 using System.Data.SqlTypes;
 using System.Xml.Schema;
-using ElektronskiPotpis;
 using Newtonsoft.Json;
 
 namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {

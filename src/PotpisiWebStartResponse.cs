@@ -1,7 +1,6 @@
 using System.Data.SqlTypes;
 using System.Xml;
 using System.Xml.Schema;
-using ElektronskiPotpis;
 namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
     /// <summary>
     /// Result of starting a web signing: the document being signed, the bytes to sign, and the

@@ -1,6 +1,3 @@
-using CommonOperationsLibrary;
-using Torvalix.Nordalio.ElektronskiPotpisStandardModul.Forme;
-using Torvalix.Nordalio.ElektronskiPotpisStandardModul.Xml;
 using System;
 using System.Collections.Generic;
 using System.IO;

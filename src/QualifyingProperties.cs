@@ -1,3 +1,4 @@
+using ElektronskiPotpis = Torvalix.Nordalio.ElektronskiPotpisStandardModul;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

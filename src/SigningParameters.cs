@@ -1,7 +1,6 @@
 using System; 
 using System.Collections.Generic; 
 using System.Linq; 
-using ElektronskiPotpisModul; 
 using System.Security.Cryptography.X509Certificates; 
 
 namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
