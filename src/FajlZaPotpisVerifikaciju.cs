@@ -60,7 +60,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     int i = 0;
                     i = 0;
                     XAdES_EPES objXadesEPES = null;
-                    int z = SadrzajFajlPath.LastIndexOf("\\");
+                    int z = SadrzajFajlPath.LastIndexOf(Path.DirectorySeparatorChar);
 
                     PocetniParametri.LicniDirektorijum = SadrzajFajlPath.Substring(0, z);
 

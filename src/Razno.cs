@@ -448,10 +448,10 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         {
             string SupportFolderRet = null;
             SupportFolderRet = Assembly.GetExecutingAssembly().Location;
-            // Cuts the assembly file name at the last backslash; for C:\App\Modul.dll the result
-            // is C:\App\Support.
-            SupportFolderRet = SupportFolderRet.Substring(0, (SupportFolderRet.LastIndexOf("\\")));
-            SupportFolderRet += "\\Support";
+            // Cuts the assembly file name at the last directory separator; for C:\App\Modul.dll the
+            // result is C:\App\Support.
+            SupportFolderRet = SupportFolderRet.Substring(0, (SupportFolderRet.LastIndexOf(Path.DirectorySeparatorChar)));
+            SupportFolderRet += Path.DirectorySeparatorChar + "Support";
             return SupportFolderRet;
         }
 
@@ -467,7 +467,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             try
             {
                 ProcitajConfigRet = false;
-                fn = SupportFolder() + "\\Config.ini";
+                fn = SupportFolder() + Path.DirectorySeparatorChar + "Config.ini";
                 if (File.Exists(fn))
                 {
                     FileStream TimeStream = new FileStream(fn, FileMode.Open, FileAccess.Read);
@@ -496,7 +496,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         {
             string fn;
             StreamWriter NewForConfig = null;
-            fn = SupportFolder() + "\\Config.ini";
+            fn = SupportFolder() + Path.DirectorySeparatorChar + "Config.ini";
             try
             {
                 // The file is overwritten, not appended, so it always holds exactly the single
@@ -532,7 +532,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             try
             {
                 ProcitajSpisakTimeServeraRet = false;
-                fn = SupportFolder() + "\\TimeServers.ini";
+                fn = SupportFolder() + Path.DirectorySeparatorChar + "TimeServers.ini";
                 // A missing file returns false and leaves Servers untouched.
                 if (File.Exists(fn))
                 {
@@ -680,7 +680,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
     {
         public RsaPkCs1Sha512SignatureDescription()
         {
-            KeyAlgorithm = typeof(RSACryptoServiceProvider).FullName;
+            KeyAlgorithm = typeof(RSACryptoServiceProvider).AssemblyQualifiedName;
             DigestAlgorithm = typeof(SHA512CryptoServiceProvider).FullName;
             FormatterAlgorithm = typeof(RSAPKCS1SignatureFormatter).FullName;
             DeformatterAlgorithm = typeof(RSAPKCS1SignatureDeformatter).FullName;
@@ -713,7 +713,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
     {
         public RsaPkCs1Sha384SignatureDescription()
         {
-            KeyAlgorithm = typeof(RSACryptoServiceProvider).FullName;
+            KeyAlgorithm = typeof(RSACryptoServiceProvider).AssemblyQualifiedName;
             DigestAlgorithm = typeof(SHA384CryptoServiceProvider).FullName;
             FormatterAlgorithm = typeof(RSAPKCS1SignatureFormatter).FullName;
             DeformatterAlgorithm = typeof(RSAPKCS1SignatureDeformatter).FullName;
@@ -744,7 +744,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
     {
         public RsaPkCs1Sha256SignatureDescription()
         {
-            KeyAlgorithm = typeof(RSACryptoServiceProvider).FullName;
+            KeyAlgorithm = typeof(RSACryptoServiceProvider).AssemblyQualifiedName;
             DigestAlgorithm = typeof(SHA256CryptoServiceProvider).FullName;
             FormatterAlgorithm = typeof(RSAPKCS1SignatureFormatter).FullName;
             DeformatterAlgorithm = typeof(RSAPKCS1SignatureDeformatter).FullName;

@@ -66,6 +66,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 // set.
                 SpisakDozvoljenihSertifikata = null;
                 SpisakDozvoljenihSertifikata = new List<PocetniParametri.SertifikatSaStatusom>();
+                PocetniParametri.SpisakDozvoljenihSertifikata = new List<AllCollections>();
 
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 X509Certificate2Collection certs = null;
@@ -140,6 +141,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             AC.Key = out123.ToString();
                             izlaz = izlaz + "*** U spisak dozvoljenih sertifikata dodajemo sertifikat: " + cert.FriendlyName;
                             SpisakDozvoljenihSertifikata.Add(novi);
+                            PocetniParametri.SpisakDozvoljenihSertifikata.Add(AC);
                         }
 
                     }
@@ -171,6 +173,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             {
                 SpisakDozvoljenihSertifikata = null;
                 SpisakDozvoljenihSertifikata = new List<PocetniParametri.SertifikatSaStatusom>();
+                PocetniParametri.SpisakDozvoljenihSertifikata = new List<AllCollections>();
 
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 X509Certificate2Collection certs = null;
@@ -233,6 +236,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             AC.Key = out123.ToString();
                             izlaz = izlaz + "*** U spisak dozvoljenih sertifikata dodajemo sertifikat: " + cert.FriendlyName;
                             SpisakDozvoljenihSertifikata.Add(novi);
+                            PocetniParametri.SpisakDozvoljenihSertifikata.Add(AC);
                         }
 
                     }

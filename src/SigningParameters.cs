@@ -81,7 +81,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     FajlZaPotpisVerifikaciju.SadrzajFajlPath = FajlZaPotpisVerifikaciju.SadrzajFajlPath.Insert(0, "\\");
                 }
                 
-                PozicijaFajl = FajlZaPotpisVerifikaciju.SadrzajFajlPath.LastIndexOf("\\"); 
+                PozicijaFajl = FajlZaPotpisVerifikaciju.SadrzajFajlPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar); 
                 FajlZaPotpisVerifikaciju.SadrzajFajl = FajlZaPotpisVerifikaciju.SadrzajFajlPath.Substring(PozicijaFajl + 1); 
                 DirektorijumFajlaZaPotpisivanje = FajlZaPotpisVerifikaciju.SadrzajFajlPath.Substring(0, PozicijaFajl);
 
@@ -109,7 +109,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     FajlZaPotpisVerifikaciju.XMLPotpisFajlPath = FajlZaPotpisVerifikaciju.XMLPotpisFajlPath.Insert(0, "\\");
                 }
                 
-                PozicijaFajl = FajlZaPotpisVerifikaciju.XMLPotpisFajlPath.LastIndexOf("\\"); 
+                PozicijaFajl = FajlZaPotpisVerifikaciju.XMLPotpisFajlPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar); 
                 FajlZaPotpisVerifikaciju.XMLPotpisFajl = FajlZaPotpisVerifikaciju.XMLPotpisFajlPath.Substring(PozicijaFajl + 1); 
                 DirektorijumFajlSaPotpisomPutanja = FajlZaPotpisVerifikaciju.XMLPotpisFajlPath.Substring(0, PozicijaFajl);
 

@@ -36,7 +36,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             public XmlDocument GetXmlDoc(string xml)
             {
                 var preamble = Encoding.UTF8.GetString(Encoding.UTF8.GetPreamble());
-                if (xml.StartsWith(preamble))
+                if (xml.StartsWith(preamble, StringComparison.Ordinal))
                 {
                     xml = xml.Remove(0, preamble.Length);
                 }

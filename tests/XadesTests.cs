@@ -1,0 +1,203 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Xml;
+using Stubs.Services;
+using Torvalix.Nordalio.ElektronskiPotpisStandardModul;
+using Torvalix.Nordalio.ElektronskiPotpisStandardModul.TimeStamp;
+using Xunit;
+
+namespace Tests;
+
+public class XadesTests : IClassFixture<Okruzenje>
+{
+    private const string Xades = "http://uri.etsi.org/01903/v1.3.2#";
+    private const string XmlDsig = "http://www.w3.org/2000/09/xmldsig#";
+    private readonly Okruzenje okruzenje;
+
+    public XadesTests(Okruzenje okruzenje)
+    {
+        this.okruzenje = okruzenje;
+    }
+
+    private static XmlDocument Ucitaj(string putanja)
+    {
+        var dokument = new XmlDocument();
+        dokument.Load(putanja);
+        return dokument;
+    }
+
+    private static SigningUtilities.DigitalSignController Kontroler() => new SigningUtilities.DigitalSignController(
+        new SigningUtilities.DigitalSignControllerSetting { CertificateStoreLocation = "CurrentUser", CertificateSubject = "Test Potpisnik" });
+
+    private static bool ProveriPrviPotpis(string fajl) =>
+        new Potpisivanje(new FajlZaPotpisVerifikaciju(), new SigningParameters()).VerifyDetachedSignature(fajl);
+
+    [Fact]
+    public void PopuniListuSertifikata_ListsStoreCertificateWithChainStatus()
+    {
+        var funkcije = new SigningFunctions();
+
+        PocetniParametri.SertifikatSaStatusom izabrani = okruzenje.IzabraniSertifikat(funkcije);
+
+        Assert.Equal(Statusi.enumStatusSertifikata.OKToSign, izabrani.StatusSertifikata.BrojStatusa);
+        Assert.Equal(okruzenje.Ca.Root.Thumbprint, izabrani.Root.Thumbprint);
+        Assert.Equal("Test Potpisnik", funkcije.GetIssuedToByCertificate(izabrani.cert));
+        Assert.StartsWith("Stand-in Root CA", funkcije.GetIssuedByByCertifiacte(izabrani.cert));
+        Assert.Equal(okruzenje.Sertifikat.NotBefore.ToShortDateString(), funkcije.GetNotBeforeByCertificate(izabrani.cert));
+        Assert.Equal(okruzenje.Sertifikat.NotAfter.ToShortDateString(), funkcije.GetNotAfterByCertificate(izabrani.cert));
+        funkcije.PopuniListuSertifikataCG();
+        Assert.Contains(SigningFunctions.SpisakDozvoljenihSertifikata, s => s.cert.Thumbprint == okruzenje.Sertifikat.Thumbprint);
+    }
+
+    [Fact]
+    public void Sign_WritesDetachedSignatureWithCommitmentAndTimestamp()
+    {
+        var funkcije = new SigningFunctions();
+        string fajl = okruzenje.NoviFajl("dokument.txt", "sadrzaj za potpis");
+        SigningRequest zahtev = okruzenje.Zahtev(funkcije, fajl, true);
+        zahtev.SelectedCommitment = new SignaturePolicy.structCommitment { Id = "1.2.840.113549.1.9.16.6.5" };
+
+        SigningResponse odgovor = funkcije.Sign(zahtev);
+
+        Assert.True(odgovor.IsSigningSuccessful, odgovor.ErrorDescription);
+        XmlDocument dokument = Ucitaj(fajl + ".xml");
+        Assert.Single(dokument.GetElementsByTagName("Signature", XmlDsig));
+        Assert.Single(dokument.GetElementsByTagName("SigningTime", Xades));
+        Assert.Single(dokument.GetElementsByTagName("SigningCertificateV2", Xades));
+        Assert.Equal("1.2.840.113549.1.9.16.6.5", dokument.GetElementsByTagName("CommitmentTypeId", Xades)[0].InnerText.Trim());
+        var token = new TimeStampToken(Convert.FromBase64String(dokument.GetElementsByTagName("EncapsulatedTimeStamp", Xades)[0].InnerText));
+        Assert.InRange(token.Time.Value, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1));
+    }
+
+    [Fact]
+    public void SignAgainWithInstanceParameters_ThenDeleteLastAndOnlySignature()
+    {
+        var funkcije = new SigningFunctions();
+        string fajl = okruzenje.NoviFajl("ugovor.txt", "ugovor");
+        SigningRequest zahtev = okruzenje.Zahtev(funkcije, fajl, false);
+        Assert.True(funkcije.Sign(zahtev).IsSigningSuccessful);
+
+        funkcije.Sign(null, default, zahtev.SelectedCertificate, false, null);
+
+        Assert.Equal(2, Ucitaj(fajl + ".xml").GetElementsByTagName("Signature", XmlDsig).Count);
+        zahtev.Operation = "D";
+        Assert.True(new SigningFunctions().Delete(zahtev).IsDeletingSuccessful);
+        Assert.Single(Ucitaj(fajl + ".xml").GetElementsByTagName("Signature", XmlDsig));
+        SigningResponse odgovor = new SigningFunctions().Delete(zahtev);
+        Assert.True(odgovor.IsDeletingSuccessful, odgovor.ErrorDescription);
+        Assert.Equal(PocetniParametri.ExitCodeObrisaoJediniPotpis, odgovor.ExitCode);
+        Assert.False(File.Exists(fajl + ".xml"));
+        // Delete registered the library's signature descriptions; XML signatures still check after it.
+        Assert.True(ProveriPrviPotpis(okruzenje.NoviFajl("posle.xml", Kontroler().GetSignedXmlString("<a/>"))));
+    }
+
+    [Fact]
+    public void WebSignStartAndEnd_WriteTheSignatureFile()
+    {
+        var funkcije = new SigningFunctions();
+        string fajl = okruzenje.NoviFajl("web.txt", "web sadrzaj");
+        SigningRequest zahtev = okruzenje.Zahtev(funkcije, fajl, true);
+
+        WebApiXadesStartResponse start = funkcije.WebSignStart(zahtev);
+        Assert.True(start.SuccessfulXadesStart, start.ErrorDescription);
+        byte[] potpis = okruzenje.Sertifikat.GetRSAPrivateKey().SignData(start.BytesToBeSigned, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        PotpisiWebEndResponse kraj = funkcije.WebSignEnd("", start.XmlFileWithSignatureInProgress, potpis, true, okruzenje.Tsa.Url, start.XMLPotpisFajlPath);
+
+        Assert.True(kraj.Success, kraj.ErrorDescription);
+        XmlDocument dokument = Ucitaj(fajl + ".xml");
+        Assert.Equal(Convert.ToBase64String(potpis), dokument.GetElementsByTagName("SignatureValue", XmlDsig)[0].InnerText);
+        Assert.Single(dokument.GetElementsByTagName("EncapsulatedTimeStamp", Xades));
+    }
+
+    [Fact]
+    public void WebSignStartXmlAndEnd_ReturnSignaturesXml()
+    {
+        var funkcije = new SigningFunctions();
+        SigningRequest zahtev = okruzenje.Zahtev(funkcije, okruzenje.NoviFajl("nije.txt", ""), false);
+        zahtev.XmlContent = "<Faktura><Iznos>100</Iznos></Faktura>";
+
+        WebApiXadesStartResponse start = funkcije.WebSignStartXml(zahtev);
+        Assert.True(start.SuccessfulXadesStart, start.ErrorDescription);
+        byte[] potpis = okruzenje.Sertifikat.GetRSAPrivateKey().SignData(start.BytesToBeSigned, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        PotpisiWebEndResponse kraj = funkcije.WebSignEndXml("", start.XmlFileWithSignatureInProgress, potpis, false, null);
+
+        Assert.True(kraj.Success, kraj.ErrorDescription);
+        var dokument = new XmlDocument();
+        dokument.LoadXml(kraj.SignedXmlContent);
+        Assert.Equal("Signatures", dokument.DocumentElement.Name);
+        Assert.Equal(Convert.ToBase64String(potpis), dokument.GetElementsByTagName("SignatureValue", XmlDsig)[0].InnerText);
+
+        zahtev.XmlContent = "";
+        Assert.False(funkcije.WebSignStartXml(zahtev).SuccessfulXadesStart);
+    }
+
+    [Fact]
+    public void Sign_RefusesRevokedCertificateAndUnreachableAuthority()
+    {
+        X509Certificate2 opozvan = okruzenje.Ca.IssueSigningCertificate("Opozvani Potpisnik");
+        okruzenje.Ca.Revoke(opozvan, DateTime.UtcNow.AddMinutes(-5), 1);
+        var drugaCa = new CertificationAuthority();
+        X509Certificate2 bezOdgovora = drugaCa.IssueSigningCertificate("Potpisnik Bez Odgovora");
+        using var prodavnice = new Stores().Add(StoreName.My, opozvan).Add(StoreName.Root, drugaCa.Root).Add(StoreName.My, bezOdgovora);
+        drugaCa.Dispose();
+        var funkcije = new SigningFunctions();
+        SigningRequest zahtev = okruzenje.Zahtev(funkcije, okruzenje.NoviFajl("odbijen.txt", "x"), false);
+
+        zahtev.SelectedCertificate = SigningFunctions.SpisakDozvoljenihSertifikata.Single(s => s.cert.Thumbprint == opozvan.Thumbprint);
+        SigningResponse odgovor = funkcije.Sign(zahtev);
+        Assert.False(odgovor.IsSigningSuccessful);
+        Assert.Equal("719", odgovor.ErrorCode);
+
+        zahtev.SelectedCertificate = SigningFunctions.SpisakDozvoljenihSertifikata.Single(s => s.cert.Thumbprint == bezOdgovora.Thumbprint);
+        Assert.False(new SigningFunctions().Sign(zahtev).IsSigningSuccessful);
+        Assert.False(File.Exists(zahtev.SignatureFile));
+    }
+
+    [Fact]
+    public void DigitalSignController_SignsAndVerifiesEnvelopedXml()
+    {
+        SigningUtilities.DigitalSignController kontroler = Kontroler();
+        using var prodavnica = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        Assert.Equal(okruzenje.Sertifikat.Thumbprint, kontroler.GetX509Certificate(prodavnica, okruzenje.Ca.Root.Subject, okruzenje.Sertifikat.SerialNumber).Thumbprint);
+
+        string potpisan = kontroler.GetSignedXmlString("<Faktura><Iznos>100</Iznos></Faktura>");
+        string fajl = okruzenje.NoviFajl("faktura.xml", potpisan);
+
+        Assert.True(kontroler.VerifyXmlFile(fajl));
+        Assert.True(ProveriPrviPotpis(fajl));
+        File.WriteAllText(fajl, potpisan.Replace("100", "900"));
+        Assert.False(kontroler.VerifyXmlFile(fajl));
+        Assert.False(ProveriPrviPotpis(fajl));
+    }
+
+    [Fact]
+    public void CAOk_MarksCertificatesWhoseRootIsNoTrustPoint()
+    {
+        var funkcije = new SigningFunctions();
+        okruzenje.IzabraniSertifikat(funkcije);
+        var potpisivanje = new Potpisivanje(new FajlZaPotpisVerifikaciju(), new SigningParameters());
+        var status = () => ((PocetniParametri.SertifikatSaStatusom)PocetniParametri.SpisakDozvoljenihSertifikata
+            .Single(a => ((PocetniParametri.SertifikatSaStatusom)a.Item).cert.Thumbprint == okruzenje.Sertifikat.Thumbprint).Item).StatusSertifikata.BrojStatusa;
+
+        Assert.True(potpisivanje.CAOk(new List<AllCollections>()));
+        Assert.Equal(Statusi.enumStatusSertifikata.BadCA, status());
+
+        var tacka = new SignaturePolicy.structCertificateTrustPoint { TrustPoint = okruzenje.Ca.Root };
+        Assert.True(potpisivanje.CAOk(new List<AllCollections> { new AllCollections { Item = tacka, Key = "1" } }));
+        Assert.Equal(Statusi.enumStatusSertifikata.OKToSign, status());
+    }
+
+    [Fact]
+    public void SettingsFiles_AreReadAndWrittenInTheSupportFolder()
+    {
+        string[] serveri = null;
+        string procitano = null;
+
+        Razno.SnimiConfig("E");
+
+        Assert.True(Razno.ProcitajConfig(ref procitano));
+        Assert.Equal("E", procitano);
+        Assert.True(Razno.ProcitajSpisakTimeServera(ref serveri));
+        Assert.Equal(new[] { "time-a.nist.gov" }, serveri);
+    }
+}
