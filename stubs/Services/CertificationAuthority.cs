@@ -3,7 +3,6 @@
 // its CRL (GET /crl) and answers OCSP (POST /ocsp), both signed by the root.
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Org.BouncyCastle.Asn1;
@@ -44,13 +43,7 @@ public sealed class CertificationAuthority : IDisposable
         rootBc = gen.Generate(Signer());
         Root = X509CertificateLoader.LoadCertificate(rootBc.GetEncoded());
 
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Url = "http://127.0.0.1:" + port + "/";
-        listener.Prefixes.Add(Url);
-        listener.Start();
+        Url = LoopbackHttp.Start(listener);
         _ = Task.Run(Serve);
     }
 

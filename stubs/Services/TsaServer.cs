@@ -3,7 +3,6 @@
 // timeStamping, critical), grants requests for SHA-256 and SHA-512 imprints with a token signed
 // at the current UTC time, and answers any other algorithm with a rejection (badAlg).
 using System.Net;
-using System.Net.Sockets;
 using Org.BouncyCastle.Asn1.Cmp;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
@@ -51,13 +50,7 @@ public sealed class TsaServer : IDisposable
         tokenGenerator.SetTsa(new GeneralName(name));
         responseGenerator = new TimeStampResponseGenerator(tokenGenerator, new[] { TspAlgorithms.Sha256, TspAlgorithms.Sha512 });
 
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Url = $"http://127.0.0.1:{port}/";
-        listener.Prefixes.Add(Url);
-        listener.Start();
+        Url = LoopbackHttp.Start(listener);
         _ = Task.Run(Serve);
     }
 
