@@ -68,7 +68,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 				if (HashAlgoritam == EnumAlgoritam.SHA1)
 					return "http://www.w3.org/2000/09/xmldsig#rsa-sha1";
 				else if (HashAlgoritam == EnumAlgoritam.SHA256)
-					return "http://www.w3.org/2000/09/xmldsig#rsa-sha256";
+					return "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
 				else if (HashAlgoritam == EnumAlgoritam.SHA512)
 					return "http://www.w3.org/2001/04/xmldsig-more#rsa-sha512";
 				else if (HashAlgoritam == EnumAlgoritam.SHA3512)

@@ -366,6 +366,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         return;
                 }
             }
+            opResponse.AdditionalInfo += f.AzurirajOznakuNovogPotpisa();
             Potpisivanje o1 = new Potpisivanje(f, param);
             o1.Potpisi(selektovanaPolisa, selektovaniKomitment, selektovaniSertifikat, includeTimestamp, ListOfServerURL, TSA);
         }
@@ -504,7 +505,14 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             // failed, with no error description added.
                             if (!f.UtvrdjivanjeStatusaFajlaZaPotpisVerifikaciju(true, param.HashAlgoritam))
                                 return opResponse;
-
+                            // Earlier signatures are read and their overall status worked out
+                            // before Potpisi checks them.
+                            if (!f.PrviPotpis)
+                            {
+                                opResponse.AdditionalInfo += f.IzvuciPrethodnePotpise(false, DateTime.Now);
+                                f.UtvrdjivanjeKonacnogStatusaPrethodnihPotpisa();
+                            }
+                            opResponse.AdditionalInfo += f.AzurirajOznakuNovogPotpisa();
                         }
                     }
                     opResponse.AdditionalInfo += " *** Uspesno smo izvrsili proveru fajla za potpisivanje ";
@@ -696,13 +704,19 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         {
                             f = (FajlZaPotpisVerifikaciju)o.Item;
                             webApiXadesStartResponse.AdditionalInfo += " *** Radimo proveru fajla koji zelimo da potpisemo ";
-                            // A failed check only records an error here. Processing continues, and
-                            // the path and success flag set further down replace it.
+                            // A failed check ends the start as failed, as in Sign.
                             if (!f.UtvrdjivanjeStatusaFajlaZaPotpisVerifikaciju(true, param.HashAlgoritam))
                             {
                                 webApiXadesStartResponse.SuccessfulXadesStart = false;
                                 webApiXadesStartResponse.ErrorDescription = "Greska pri pozivu metode UtvrdjivanjeStatusaFajlaZaPotpisVerifikaciju.";
+                                return webApiXadesStartResponse;
                             }
+                            if (!f.PrviPotpis)
+                            {
+                                webApiXadesStartResponse.AdditionalInfo += f.IzvuciPrethodnePotpise(false, DateTime.Now);
+                                f.UtvrdjivanjeKonacnogStatusaPrethodnihPotpisa();
+                            }
+                            webApiXadesStartResponse.AdditionalInfo += f.AzurirajOznakuNovogPotpisa();
                         }
                     }
                     webApiXadesStartResponse.AdditionalInfo += " *** Uspesno smo izvrsili proveru fajla za potpisivanje. ";
@@ -716,6 +730,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         webApiXadesStartResponse.XmlFileWithSignatureInProgress = sr.XMLinProgress;
                         webApiXadesStartResponse.XMLPotpisFajlPath = sr.XMLPotpisFajlPath;
                         webApiXadesStartResponse.ErrorDescription = sr.ErrorDescription;
+                        webApiXadesStartResponse.SuccessfulXadesStart = sr.Success;
                     }
                     catch (Exception e)
                     {
@@ -723,7 +738,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         webApiXadesStartResponse.ErrorDescription = e.Message;
                         return webApiXadesStartResponse;
                     }
-                    webApiXadesStartResponse.SuccessfulXadesStart = true;
                     return webApiXadesStartResponse;
                 }
                 return webApiXadesStartResponse;
@@ -816,6 +830,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     // XMLPotpisFajlPath is not set here. It keeps whatever the previous web start
                     // left in the shared response.
                     webApiXadesStartResponse.ErrorDescription = sr.ErrorDescription;
+                    webApiXadesStartResponse.SuccessfulXadesStart = sr.Success;
                 }
                 catch (Exception e)
                 {
@@ -823,7 +838,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     webApiXadesStartResponse.ErrorDescription = e.Message;
                     return webApiXadesStartResponse;
                 }
-                webApiXadesStartResponse.SuccessfulXadesStart = true;
                 return webApiXadesStartResponse;
             }
             catch (Exception e)

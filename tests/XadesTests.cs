@@ -70,25 +70,50 @@ public class XadesTests : IClassFixture<Okruzenje>
     }
 
     [Fact]
-    public void SignAgainWithInstanceParameters_ThenDeleteLastAndOnlySignature()
+    public void SecondSignerInProcess_GetsOwnIdsAndCountersigns_DeleteRemovesLastThenFile()
     {
+        X509Certificate2 petar = okruzenje.Ca.IssueSigningCertificate("Petar");
+        using var prodavnica = new Stores().Add(StoreName.My, petar);
         var funkcije = new SigningFunctions();
-        string fajl = okruzenje.NoviFajl("ugovor.txt", "ugovor");
+        string fajl = okruzenje.NoviFajl("zapisnik.txt", "zapisnik");
         SigningRequest zahtev = okruzenje.Zahtev(funkcije, fajl, false);
         Assert.True(funkcije.Sign(zahtev).IsSigningSuccessful);
 
-        funkcije.Sign(null, default, zahtev.SelectedCertificate, false, null);
+        funkcije.Sign(null, default, SigningFunctions.SpisakDozvoljenihSertifikata.Single(s => s.cert.Thumbprint == petar.Thumbprint), false, null);
 
-        Assert.Equal(2, Ucitaj(fajl + ".xml").GetElementsByTagName("Signature", XmlDsig).Count);
+        XmlNodeList potpisi = Ucitaj(fajl + ".xml").GetElementsByTagName("Signature", XmlDsig);
+        Assert.Equal(new[] { "Signature1", "Signature2" }, potpisi.Cast<XmlElement>().Select(p => p.GetAttribute("Id")));
+        var kontra = potpisi[1].SelectSingleNode("*[local-name()='SignedInfo']/*[@Type='http://uri.etsi.org/01903#CountersignedSignature']");
+        Assert.Equal("#SignatureValue1", kontra.Attributes["URI"].Value);
         zahtev.Operation = "D";
-        Assert.True(new SigningFunctions().Delete(zahtev).IsDeletingSuccessful);
-        Assert.Single(Ucitaj(fajl + ".xml").GetElementsByTagName("Signature", XmlDsig));
         SigningResponse odgovor = new SigningFunctions().Delete(zahtev);
+        Assert.True(odgovor.IsDeletingSuccessful, odgovor.ErrorDescription);
+        Assert.Equal(PocetniParametri.ExitCodeObrisao, odgovor.ExitCode);
+        XmlElement ostao = (XmlElement)Ucitaj(fajl + ".xml").GetElementsByTagName("Signature", XmlDsig).Cast<XmlNode>().Single();
+        Assert.Equal("Signature1", ostao.GetAttribute("Id"));
+        Assert.Contains(Convert.ToBase64String(okruzenje.Sertifikat.RawData), ostao.InnerXml);
+        odgovor = new SigningFunctions().Delete(zahtev);
         Assert.True(odgovor.IsDeletingSuccessful, odgovor.ErrorDescription);
         Assert.Equal(PocetniParametri.ExitCodeObrisaoJediniPotpis, odgovor.ExitCode);
         Assert.False(File.Exists(fajl + ".xml"));
         // Delete registered the library's signature descriptions; XML signatures still check after it.
         Assert.True(ProveriPrviPotpis(okruzenje.NoviFajl("posle.xml", Kontroler().GetSignedXmlString("<a/>"))));
+    }
+
+    [Fact]
+    public void Sign_OnFileSignedEarlier_ChecksTheEarlierSignatureFirst()
+    {
+        string fajl = okruzenje.NoviFajl("a.txt", "prvi tekst");
+        Assert.True(new SigningFunctions().Sign(okruzenje.Zahtev(new SigningFunctions(), fajl, false)).IsSigningSuccessful);
+        byte[] potpisi = File.ReadAllBytes(fajl + ".xml");
+        File.WriteAllText(fajl, "izmenjen tekst");
+
+        var funkcije = new SigningFunctions();
+        SigningResponse odgovor = funkcije.Sign(okruzenje.Zahtev(funkcije, fajl, false));
+
+        Assert.False(odgovor.IsSigningSuccessful);
+        Assert.Contains(PocetniParametri.TXTPoruke[192], odgovor.ErrorDescription);
+        Assert.Equal(potpisi, File.ReadAllBytes(fajl + ".xml"));
     }
 
     [Fact]
@@ -107,6 +132,14 @@ public class XadesTests : IClassFixture<Okruzenje>
         XmlDocument dokument = Ucitaj(fajl + ".xml");
         Assert.Equal(Convert.ToBase64String(potpis), dokument.GetElementsByTagName("SignatureValue", XmlDsig)[0].InnerText);
         Assert.Single(dokument.GetElementsByTagName("EncapsulatedTimeStamp", Xades));
+        Assert.Equal("Signature1", ((XmlElement)dokument.GetElementsByTagName("Signature", XmlDsig)[0]).GetAttribute("Id"));
+
+        // A later start reads the earlier signature first and refuses a changed file.
+        File.WriteAllText(fajl, "izmenjen");
+        funkcije = new SigningFunctions();
+        start = funkcije.WebSignStart(okruzenje.Zahtev(funkcije, fajl, false));
+        Assert.False(start.SuccessfulXadesStart);
+        Assert.Contains("prethodnih potpisa", start.ErrorDescription);
     }
 
     [Fact]
@@ -132,7 +165,7 @@ public class XadesTests : IClassFixture<Okruzenje>
     }
 
     [Fact]
-    public void Sign_RefusesRevokedCertificateAndUnreachableAuthority()
+    public void SignAndWebStarts_RefuseRevokedCertificateUnreachableAuthorityAndMissingFile()
     {
         X509Certificate2 opozvan = okruzenje.Ca.IssueSigningCertificate("Opozvani Potpisnik");
         okruzenje.Ca.Revoke(opozvan, DateTime.UtcNow.AddMinutes(-5), 1);
@@ -151,6 +184,23 @@ public class XadesTests : IClassFixture<Okruzenje>
         zahtev.SelectedCertificate = SigningFunctions.SpisakDozvoljenihSertifikata.Single(s => s.cert.Thumbprint == bezOdgovora.Thumbprint);
         Assert.False(new SigningFunctions().Sign(zahtev).IsSigningSuccessful);
         Assert.False(File.Exists(zahtev.SignatureFile));
+
+        // The web starts fail with their reason: a revoked certificate, and a missing file.
+        foreach (Func<SigningFunctions, SigningRequest, WebApiXadesStartResponse> start in new Func<SigningFunctions, SigningRequest, WebApiXadesStartResponse>[] { (f, z) => f.WebSignStart(z), (f, z) => f.WebSignStartXml(z) })
+        {
+            funkcije = new SigningFunctions();
+            zahtev = okruzenje.Zahtev(funkcije, okruzenje.NoviFajl("web-odbijen.txt", "x"), false);
+            zahtev.XmlContent = "<a/>";
+            zahtev.SelectedCertificate = SigningFunctions.SpisakDozvoljenihSertifikata.Single(s => s.cert.Thumbprint == opozvan.Thumbprint);
+            WebApiXadesStartResponse webOdgovor = start(funkcije, zahtev);
+            Assert.False(webOdgovor.SuccessfulXadesStart);
+            Assert.Contains("opozvan", webOdgovor.ErrorDescription);
+        }
+        funkcije = new SigningFunctions();
+        zahtev = okruzenje.Zahtev(funkcije, Path.Combine(okruzenje.Folder, "nema.txt"), false);
+        WebApiXadesStartResponse nemaFajla = funkcije.WebSignStart(zahtev);
+        Assert.False(nemaFajla.SuccessfulXadesStart);
+        Assert.Equal("Greska pri pozivu metode UtvrdjivanjeStatusaFajlaZaPotpisVerifikaciju.", nemaFajla.ErrorDescription);
     }
 
     [Fact]
