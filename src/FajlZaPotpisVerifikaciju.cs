@@ -95,14 +95,14 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                                     myRetVal = myRetVal + "*** SignatureMethod != PocetniParametri.SignatureMethodURL";
                                     objXadesEPES.PostaviStatusPotpisa(Statusi.enumStatusPotpisa.NotUnderstood, PocetniParametri.TXTPoruke[516] + ": " + objXadesEPES.SignedXML.SignedInfo.SignatureMethod);
 
-                                    return myRetVal;
+                                    goto DodajPotpis;
                                 }
 
                                 if (objXadesEPES.SignerCertSaStatusom.cert.PublicKey.Key.KeySize < 1024)
                                 {
                                     objXadesEPES.PostaviStatusPotpisa(Statusi.enumStatusPotpisa.NotUnderstood, PocetniParametri.TXTPoruke[517] + ": " + objXadesEPES.SignedXML.SignedInfo.SignatureMethod);
 
-                                    return myRetVal;
+                                    goto DodajPotpis;
                                 }
 
                                 myRetVal = myRetVal + "*** Provera statusa sertifikata.";
@@ -171,7 +171,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                                                 case "SHA384RSA":
                                                     {
-                                                        PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA3384;
+                                                        PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA384;
                                                         break;
                                                     }
 
@@ -256,6 +256,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             }
                         }
 
+                        // A signature that fails the method or key size check is still given its
+                        // status and listed, and the later signatures are read too.
+                    DodajPotpis:
                         myRetVal = myRetVal + "*** Zovemo OdrediKonacanStatusPotpisa.";
 
                         objXadesEPES.OdrediKonacanStatusPotpisa();

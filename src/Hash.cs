@@ -34,9 +34,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             string fileName = "C:\\Users\\korisnik\\\\Desktop\\vw__128_11_128-11.doc";
             using (SHA256 sha = SHA256.Create())
             {
-                FileStream fs = System.IO.File.OpenRead(fileName);
                 try
                 {
+                    FileStream fs = System.IO.File.OpenRead(fileName);
                     // The stream is freshly opened, so rewinding keeps the digest covering the
                     // whole file from its first byte.
                     fs.Position = 0;

@@ -18,9 +18,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
         public static DateTime GetNetworkTime(string ntpServer)
         {
-            // Uses only the first resolved address. The socket below is IPv4, so an address from
-            // another family makes the connect fail.
-            IPAddress[] addresses = Dns.GetHostEntry(ntpServer).AddressList;
+            // Uses only the first resolved IPv4 address, as the socket below is IPv4.
+            IPAddress[] addresses = Dns.GetHostEntry(ntpServer).AddressList.Where(a => a.AddressFamily == AddressFamily.InterNetwork).ToArray();
             if (addresses == null || addresses.Length == 0)
                 throw new ArgumentException("Could not resolve ip address from '" + ntpServer + "'.", "ntpServer");
             return GetNetworkTime(new IPEndPoint(addresses[0], 123));
@@ -28,11 +27,13 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
         /// <summary>
         /// Sends one NTP request over UDP port 123 and converts the server's transmit timestamp to
-        /// local time. Receive has no timeout set here, so it can block if no reply arrives.
+        /// local time. Receive gives up after 10 s with a SocketException, longer than the 5 s the
+        /// signing code waits for each attempt before it tries again.
         /// </summary>
         public static DateTime GetNetworkTime(IPEndPoint ep)
         {
-            Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            using Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            s.ReceiveTimeout = 10000;
             s.Connect(ep);
             byte[] b = new byte[48];
             // 0x1B is the first NTP header byte: leap indicator 0, version 3, mode 3 (client). The

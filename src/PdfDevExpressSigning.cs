@@ -616,7 +616,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             try
             {
                 // Prvi korak vrši potpis za normalan pdf sa poljem za potpis
-                signPdfContainsField(selectedCertificate, locationParam, contactInfoParam, reasonParam, sourcePath, destPath, imageData, page, xCoordinate, yCoordinate);
+                if (!signPdfContainsField(selectedCertificate, locationParam, contactInfoParam, reasonParam, sourcePath, destPath, imageData, page, xCoordinate, yCoordinate))
+                    return false;
 
                 //ovde se trazi putanja TSA servera
                 addToDssForAlreadySignedPdf(destPath, destPath, TSA);

@@ -34,8 +34,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 		public const string SigPolicyns = "http://uri.etsi.org/2038/v1.1.1#";
 
 		/// <summary>
-		/// Digest URI for the current HashAlgoritam; any value not listed, including SHA384's
-		/// absence elsewhere, falls back to SHA-1.
+		/// Digest URI for the current HashAlgoritam; any value not listed falls back to SHA-1.
 		/// </summary>
 		public static string AlgoritamURL
 		{
@@ -69,6 +68,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 					return "http://www.w3.org/2000/09/xmldsig#rsa-sha1";
 				else if (HashAlgoritam == EnumAlgoritam.SHA256)
 					return "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
+				else if (HashAlgoritam == EnumAlgoritam.SHA384)
+					return "http://www.w3.org/2001/04/xmldsig-more#rsa-sha384";
 				else if (HashAlgoritam == EnumAlgoritam.SHA512)
 					return "http://www.w3.org/2001/04/xmldsig-more#rsa-sha512";
 				else if (HashAlgoritam == EnumAlgoritam.SHA3512)

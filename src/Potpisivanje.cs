@@ -429,8 +429,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA256;
                             break;
                         case "SHA384RSA":
-                            param.HashAlgoritam = EnumAlgoritam.SHA3384;
-                            PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA3384;
+                            param.HashAlgoritam = EnumAlgoritam.SHA384;
+                            PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA384;
                             break;
                         case "SHA512RSA":
                             param.HashAlgoritam = EnumAlgoritam.SHA512;
@@ -871,8 +871,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA256;
                             break;
                         case "SHA384RSA":
-                            param.HashAlgoritam = EnumAlgoritam.SHA3384;
-                            PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA3384;
+                            param.HashAlgoritam = EnumAlgoritam.SHA384;
+                            PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA384;
                             break;
                         case "SHA512RSA":
                             param.HashAlgoritam = EnumAlgoritam.SHA512;
@@ -1170,8 +1170,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA256;
                             break;
                         case "SHA384RSA":
-                            param.HashAlgoritam = EnumAlgoritam.SHA3384;
-                            PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA3384;
+                            param.HashAlgoritam = EnumAlgoritam.SHA384;
+                            PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA384;
                             break;
                         case "SHA512RSA":
                             param.HashAlgoritam = EnumAlgoritam.SHA512;

@@ -96,11 +96,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                 Greska = "";
                 XmlNode chSignedProperties = null;
                 XmlNode chUnsignedProperties = null;
-                // Every child node is checked, not just elements, so a comment node inside the
-                // element gets reported as an unknown element. Names are compared by uppercasing
-                // LocalName, so "signedproperties" is accepted too. Only the namespace is compared
-                // exactly.
+                // Only element children are checked; whitespace and comments between them are
+                // skipped. Names are compared by uppercasing LocalName, so "signedproperties" is
+                // accepted too. Only the namespace is compared exactly.
                 foreach (XmlNode node in QualifyingPropertiesXML.ChildNodes) {
+                    if (node.NodeType != XmlNodeType.Element) continue;
                     string stringUpperr = node.LocalName.ToUpper();
                     if (stringUpperr == "SignedProperties".ToUpper()) {
                         if (chSignedProperties == null) {
@@ -170,6 +170,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                 XmlNode chSignedSignatureProperties = null;
                 XmlNode chSignedDataObjectProperties = null;
                 foreach (XmlNode node in SignedPropertiesXML.ChildNodes) {
+                    if (node.NodeType != XmlNodeType.Element) continue;
                     string stringUpper = node.LocalName.ToUpper();
                     if (stringUpper == "SignedSignatureProperties".ToUpper()) {
                         if (chSignedSignatureProperties == null) {
@@ -244,6 +245,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                 funkcija = false;
                 XmlNode chUnsignedSignatureProperties = null;
                 foreach (XmlNode node in UnsignedPropertiesXML.ChildNodes) {
+                    if (node.NodeType != XmlNodeType.Element) continue;
                     if (node.LocalName.ToUpper()
                         == "UnsignedSignatureProperties".ToUpper()) {
                         if (chUnsignedSignatureProperties == null) {
@@ -299,6 +301,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                 XmlNode chSigningCertificate = null;
                 XmlNode chSignaturePolicyIdentifier = null;
                 foreach (XmlNode node in SignedSignaturePropertiesXML.ChildNodes) {
+                    if (node.NodeType != XmlNodeType.Element) continue;
                     string stringUpper = node.LocalName.ToUpper();
                     if (stringUpper == "SigningTime".ToUpper()) {
                         if (chSigningTime == null) {
@@ -370,6 +373,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                 funkcija = false;
                 XmlNode chSignatureTimeStamp = null;
                 foreach (XmlNode node in UnsignedSignaturePropertiesXML.ChildNodes) {
+                    if (node.NodeType != XmlNodeType.Element) continue;
                     if (node.LocalName.ToUpper() == "SignatureTimestamp".ToUpper()) {
                         if (chSignatureTimeStamp == null) {
                             chSignatureTimeStamp = node;
@@ -449,6 +453,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                 XmlNode chX509SerialNumber = null;
                 structSigningCertificate SigningCertificateRef = new structSigningCertificate();
                 foreach (XmlNode node in SigningCertificateXML.ChildNodes) {
+                    if (node.NodeType != XmlNodeType.Element) continue;
                     // LocalName is uppercased and then compared to "CERT", so the match ignores
                     // case just like the other comparisons.
                     if (node.LocalName.ToUpper() == "CERT") {
@@ -464,6 +469,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                         chCertDigest = null;
                         chIssuerSerial = null;
                         foreach (XmlNode node1 in chCert.ChildNodes) {
+                            if (node1.NodeType != XmlNodeType.Element) continue;
                             string stringUpper = node1.LocalName.ToUpper();
                             if (stringUpper == "CertDigest".ToUpper()) {
                                 if (chCertDigest == null) {
@@ -480,6 +486,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                                     chDigestMethod = null;
                                     chDigestValue = null;
                                     foreach (XmlNode node2 in chCertDigest.ChildNodes) {
+                                        if (node2.NodeType != XmlNodeType.Element) continue;
                                         string stringUpper1 = node2.LocalName.ToUpper();
                                         if (stringUpper1 == "DigestMethod".ToUpper()) {
                                             if (chDigestMethod == null) {
@@ -536,6 +543,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                                     // Unlike CertDigest, children of IssuerSerialV2 with any other
                                     // name are silently ignored.
                                     foreach (XmlNode node2 in chIssuerSerial.ChildNodes) {
+                                        if (node2.NodeType != XmlNodeType.Element) continue;
                                         string stringUpper1 = node2.LocalName.ToUpper();
                                         if (stringUpper1 == "X509IssuerName".ToUpper()) {
                                             if (chX509IssuerName == null) {
@@ -670,6 +678,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                 XmlNode chCanonicalizationMethod = null;
                 XmlNode chEncapsulatedTimeStamp = null;
                 foreach (XmlNode node in SignatureTimeStampXML.ChildNodes) {
+                    if (node.NodeType != XmlNodeType.Element) continue;
                     string stringUpperr = node.LocalName.ToUpper();
                     if (stringUpperr == "CanonicalizationMethod".ToUpper()) {
                         if (chCanonicalizationMethod == null) {
@@ -759,6 +768,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                 funkcija = false;
                 XmlNode chCommitmentTypeIndication = null;
                 foreach (XmlNode node in SignedDataObjectPropertiesXML.ChildNodes) {
+                    if (node.NodeType != XmlNodeType.Element) continue;
                     string stringUpperr = node.LocalName.ToUpper();
                     if (stringUpperr == "DataObjectFormat".ToUpper()) {
                     } else if (stringUpperr == "CommitmentTypeIndication".ToUpper()) {
@@ -821,6 +831,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                 XmlNode chAllSignedDataObjects = null;
                 structObjectIdentifierType ObjectIdentifierType = new structObjectIdentifierType();
                 foreach (XmlNode node in CommitmentTypeIndicationXML.ChildNodes) {
+                    if (node.NodeType != XmlNodeType.Element) continue;
                     string stringUpper = node.LocalName.ToUpper();
                     if (stringUpper == "CommitmentTypeID".ToUpper()) {
                         if (chCommitmentTypeID == null) {

@@ -132,13 +132,18 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         SHA256Managed sha256 = new SHA256Managed();
                         pvHashBuffer = sha256.ComputeHash(str);
                     }
+                    if (ea == EnumAlgoritam.SHA384)
+                    {
+                        SHA384Managed sha384 = new SHA384Managed();
+                        pvHashBuffer = sha384.ComputeHash(str);
+                    }
                     if (ea == EnumAlgoritam.SHA512)
                     {
                         SHA512Managed sha512 = new SHA512Managed();
                         pvHashBuffer = sha512.ComputeHash(str);
                     }
                     // Base64 of the raw digest: 20 bytes give 28 characters for SHA1, 32 give 44
-                    // for SHA256, 64 give 88 for SHA512.
+                    // for SHA256, 48 give 64 for SHA384, 64 give 88 for SHA512.
                     HashString = Convert.ToBase64String(pvHashBuffer);
                 }
                 str.Close();
@@ -194,8 +199,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 SigningFunctions.webApiXadesStartResponse.AdditionalInfo +=
                     " *** Canonical XML content length: " + canonicalBytes.Length.ToString();
 
-                // Only SHA1, SHA256 and SHA512 are accepted; any other value, including NIJEDAN,
-                // returns false without touching HashString.
+                // Only SHA1, SHA256, SHA384 and SHA512 are accepted; any other value, including
+                // NIJEDAN, returns false without touching HashString.
                 if (ea == EnumAlgoritam.SHA1)
                 {
                     using (SHA1 sha1 = SHA1.Create())
@@ -205,6 +210,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 {
                     using (SHA256 sha256 = SHA256.Create())
                         hashBytes = sha256.ComputeHash(canonicalBytes);
+                }
+                else if (ea == EnumAlgoritam.SHA384)
+                {
+                    using (SHA384 sha384 = SHA384.Create())
+                        hashBytes = sha384.ComputeHash(canonicalBytes);
                 }
                 else if (ea == EnumAlgoritam.SHA512)
                 {
@@ -284,11 +294,12 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             bool OSASHA1HashBytesRet = false;
             SHA1Managed sh;
             SHA256Managed sha256;
+            SHA384Managed sha384;
             SHA512Managed sha512;
             OSASHA1HashBytesRet = false;
             try
             {
-                // An algorithm value other than the three listed leaves HashBytes unchanged while
+                // An algorithm value other than the four listed leaves HashBytes unchanged while
                 // the method still returns true.
                 if (ea == EnumAlgoritam.SHA1)
                 {
@@ -299,6 +310,12 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 {
                     sha256 = new SHA256Managed();
                     HashBytes = sha256.ComputeHash(DataBuffer);
+                }
+
+                if (ea == EnumAlgoritam.SHA384)
+                {
+                    sha384 = new SHA384Managed();
+                    HashBytes = sha384.ComputeHash(DataBuffer);
                 }
 
                 if (ea == EnumAlgoritam.SHA512)
@@ -633,6 +650,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             bool BVerifikacijaPotpisaPotpisnikaRet = false;
             SHA1Managed sh;
             SHA256Managed sha256;
+            SHA384Managed sha384;
             SHA512Managed sha512;
 
             BVerifikacijaPotpisaPotpisnikaRet = false;
@@ -654,7 +672,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     HashBytes = sha256.ComputeHash(DataBuffer);
                 }
 
-
+                if ((alg.Equals("SHA384RSA")))
+                {
+                    sha384 = new SHA384Managed();
+                    HashBytes = sha384.ComputeHash(DataBuffer);
+                }
 
                 if ((alg.Equals("SHA512RSA")))
                 {

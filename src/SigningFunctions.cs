@@ -336,7 +336,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                      param.HashAlgoritam = EnumAlgoritam.SHA256;
                     break;
                 case "SHA384RSA":
-                    param.HashAlgoritam = EnumAlgoritam.SHA3384;
+                    param.HashAlgoritam = EnumAlgoritam.SHA384;
                     break;
                 case "SHA512RSA":
                     param.HashAlgoritam = EnumAlgoritam.SHA512;
@@ -479,7 +479,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             param.HashAlgoritam = EnumAlgoritam.SHA256;
                             break;
                         case "SHA384RSA":
-                            param.HashAlgoritam = EnumAlgoritam.SHA3384;
+                            param.HashAlgoritam = EnumAlgoritam.SHA384;
                             break;
                         case "SHA512RSA":
                             param.HashAlgoritam = EnumAlgoritam.SHA512;
@@ -680,7 +680,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             param.HashAlgoritam = EnumAlgoritam.SHA256;
                             break;
                         case "SHA384RSA":
-                            param.HashAlgoritam = EnumAlgoritam.SHA3384;
+                            param.HashAlgoritam = EnumAlgoritam.SHA384;
                             break;
                         case "SHA512RSA":
                             param.HashAlgoritam = EnumAlgoritam.SHA512;
@@ -789,7 +789,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         param.HashAlgoritam = EnumAlgoritam.SHA256;
                         break;
                     case "SHA384RSA":
-                        param.HashAlgoritam = EnumAlgoritam.SHA3384;
+                        param.HashAlgoritam = EnumAlgoritam.SHA384;
                         break;
                     case "SHA512RSA":
                         param.HashAlgoritam = EnumAlgoritam.SHA512;

@@ -96,7 +96,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 {
                     X509Certificate2 currentCertificate = enumerator.Current;
 
-                    if (currentCertificate.Subject.ToLower().Contains(certificateSubject.ToLower()))
+                    // A configured serial number picks the one certificate among those whose subject matches.
+                    if (currentCertificate.Subject.ToLower().Contains(certificateSubject.ToLower())
+                        && (string.IsNullOrEmpty(Setting.CertificateSerialNumber) || currentCertificate.SerialNumber.Equals(Setting.CertificateSerialNumber, StringComparison.OrdinalIgnoreCase)))
                     {
                         certificate = currentCertificate;
                         break;

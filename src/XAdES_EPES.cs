@@ -202,6 +202,16 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                      "</ds:Signature>";
 
                 }
+                else if (PocetniParametri.HashAlgoritam == EnumAlgoritam.SHA384)
+                {
+                    return "<ds:Signature xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\">" +
+                         "<ds:SignedInfo>" +
+                         "<ds:CanonicalizationMethod Algorithm=\"http://www.w3.org/TR/2001/REC-xml-c14n-20010315\" />" +
+                         "<ds:SignatureMethod Algorithm=\"http://www.w3.org/2001/04/xmldsig-more#rsa-sha384\" />" +
+                         "</ds:SignedInfo>" +
+                         "<ds:SignatureValue></ds:SignatureValue>" +
+                     "</ds:Signature>";
+                }
                 else if (PocetniParametri.HashAlgoritam == EnumAlgoritam.SHA3512)
                 {
                     return "<ds:Signature xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\">" +
@@ -259,6 +269,16 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                          "<ds:SignedInfo>" +
                          "<ds:CanonicalizationMethod Algorithm=\"http://www.w3.org/2001/10/xml-exc-c14n#\" />" +
                          "<ds:SignatureMethod Algorithm=\"http://www.w3.org/2001/04/xmldsig-more#rsa-sha256\" />" +
+                         "</ds:SignedInfo>" +
+                         "<ds:SignatureValue></ds:SignatureValue>" +
+                     "</ds:Signature>";
+                }
+                else if (PocetniParametri.HashAlgoritam == EnumAlgoritam.SHA384)
+                {
+                    return "<ds:Signature xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\">" +
+                         "<ds:SignedInfo>" +
+                         "<ds:CanonicalizationMethod Algorithm=\"http://www.w3.org/2001/10/xml-exc-c14n#\" />" +
+                         "<ds:SignatureMethod Algorithm=\"http://www.w3.org/2001/04/xmldsig-more#rsa-sha384\" />" +
                          "</ds:SignedInfo>" +
                          "<ds:SignatureValue></ds:SignatureValue>" +
                      "</ds:Signature>";
@@ -666,6 +686,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                     if (param.HashAlgoritam == EnumAlgoritam.SHA256)
                         hashAlgorithm = HashAlgorithmName.SHA256;
+                    else if (param.HashAlgoritam == EnumAlgoritam.SHA384)
+                        hashAlgorithm = HashAlgorithmName.SHA384;
                     else if (param.HashAlgoritam == EnumAlgoritam.SHA512)
                         hashAlgorithm = HashAlgorithmName.SHA512;
                     else
@@ -1106,7 +1128,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA256;
                             break;
                         case "SHA384RSA":
-                            PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA3384;
+                            PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA384;
                             break;
                         case "SHA512RSA":
                             PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA512;
@@ -1209,7 +1231,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                                 PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA256;
                                 break;
                             case "SHA384RSA":
-                                PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA3384;
+                                PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA384;
                                 break;
                             case "SHA512RSA":
                                 PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA512;
@@ -1324,7 +1346,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA256;
                             break;
                         case "SHA384RSA":
-                            PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA3384;
+                            PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA384;
                             break;
                         case "SHA512RSA":
                             PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA512;
@@ -1420,7 +1442,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                                 PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA256;
                                 break;
                             case "SHA384RSA":
-                                PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA3384;
+                                PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA384;
                                 break;
                             case "SHA512RSA":
                                 PocetniParametri.HashAlgoritam = EnumAlgoritam.SHA512;
@@ -1607,6 +1629,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     }
                     if (RefOK)
                     {
+                        RefOK = false;
                         foreach (Reference Reference in SignedXML.SignedInfo.References)
                         {
                             if ((Reference.Uri ?? "") == "#" + KeyInfoID)

@@ -21,6 +21,11 @@ public class HashTests
             new Hash().proveraHasha();
 
             Assert.Equal(string.Concat(SHA256.HashData(sadrzaj).Select(b => (int)b)), izlaz.ToString().Trim());
+
+            // Without the file the error is printed, not thrown.
+            File.Delete(Path.Combine(folder, "C:\\Users\\korisnik\\\\Desktop\\vw__128_11_128-11.doc"));
+            new Hash().proveraHasha();
+            Assert.Contains("I/O Exception: ", izlaz.ToString());
         }
         finally
         {

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Stubs.Services;
 using Torvalix.Nordalio.ElektronskiPotpisStandardModul;
 using Xunit;
@@ -12,5 +14,15 @@ public class NtpClientTests
         DateTime vreme = NtpClient.GetNetworkTime("127.0.0.1");
 
         Assert.InRange(vreme, DateTime.Now.AddSeconds(-5), DateTime.Now.AddSeconds(5));
+    }
+
+    [Fact]
+    public void GetNetworkTime_GivesUpOnAServerThatDoesNotAnswer()
+    {
+        using var tihi = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+
+        Task<DateTime> zahtev = Task.Run(() => NtpClient.GetNetworkTime((IPEndPoint)tihi.Client.LocalEndPoint));
+
+        Assert.IsType<SocketException>(Assert.Throws<AggregateException>(() => zahtev.Wait(TimeSpan.FromSeconds(30))).InnerException);
     }
 }

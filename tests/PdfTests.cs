@@ -197,6 +197,11 @@ public class PdfTests : IClassFixture<Okruzenje>
         Assert.Contains(okruzenje.Sertifikat.RawData, Tokovi("Certs"));
         Assert.Contains(okruzenje.Ca.Root.RawData, Tokovi("Certs"));
         Assert.NotEmpty(Tokovi("OCSPs").Concat(Tokovi("CRLs")));
+
+        // When the signing step fails, here on a source that is gone, the earlier output is left as it was.
+        File.Delete(izvor);
+        Assert.False(pades.signPdfContainsFieldWithLTV(okruzenje.Sertifikat, "RS", "Kontakt", "razlog", izvor, cilj, Slika, okruzenje.Tsa.Url, 2, 100, 100));
+        Assert.Equal(fajl, File.ReadAllBytes(cilj));
     }
 
     [Fact]

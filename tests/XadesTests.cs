@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
+using System.Xml.Linq;
 using Stubs.Services;
 using Torvalix.Nordalio.ElektronskiPotpisStandardModul;
 using Torvalix.Nordalio.ElektronskiPotpisStandardModul.TimeStamp;
@@ -114,6 +115,68 @@ public class XadesTests : IClassFixture<Okruzenje>
         Assert.False(odgovor.IsSigningSuccessful);
         Assert.Contains(PocetniParametri.TXTPoruke[192], odgovor.ErrorDescription);
         Assert.Equal(potpisi, File.ReadAllBytes(fajl + ".xml"));
+
+        // An earlier signature with another signature method is listed as not understood too.
+        string drugaMetoda = File.ReadAllText(fajl + ".xml").Replace("xmldsig-more#rsa-sha256", "xmldsig-more#rsa-sha512");
+        File.WriteAllText(fajl + ".xml", drugaMetoda);
+        funkcije = new SigningFunctions();
+        odgovor = funkcije.Sign(okruzenje.Zahtev(funkcije, fajl, false));
+        Assert.False(odgovor.IsSigningSuccessful);
+        Assert.Contains(PocetniParametri.TXTPoruke[192], odgovor.ErrorDescription);
+        Assert.Equal(drugaMetoda, File.ReadAllText(fajl + ".xml"));
+    }
+
+    [Fact]
+    public void Sha384Certificate_SignsAndStartsWebSigningWithSha384()
+    {
+        X509Certificate2 sha384 = okruzenje.Ca.IssueSigningCertificate("Potpisnik SHA384", null, "SHA384WithRSA");
+        using var prodavnica = new Stores().Add(StoreName.My, sha384);
+        var funkcije = new SigningFunctions();
+        string fajl = okruzenje.NoviFajl("sha384.txt", "sadrzaj za potpis");
+        SigningRequest zahtev = okruzenje.Zahtev(funkcije, fajl, false);
+        zahtev.SelectedCertificate = SigningFunctions.SpisakDozvoljenihSertifikata.Single(s => s.cert.Thumbprint == sha384.Thumbprint);
+
+        SigningResponse odgovor = funkcije.Sign(zahtev);
+
+        Assert.True(odgovor.IsSigningSuccessful, odgovor.ErrorDescription);
+        XmlDocument dokument = Ucitaj(fajl + ".xml");
+        Assert.Equal("http://www.w3.org/2001/04/xmldsig-more#rsa-sha384", ((XmlElement)dokument.GetElementsByTagName("SignatureMethod", XmlDsig)[0]).GetAttribute("Algorithm"));
+        var referenca = dokument.SelectSingleNode("//*[local-name()='Reference'][starts-with(@URI,'file:')]");
+        Assert.Equal(Convert.ToBase64String(SHA384.HashData(File.ReadAllBytes(fajl))), referenca.LastChild.InnerText);
+        funkcije.Sign(null, default, zahtev.SelectedCertificate, false, null);
+        Assert.Equal(2, Ucitaj(fajl + ".xml").GetElementsByTagName("Signature", XmlDsig).Count);
+
+        foreach (Func<SigningFunctions, SigningRequest, WebApiXadesStartResponse> start in new Func<SigningFunctions, SigningRequest, WebApiXadesStartResponse>[] { (f, z) => f.WebSignStart(z), (f, z) => f.WebSignStartXml(z) })
+        {
+            funkcije = new SigningFunctions();
+            zahtev = okruzenje.Zahtev(funkcije, okruzenje.NoviFajl("web384.txt", "x"), false);
+            zahtev.XmlContent = "<a/>";
+            zahtev.SelectedCertificate = SigningFunctions.SpisakDozvoljenihSertifikata.Single(s => s.cert.Thumbprint == sha384.Thumbprint);
+            WebApiXadesStartResponse webOdgovor = start(funkcije, zahtev);
+            Assert.True(webOdgovor.SuccessfulXadesStart, webOdgovor.ErrorDescription);
+            XmlDocument uToku = webOdgovor.XmlFileWithSignatureInProgress;
+            Assert.Equal("http://www.w3.org/2001/04/xmldsig-more#rsa-sha384", ((XmlElement)uToku.GetElementsByTagName("SignatureMethod", XmlDsig)[0]).GetAttribute("Algorithm"));
+            Assert.All(uToku.GetElementsByTagName("DigestMethod", XmlDsig).Cast<XmlElement>(), e => Assert.Equal("http://www.w3.org/2001/04/xmldsig-more#sha384", e.GetAttribute("Algorithm")));
+        }
+    }
+
+    [Fact]
+    public void LoadXML_ReadsAnIndentedSignature_AndWantsKeyInfoSigned()
+    {
+        string fajl = okruzenje.NoviFajl("citanje.txt", "x");
+        Assert.True(new SigningFunctions().Sign(okruzenje.Zahtev(new SigningFunctions(), fajl, false)).IsSigningSuccessful);
+        var uvuceno = new XmlDocument { PreserveWhitespace = true };
+        uvuceno.LoadXml(XDocument.Load(fajl + ".xml").ToString());
+        var potpis = new XAdES_EPES();
+
+        Assert.True(potpis.LoadXML((XmlElement)uvuceno.GetElementsByTagName("Signature", XmlDsig)[0], "1"), potpis.StatusPotpisa.OpisGreske);
+
+        XmlDocument dokument = Ucitaj(fajl + ".xml");
+        XmlNode keyInfo = dokument.SelectSingleNode("//*[local-name()='Reference'][@URI='#KeyInfo1']");
+        keyInfo.ParentNode.RemoveChild(keyInfo);
+        potpis = new XAdES_EPES();
+        Assert.False(potpis.LoadXML((XmlElement)dokument.GetElementsByTagName("Signature", XmlDsig)[0], "1"));
+        Assert.Contains("Element <KeyInfo> must be signed.", potpis.StatusPotpisa.OpisGreske);
     }
 
     [Fact]
@@ -218,6 +281,16 @@ public class XadesTests : IClassFixture<Okruzenje>
         File.WriteAllText(fajl, potpisan.Replace("100", "900"));
         Assert.False(kontroler.VerifyXmlFile(fajl));
         Assert.False(ProveriPrviPotpis(fajl));
+
+        // Of two certificates whose subjects match, the configured serial number picks the one that signs.
+        X509Certificate2 drugi = okruzenje.Ca.IssueSigningCertificate("Test Potpisnik Drugi");
+        using var prodavnice = new Stores().Add(StoreName.My, drugi);
+        foreach (X509Certificate2 sertifikat in new[] { okruzenje.Sertifikat, drugi })
+        {
+            kontroler = new SigningUtilities.DigitalSignController(new SigningUtilities.DigitalSignControllerSetting
+                { CertificateStoreLocation = "CurrentUser", CertificateSubject = "Test Potpisnik", CertificateSerialNumber = sertifikat.SerialNumber });
+            Assert.Contains(Convert.ToBase64String(sertifikat.RawData), kontroler.GetSignedXmlString("<a/>"));
+        }
     }
 
     [Fact]

@@ -51,9 +51,10 @@ public sealed class CertificationAuthority : IDisposable
     /// A signing certificate (RSA 2048, sha256RSA, digitalSignature and nonRepudiation) with its
     /// private key, exportable, so it can go into CurrentUser\My. Its CRL distribution point and
     /// OCSP address are this authority's; pass another authority's Url as revocationUrl to point
-    /// them there instead (a test of answers signed by a foreign key).
+    /// them there instead (a test of answers signed by a foreign key). signatureAlgorithm, such as
+    /// "SHA384WithRSA", is the one the root signs the certificate with.
     /// </summary>
-    public X509Certificate2 IssueSigningCertificate(string commonName, string revocationUrl = null)
+    public X509Certificate2 IssueSigningCertificate(string commonName, string revocationUrl = null, string signatureAlgorithm = "SHA256WithRSA")
     {
         string baseUrl = revocationUrl ?? Url;
         var key = NewKey();
@@ -68,7 +69,7 @@ public sealed class CertificationAuthority : IDisposable
         gen.AddExtension(X509Extensions.AuthorityInfoAccess, false,
             new AuthorityInformationAccess(new AccessDescription(AccessDescription.IdADOcsp,
                 new GeneralName(GeneralName.UniformResourceIdentifier, baseUrl + "ocsp"))));
-        var bc = gen.Generate(Signer());
+        var bc = gen.Generate(new Asn1SignatureFactory(signatureAlgorithm, rootKey.Private));
         issued[bc.SerialNumber] = true;
 
         using var rsa = RSA.Create();
