@@ -62,7 +62,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
             // The NTP time is UTC. Adding the local UTC offset makes the returned value local
             // time.
-            TimeSpan offsetAmount = TimeZone.CurrentTimeZone.GetUtcOffset(dateTime);
+            TimeSpan offsetAmount = TimeZoneInfo.Local.GetUtcOffset(DateTime.SpecifyKind(dateTime, DateTimeKind.Utc));
             DateTime networkDateTime = (dateTime + offsetAmount);
             return networkDateTime;
         }

@@ -433,9 +433,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                 MemoryStream ms = new MemoryStream();
 
-                // The FileStream opened here is never disposed, so the file can stay locked until
-                // it is finalized.
-                System.IO.File.OpenRead(putanja).CopyTo(ms);
+                using (FileStream fs = System.IO.File.OpenRead(putanja))
+                    fs.CopyTo(ms);
                 ms.Seek(0, SeekOrigin.Begin);
 
                 byte[] arraySource = new byte[ms.Length];

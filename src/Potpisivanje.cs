@@ -319,7 +319,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 SigningFunctions.opResponse.AdditionalInfo += " *** Proverili smo prethodne potpise. ";
                 SigningFunctions.opResponse.AdditionalInfo += " *** Status sertifikata na ulazu u metodu Potpisi: " + SignerCertificateSa.StatusSertifikata.BrojStatusa.ToString();
 
-                String Key = null;
+                String Key = PocetniParametri.SpisakDozvoljenihSertifikata.FirstOrDefault(a => ((SertifikatSaStatusom)a.Item).cert.Thumbprint == SignerCertificateSa.cert.Thumbprint)?.Key;
                 string InfoOGresci = null;
 
                 //Ponovo se proverava status izabranog sertifikata. U slucaju da je status nepovoljan dalji rad se obustavlja.

@@ -406,7 +406,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         if (request.IsPdfSignatureVisual == true)
                         {
                             //signPdfWithTimestampContainsField(cert, locationCity, signerName, reason, srcPdf, destPdf, signatureFieldImage, page, xcoordinate, ycoordinate)
-                            if (pades.signPdfWithTimestampContainsField(request.SelectedCertificate.cert, "RS", request.SelectedCertificate.cert.FriendlyName, "", request.SigningFile, request.SignatureFile , request.TimeStampServers, request.SignatureFieldImage, request.Page, request.XCoordinate, request.YCoordinate) == true)
+                            if (pades.signPdfWithTimestampContainsField(request.SelectedCertificate.cert, "RS", request.SelectedCertificate.cert.FriendlyName, request.Reason, request.SigningFile, request.SignatureFile , request.TimeStampServers, request.SignatureFieldImage, request.Page, request.XCoordinate, request.YCoordinate) == true)
                             {
                                 opResponse.SigningStatus = "Successful";
                                 opResponse.IsSigningSuccessful = true;
@@ -462,8 +462,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                     // SetParameters must run before the hash switch and the file loop, because it
                     // fills FajloviZaPotpisivanje, which those steps read.
-                    param.SetParameters(request.Language, request.SigningFile, request.SignatureFile, request.FirstSignature,
-                   request.Operation, request.Commitments, request.Policies, request.Templates);
+                    if (!param.SetParameters(request.Language, request.SigningFile, request.SignatureFile, request.FirstSignature,
+                   request.Operation, request.Commitments, request.Policies, request.Templates))
+                        return opResponse;
 
                     // Same mapping as in the other Sign overload. An unmatched algorithm keeps the
                     // hash from an earlier call on this instance.
@@ -577,8 +578,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             {
               
                     opResponse.AdditionalInfo += " *** Brisemo potpis";
-                    param.SetParameters(request.Language, request.SigningFile, request.SignatureFile, request.FirstSignature,
-                    request.Operation, request.Commitments, request.Policies, request.Templates);
+                    if (!param.SetParameters(request.Language, request.SigningFile, request.SignatureFile, request.FirstSignature,
+                    request.Operation, request.Commitments, request.Policies, request.Templates))
+                        return opResponse;
 
                     // As with signing, only the last listed file is used. An empty list leaves the
                     // earlier `f` in place.
@@ -663,8 +665,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                     webApiXadesStartResponse.AdditionalInfo += " *** Kreiramo XADES potpis iniciran iz Web Client-a.";
                     webApiXadesStartResponse.AdditionalInfo += " *** Selektovani sertifikat: " + request.SelectedCertificate.cert.FriendlyName;
-                    param.SetParameters(request.Language, request.SigningFile, request.SignatureFile, request.FirstSignature,
-                    request.Operation, request.Commitments, request.Policies, request.Templates);
+                    if (!param.SetParameters(request.Language, request.SigningFile, request.SignatureFile, request.FirstSignature,
+                    request.Operation, request.Commitments, request.Policies, request.Templates))
+                        return webApiXadesStartResponse;
                     webApiXadesStartResponse.AdditionalInfo += " *** Postavili smo parametre. Pokusavamo da procitamo signingCertificate.SignatureAlgorithm.FriendlyName.";
                     webApiXadesStartResponse.AdditionalInfo += " *** signingCertificate.SignatureAlgorithm.FriendlyName: " + request.SelectedCertificate.cert.SignatureAlgorithm.FriendlyName.ToUpper();
 
@@ -772,8 +775,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 webApiXadesStartResponse.AdditionalInfo += " *** Selektovani sertifikat: " + request.SelectedCertificate.cert.FriendlyName;
                 // The XML string is used in place of a file path, so the status check below uses
                 // the string variant.
-                param.SetParametersXml(request.Language, request.XmlContent, request.FirstSignature,
-                request.Operation, request.Commitments, request.Policies, request.Templates);
+                if (!param.SetParametersXml(request.Language, request.XmlContent, request.FirstSignature,
+                request.Operation, request.Commitments, request.Policies, request.Templates))
+                    return webApiXadesStartResponse;
                 webApiXadesStartResponse.AdditionalInfo += " *** Postavili smo parametre. Pokusavamo da procitamo signingCertificate.SignatureAlgorithm.FriendlyName.";
                 webApiXadesStartResponse.AdditionalInfo += " *** signingCertificate.SignatureAlgorithm.FriendlyName: " + request.SelectedCertificate.cert.SignatureAlgorithm.FriendlyName.ToUpper();
 
@@ -871,24 +875,25 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         }
 
         /// <summary>
-        /// Removes a PDF signature that has no field. The shared response is returned exactly as
-        /// the last operation left it and does not reflect this removal.
+        /// Removes a PDF signature that has no field. The shared response reports the removal;
+        /// a failed removal throws.
         /// </summary>
         public SigningResponse DeleteSignature(string signedFilePath)
         {
             PdfDevExpressSigning PDFSigning = new PdfDevExpressSigning();
-            PDFSigning.deleteSignatureWithoutField(signedFilePath);
+            opResponse.IsDeletingSuccessful = PDFSigning.deleteSignatureWithoutField(signedFilePath);
+            opResponse.DeletingStatus = opResponse.IsDeletingSuccessful ? "Successful" : "Not Successful";
             return opResponse;
         }
 
         /// <summary>
-        /// Same as DeleteSignature but for a signature with a field. The returned response again
-        /// does not reflect this call.
+        /// Same as DeleteSignature but for a signature with a field.
         /// </summary>
         public SigningResponse DeleteSignatureWithField(string signedFilePath)
         {
             PdfDevExpressSigning PDFSigning = new PdfDevExpressSigning();
-            PDFSigning.deleteSignatureWithField(signedFilePath);
+            opResponse.IsDeletingSuccessful = PDFSigning.deleteSignatureWithField(signedFilePath);
+            opResponse.DeletingStatus = opResponse.IsDeletingSuccessful ? "Successful" : "Not Successful";
             return opResponse;
         }
 

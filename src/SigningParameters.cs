@@ -59,6 +59,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             try
             {
                 this.Jezik = jezik; 
+                // Each request signs its own file; a reused instance does not carry the earlier one.
+                FajloviZaPotpisivanje.Clear();
 
                 FajlZaPotpisVerifikaciju FajlZaPotpisVerifikaciju = new FajlZaPotpisVerifikaciju();
                 int PozicijaFajl;
@@ -276,6 +278,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             try
             {
                 this.Jezik = jezik; 
+                // Each request signs its own file; a reused instance does not carry the earlier one.
+                FajloviZaPotpisivanje.Clear();
 
                 FajlZaPotpisVerifikaciju FajlZaPotpisVerifikaciju = new FajlZaPotpisVerifikaciju();
 

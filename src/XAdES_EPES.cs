@@ -1582,8 +1582,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     this.KonacanStatusPotpisa = Statusi.collKonacniStatusiPotpisa[2]; // NotOK
                     return bOK;
                 }
-                //  da li je sertifikat dobar
-                if (this.SignerCertSaStatusom.StatusSertifikata != null && this.SignerCertSaStatusom.StatusSertifikata.BrojStatusa != Statusi.enumStatusSertifikata.OKToSign)
+                //  da li je sertifikat dobar (OK je dobar ishod provere sertifikata iz potpisa)
+                if (this.SignerCertSaStatusom.StatusSertifikata != null && this.SignerCertSaStatusom.StatusSertifikata.BrojStatusa != Statusi.enumStatusSertifikata.OKToSign
+                    && this.SignerCertSaStatusom.StatusSertifikata.BrojStatusa != Statusi.enumStatusSertifikata.OK)
                 {
                     if (this.SignerCertSaStatusom.StatusSertifikata.BrojStatusa == Statusi.enumStatusSertifikata.GracePeriodNotPassed)
                     {
@@ -2011,7 +2012,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             try
             {
                 XmlDocument SignaturesDocument = new XmlDocument();
-                SignaturesDocument.LoadXml("<Signatures></Signatures>");
+                // The new signature joins the earlier ones that the start countersigned.
+                if (File.Exists(XMLSignatureFilePath))
+                    SignaturesDocument.Load(XMLSignatureFilePath);
+                else
+                    SignaturesDocument.LoadXml("<Signatures></Signatures>");
                 XmlDocument Doc = new XmlDocument();
                 Doc = SignaturesDocumentInProgress;
 
@@ -2032,7 +2037,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     return endSigningResponse;
                 }
                 XmlElement SignatureValueElement = (XmlElement)SignatureValueNode;
-                if (!XMLOperations.DodajAzurirajAtrribute("Id", SignatureValueID, ref SignatureValueElement, Doc))
+                if (!XMLOperations.DodajAzurirajAtrribute("Id", SignatureValueID ?? SignatureValueElement.GetAttribute("Id"), ref SignatureValueElement, Doc))
                 {
                     endSigningResponse.ErrorDescription = "Greska pri dodavanju atributa Id.";
                     endSigningResponse.Status = "Failed";

@@ -838,6 +838,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                                     opResponse.DeletingStatus = "Not Successful";
                                     opResponse.IsDeletingSuccessful = false;
                                     opResponse.ErrorDescription += " *** Greska kod cuvanja SnimiXMLFajl";
+                                    return opResponse;
                                 }
                                 opResponse.ExitCode = PocetniParametri.ExitCodeObrisao;
                                 opResponse.DeletingStatus = "Successful";

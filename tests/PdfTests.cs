@@ -50,6 +50,7 @@ public class PdfTests : IClassFixture<Okruzenje>
         zahtev.Page = strana;
         zahtev.XCoordinate = x;
         zahtev.YCoordinate = y;
+        zahtev.Reason = "razlog";
         return funkcije.Sign(zahtev);
     }
 
@@ -84,6 +85,7 @@ public class PdfTests : IClassFixture<Okruzenje>
         string polje = Assert.Single(citac.AcroFields.GetSignatureNames());
         Assert.True(citac.AcroFields.SignatureCoversWholeDocument(polje));
         Proveri(citac, polje);
+        Assert.Equal("razlog", citac.AcroFields.GetSignatureDictionary(polje).GetAsString(PdfName.Reason).ToUnicodeString());
         var cms = new SignedCms();
         cms.Decode(citac.AcroFields.GetSignatureDictionary(polje).GetAsString(PdfName.Contents).GetOriginalBytes());
         SignerInfo potpisnik = cms.SignerInfos[0];
@@ -133,9 +135,13 @@ public class PdfTests : IClassFixture<Okruzenje>
         Assert.True(Potpisi(jednom, dvaput, false, true, 2, 50, 50).IsSigningSuccessful);
         string[] potpisi = Polja(dvaput)[0];
         var funkcije = new SigningFunctions();
+        SigningRequest nema = okruzenje.Zahtev(funkcije, Path.Combine(okruzenje.Folder, "nema.txt"), false);
 
-        funkcije.DeleteSignature(jednom);
-        funkcije.DeleteSignatureWithField(dvaput);
+        // Each removal reports itself, whatever the response held before.
+        Assert.False(funkcije.Delete(nema).IsDeletingSuccessful);
+        Assert.True(funkcije.DeleteSignature(jednom).IsDeletingSuccessful);
+        Assert.False(funkcije.Delete(nema).IsDeletingSuccessful);
+        Assert.True(funkcije.DeleteSignatureWithField(dvaput).IsDeletingSuccessful);
 
         Assert.Empty(Polja(jednom)[0]);
         Assert.Equal(new[] { new[] { potpisi[1] }, new[] { potpisi[0] } }, Polja(dvaput));
@@ -168,6 +174,8 @@ public class PdfTests : IClassFixture<Okruzenje>
         string kopija = izvor.Replace(".pdf", "kopija.pdf");
         Assert.True(pades.saveSignedPdf(pades.getMemoryStream(dvaput), kopija));
         Assert.Equal(bajtovi, File.ReadAllBytes(kopija));
+        // Reading the bytes leaves the file free to be written again.
+        Assert.True(pades.deleteSignatureWithField(dvaput));
     }
 
     [Fact]

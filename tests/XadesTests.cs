@@ -196,6 +196,13 @@ public class XadesTests : IClassFixture<Okruzenje>
         Assert.Equal(Convert.ToBase64String(potpis), dokument.GetElementsByTagName("SignatureValue", XmlDsig)[0].InnerText);
         Assert.Single(dokument.GetElementsByTagName("EncapsulatedTimeStamp", Xades));
         Assert.Equal("Signature1", ((XmlElement)dokument.GetElementsByTagName("Signature", XmlDsig)[0]).GetAttribute("Id"));
+        Assert.Equal("SignatureValue1", ((XmlElement)dokument.GetElementsByTagName("SignatureValue", XmlDsig)[0]).GetAttribute("Id"));
+
+        // The same instance starts the next file's signature with that file alone, and the first file's signatures stay.
+        WebApiXadesStartResponse drugi = funkcije.WebSignStart(okruzenje.Zahtev(funkcije, okruzenje.NoviFajl("web2.txt", "drugi"), false));
+        Assert.True(drugi.SuccessfulXadesStart, drugi.ErrorDescription);
+        Assert.Single(drugi.XmlFileWithSignatureInProgress.SelectNodes("//*[local-name()='Reference'][starts-with(@URI,'file:')]"));
+        Assert.True(File.Exists(fajl + ".xml"));
 
         // A later start reads the earlier signature first and refuses a changed file.
         File.WriteAllText(fajl, "izmenjen");
@@ -247,6 +254,17 @@ public class XadesTests : IClassFixture<Okruzenje>
         zahtev.SelectedCertificate = SigningFunctions.SpisakDozvoljenihSertifikata.Single(s => s.cert.Thumbprint == bezOdgovora.Thumbprint);
         Assert.False(new SigningFunctions().Sign(zahtev).IsSigningSuccessful);
         Assert.False(File.Exists(zahtev.SignatureFile));
+
+        // The refused signing leaves one list entry per certificate, and the trust check still runs through all.
+        Assert.Single(PocetniParametri.SpisakDozvoljenihSertifikata, a => ((PocetniParametri.SertifikatSaStatusom)a.Item).cert.Thumbprint == opozvan.Thumbprint);
+        var tacka = new SignaturePolicy.structCertificateTrustPoint { TrustPoint = okruzenje.Ca.Root };
+        Assert.True(new Potpisivanje(new FajlZaPotpisVerifikaciju(), new SigningParameters()).CAOk(new List<AllCollections> { new AllCollections { Item = tacka, Key = "1" } }));
+
+        // A signature file outside the signed file's folder is refused.
+        zahtev = okruzenje.Zahtev(funkcije, okruzenje.NoviFajl("drugi-folder.txt", "x"), false);
+        zahtev.SignatureFile = Path.Combine(Path.GetTempPath(), "drugi-folder.txt.xml");
+        Assert.False(new SigningFunctions().Sign(zahtev).IsSigningSuccessful);
+        Assert.False(new SigningFunctions().WebSignStart(zahtev).SuccessfulXadesStart);
 
         // The web starts fail with their reason: a revoked certificate, and a missing file.
         foreach (Func<SigningFunctions, SigningRequest, WebApiXadesStartResponse> start in new Func<SigningFunctions, SigningRequest, WebApiXadesStartResponse>[] { (f, z) => f.WebSignStart(z), (f, z) => f.WebSignStartXml(z) })
