@@ -33,6 +33,22 @@ public class XadesTests : IClassFixture<Okruzenje>
     private static bool ProveriPrviPotpis(string fajl) =>
         new Potpisivanje(new FajlZaPotpisVerifikaciju(), new SigningParameters()).VerifyDetachedSignature(fajl);
 
+    /// <summary>
+    /// WebSignStart, then WebSignStartXml, each on its own SigningFunctions, for a new file and "&lt;a/&gt;", with the
+    /// given certificate. Each is yielded before the next starts, as both return the shared response object.
+    /// </summary>
+    private IEnumerable<WebApiXadesStartResponse> WebStartovi(string ime, X509Certificate2 sertifikat)
+    {
+        foreach (Func<SigningFunctions, SigningRequest, WebApiXadesStartResponse> start in new Func<SigningFunctions, SigningRequest, WebApiXadesStartResponse>[] { (f, z) => f.WebSignStart(z), (f, z) => f.WebSignStartXml(z) })
+        {
+            var funkcije = new SigningFunctions();
+            SigningRequest zahtev = okruzenje.Zahtev(funkcije, okruzenje.NoviFajl(ime, "x"), false);
+            zahtev.XmlContent = "<a/>";
+            zahtev.SelectedCertificate = SigningFunctions.SpisakDozvoljenihSertifikata.Single(s => s.cert.Thumbprint == sertifikat.Thumbprint);
+            yield return start(funkcije, zahtev);
+        }
+    }
+
     [Fact]
     public void PopuniListuSertifikata_ListsStoreCertificateWithChainStatus()
     {
@@ -146,13 +162,8 @@ public class XadesTests : IClassFixture<Okruzenje>
         funkcije.Sign(null, default, zahtev.SelectedCertificate, false, null);
         Assert.Equal(2, Ucitaj(fajl + ".xml").GetElementsByTagName("Signature", XmlDsig).Count);
 
-        foreach (Func<SigningFunctions, SigningRequest, WebApiXadesStartResponse> start in new Func<SigningFunctions, SigningRequest, WebApiXadesStartResponse>[] { (f, z) => f.WebSignStart(z), (f, z) => f.WebSignStartXml(z) })
+        foreach (WebApiXadesStartResponse webOdgovor in WebStartovi("web384.txt", sha384))
         {
-            funkcije = new SigningFunctions();
-            zahtev = okruzenje.Zahtev(funkcije, okruzenje.NoviFajl("web384.txt", "x"), false);
-            zahtev.XmlContent = "<a/>";
-            zahtev.SelectedCertificate = SigningFunctions.SpisakDozvoljenihSertifikata.Single(s => s.cert.Thumbprint == sha384.Thumbprint);
-            WebApiXadesStartResponse webOdgovor = start(funkcije, zahtev);
             Assert.True(webOdgovor.SuccessfulXadesStart, webOdgovor.ErrorDescription);
             XmlDocument uToku = webOdgovor.XmlFileWithSignatureInProgress;
             Assert.Equal("http://www.w3.org/2001/04/xmldsig-more#rsa-sha384", ((XmlElement)uToku.GetElementsByTagName("SignatureMethod", XmlDsig)[0]).GetAttribute("Algorithm"));
@@ -267,13 +278,8 @@ public class XadesTests : IClassFixture<Okruzenje>
         Assert.False(new SigningFunctions().WebSignStart(zahtev).SuccessfulXadesStart);
 
         // The web starts fail with their reason: a revoked certificate, and a missing file.
-        foreach (Func<SigningFunctions, SigningRequest, WebApiXadesStartResponse> start in new Func<SigningFunctions, SigningRequest, WebApiXadesStartResponse>[] { (f, z) => f.WebSignStart(z), (f, z) => f.WebSignStartXml(z) })
+        foreach (WebApiXadesStartResponse webOdgovor in WebStartovi("web-odbijen.txt", opozvan))
         {
-            funkcije = new SigningFunctions();
-            zahtev = okruzenje.Zahtev(funkcije, okruzenje.NoviFajl("web-odbijen.txt", "x"), false);
-            zahtev.XmlContent = "<a/>";
-            zahtev.SelectedCertificate = SigningFunctions.SpisakDozvoljenihSertifikata.Single(s => s.cert.Thumbprint == opozvan.Thumbprint);
-            WebApiXadesStartResponse webOdgovor = start(funkcije, zahtev);
             Assert.False(webOdgovor.SuccessfulXadesStart);
             Assert.Contains("opozvan", webOdgovor.ErrorDescription);
         }
