@@ -1106,6 +1106,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     if ((Signature.Attributes["Id"].Value ?? "") == (SignatureID ?? ""))
                     {
                         SignedXML.LoadXml(Signature);
+                        break;
                     }
                 }
 
@@ -1156,7 +1157,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 XmlNodeList SignatureList = null;
                 SignaturesDocument.PreserveWhitespace = true;
                 SignatureList = SignaturesDocument.GetElementsByTagName("ds:Signature");
-                SignedXML1.LoadXml((System.Xml.XmlElement)SignatureList[0]);
+                SignedXML1.LoadXml(Signature);
 
                 SignatureDescription SignatureDescription = CryptoConfig.CreateFromName("http://www.w3.org/2001/04/xmldsig-more#rsa-sha256") as SignatureDescription;
                 Type deformatterType = Type.GetType(SignatureDescription.KeyAlgorithm);
@@ -1262,7 +1263,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 if (this.QualifyingProperties.SignedProperties.SignedSignatureProperties.SigningCertificate != null)
                 {
                     var item3 = (QualifyingProperties.structSigningCertificate)this.QualifyingProperties.SignedProperties.SignedSignatureProperties.SigningCertificate.ElementAt(0).Item;
-                    if ((item3.DigestValue ?? "") == (Convert.ToBase64String(SignerCertSaStatusom.cert.GetCertHash()) ?? ""))
+                    if ((item3.DigestValue ?? "") == (Convert.ToBase64String(((HashAlgorithm)CryptoConfig.CreateFromName(item3.DigestMetod)).ComputeHash(SignerCertSaStatusom.cert.RawData)) ?? ""))
                     {
                         PostaviStatusPotpisa(Statusi.enumStatusPotpisa.OK, "");
                     }
@@ -1283,7 +1284,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     byte[] TransformedBytes = null;
                     var signatureValueDocument = new XmlDocument();
                     XmlNode SignatureValue = null;
-                    XmlElement SignatureDocument = (XmlElement)SignatureList[0];
+                    XmlElement SignatureDocument = Signature;
                     XMLOperations.NadjiNode("SignatureValue", SignatureDocument, ref SignatureValue);
                     signatureValueDocument.LoadXml(SignatureValue.OuterXml);
                     Razno.OSAC14NTransformBytes(signatureValueDocument, ref TransformedBytes);
@@ -1325,6 +1326,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     if ((Signature.Attributes["Id"].Value ?? "") == (SignatureID ?? ""))
                     {
                         SignedXML.LoadXml(Signature);
+                        break;
                     }
                 }
                 Environment.CurrentDirectory = PocetniParametri.LicniDirektorijum;
@@ -1373,7 +1375,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 XmlNodeList SignatureList = null;
                 SignaturesDocument.PreserveWhitespace = true;
                 SignatureList = SignaturesDocument.GetElementsByTagName("ds:Signature");
-                SignedXML1.LoadXml((System.Xml.XmlElement)SignatureList[0]);
+                SignedXML1.LoadXml(Signature);
 
                 SignatureDescription SignatureDescription = CryptoConfig.CreateFromName("http://www.w3.org/2001/04/xmldsig-more#rsa-sha256") as SignatureDescription;
                 var hashAlgorithm = SignatureDescription.CreateDigest();
@@ -1475,7 +1477,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     var signingCertificateNode = (QualifyingProperties.structSigningCertificate)this.QualifyingProperties.SignedProperties.SignedSignatureProperties.SigningCertificate.ElementAt(0).Item;
                     byte[] Rawdata = SignerCertSaStatusom.cert.RawData;
                     byte[] Hash = null;
-                    Razno.OSASHAHashBytesByAlg(SignerCertSaStatusom.cert.SignatureAlgorithm.FriendlyName.ToUpper(), Rawdata, ref Hash);
+                    Hash = ((HashAlgorithm)CryptoConfig.CreateFromName(signingCertificateNode.DigestMetod)).ComputeHash(Rawdata);
                     string base64cert = null;
                     base64cert = Convert.ToBase64String(Hash);
 
@@ -1502,7 +1504,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     byte[] TransformedBytes = null;
                     var signatureValueDocument = new XmlDocument();
                     XmlNode SignatureValue = null;
-                    XmlElement SignatureDocument = (XmlElement)SignatureList[0];
+                    XmlElement SignatureDocument = Signature;
                     XMLOperations.NadjiNode("SignatureValue", SignatureDocument, ref SignatureValue);
                     signatureValueDocument.LoadXml(SignatureValue.OuterXml);
                     Razno.OSAC14NTransformBytes(signatureValueDocument, ref TransformedBytes);

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
 using System.Xml;
 using System.Xml.Linq;
 using Stubs.Services;
@@ -140,6 +141,47 @@ public class XadesTests : IClassFixture<Okruzenje>
         Assert.False(odgovor.IsSigningSuccessful);
         Assert.Contains(PocetniParametri.TXTPoruke[192], odgovor.ErrorDescription);
         Assert.Equal(drugaMetoda, File.ReadAllText(fajl + ".xml"));
+    }
+
+    [Fact]
+    public void EarlierSignatures_AreVerifiedEachByItsOwnIdAndCertificateDigestMethod()
+    {
+        // Two signatures without their file references (no runtime here resolves a file: URI): the first is left
+        // broken, the second names its certificate by a SHA-512 digest and is signed again.
+        string fajl = okruzenje.NoviFajl("provera.txt", "x");
+        var funkcije = new SigningFunctions();
+        SigningRequest zahtev = okruzenje.Zahtev(funkcije, fajl, false);
+        Assert.True(funkcije.Sign(zahtev).IsSigningSuccessful);
+        funkcije.Sign(null, default, zahtev.SelectedCertificate, false, null);
+        var dokument = new XmlDocument { PreserveWhitespace = true };
+        dokument.Load(fajl + ".xml");
+        foreach (XmlNode r in dokument.SelectNodes("//*[local-name()='Reference'][starts-with(@URI,'file:')]"))
+            r.ParentNode.RemoveChild(r);
+        XmlElement drugi = (XmlElement)dokument.GetElementsByTagName("Signature", XmlDsig)[1];
+        XmlNode certDigest = drugi.GetElementsByTagName("CertDigest", Xades)[0];
+        ((XmlElement)certDigest.FirstChild).SetAttribute("Algorithm", "http://www.w3.org/2001/04/xmlenc#sha512");
+        certDigest.LastChild.InnerText = Convert.ToBase64String(SHA512.HashData(okruzenje.Sertifikat.RawData));
+        using RSA kljuc = okruzenje.Sertifikat.GetRSAPrivateKey();
+        var racunar = new SignedXml(dokument) { SigningKey = kljuc };
+        racunar.LoadXml(drugi);
+        racunar.ComputeSignature();
+        XmlNodeList reference = drugi.SelectNodes("*[local-name()='SignedInfo']/*[local-name()='Reference']");
+        for (int i = 0; i < reference.Count; i++)
+            reference[i].LastChild.InnerText = Convert.ToBase64String(((Reference)racunar.SignedInfo.References[i]).DigestValue);
+        var signedInfo = new XmlDocument { PreserveWhitespace = true };
+        signedInfo.LoadXml(drugi.SelectSingleNode("*[local-name()='SignedInfo']").OuterXml);
+        byte[] bajtovi = null;
+        Razno.OSAC14NTransformBytes(signedInfo, ref bajtovi);
+        drugi.SelectSingleNode("*[local-name()='SignatureValue']").InnerText = Convert.ToBase64String(kljuc.SignData(bajtovi, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        dokument.Save(fajl + ".xml");
+
+        var fajlZaProveru = new FajlZaPotpisVerifikaciju { SadrzajFajlPath = fajl, XMLPotpisFajlPath = fajl + ".xml" };
+        fajlZaProveru.IzvuciPrethodnePotpise(false, DateTime.Now);
+
+        XAdES_EPES[] potpisi = fajlZaProveru.SpisakPrethodnihPotpisa.Select(a => (XAdES_EPES)a.Item).ToArray();
+        Assert.False(potpisi[0].SignatureCryptoValid);
+        Assert.True(potpisi[1].SignatureCryptoValid);
+        Assert.True(potpisi[1].CertificateValid);
     }
 
     [Fact]
