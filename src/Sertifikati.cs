@@ -799,7 +799,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         {
                             TempByteArrayFull[j] = x1[i + j + 1];
                         }
-                        if (TempByteArrayFull.Length > 9)
+                        if (TempByteArrayFull.Length < 9)
                         {
                             i += j;
                         }
@@ -900,7 +900,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                                                 int loopTo6 = TempByteArray1[2] - 1;
                                                 for (k = 0; k <= loopTo6; k++)
                                                 {
-                                                    TempByteArrayFull1[k] = TempByteArray1[k + 3];
+                                                    TempByteArrayFull1[loopTo6 - k] = TempByteArray1[k + 3];
                                                 }
                                                 Currency = Conversions.ToString(BitConverter.ToInt32(TempByteArrayFull1, 0));
                                             }
@@ -921,7 +921,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                                                 int loopTo7 = TempByteArray1[l + 1] - 1;
                                                 for (k = 0; k <= loopTo7; k++)
                                                 {
-                                                    TempByteArrayFull1[k] = TempByteArray1[k + l + 2];
+                                                    TempByteArrayFull1[loopTo7 - k] = TempByteArray1[k + l + 2];
                                                 }
                                                 Count = BitConverter.ToInt32(TempByteArrayFull1, 0);
                                                 l = TempByteArray1[2] + 3 + TempByteArray1[l + 1] + 2;
@@ -940,7 +940,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                                                     int loopTo8 = TempByteArray1[l + 1] - 1;
                                                     for (k = 0; k <= loopTo8; k++)
                                                     {
-                                                        TempByteArrayFull1[k] = TempByteArray1[k + l + 2];
+                                                        TempByteArrayFull1[loopTo8 - k] = TempByteArray1[k + l + 2];
                                                     }
                                                     Exponent = BitConverter.ToInt32(TempByteArrayFull1, 0);
                                                     double temp = 0D;
@@ -969,7 +969,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                                             int loopTo9 = TempByteArrayFull[10] - 1;
                                             for (k = 0; k <= loopTo9; k++)
                                             {
-                                                TempByteArrayFull1[k] = TempByteArrayFull[10 + k + 1];
+                                                TempByteArrayFull1[loopTo9 - k] = TempByteArrayFull[10 + k + 1];
                                             }
                                             RetentionPeriod = PocetniParametri.TXTPoruke[861] + ": " + BitConverter.ToInt32(TempByteArrayFull1, 0).ToString() + " " + PocetniParametri.TXTPoruke[862];
                                         }

@@ -64,6 +64,14 @@ public class XadesTests : IClassFixture<Okruzenje>
         Assert.Equal(okruzenje.Sertifikat.NotAfter.ToShortDateString(), funkcije.GetNotAfterByCertificate(izabrani.cert));
         funkcije.PopuniListuSertifikataCG();
         Assert.Contains(SigningFunctions.SpisakDozvoljenihSertifikata, s => s.cert.Thumbprint == okruzenje.Sertifikat.Thumbprint);
+        // qcStatements: QcCompliance, QcLimitValue { "EUR", 5000, 2 }, QcRetentionPeriod 15, QcSSCD
+        byte[] qc = Convert.FromHexString("30393008060604008E460101" + "3016060604008E460102300C130345555202021388020102" + "300B060604008E46010302010F" + "3008060604008E460104");
+        string qcIzjava = null, sscd = null, limit = null, period = null, greska = null;
+        Sertifikati.ConvertQCfromASN1toString(qc, ref qcIzjava, ref sscd, ref limit, ref period, ref greska);
+        Assert.True(string.IsNullOrEmpty(greska), greska);
+        Assert.Equal(("Qualified certificate", PocetniParametri.TXTPoruke[863]), (qcIzjava, sscd));
+        Assert.Equal($"Transaction value limit: {500000d:N2} EUR (Amount: 5000, Exponent: 2, Currency: EUR)", limit);
+        Assert.Equal("Retention period: 15 years", period);
     }
 
     [Fact]
