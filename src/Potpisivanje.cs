@@ -32,9 +32,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public string SaServera;
 
         /// <summary>
-        /// The file object takes param.HashAlgoritam only here. The certificate switch in the
-        /// signing methods can later change param.HashAlgoritam, and that change does not reach
-        /// FajlZaPotpis.hashAlgoritam.
+        /// The file object takes param.HashAlgoritam here; Potpisi and PotpisiWeb give each file
+        /// they sign the algorithm their certificate switch selects.
         /// </summary>
         public Potpisivanje(FajlZaPotpisVerifikaciju f, SigningParameters param)
         {
@@ -387,8 +386,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                 SigningFunctions.opResponse.AdditionalInfo += " *** Ponovo smo proverili fajl i on je u redu.";
 
-                // rf is created once for the whole batch. Each file's reference is appended to it.
-                // It is replaced by a new list only when a file has earlier signatures.
+                // rf holds the current file's reference alone; it is replaced by a new list for each
+                // file, and again for the counter references when the file has earlier signatures.
                 List<AllCollections> rf = new List<AllCollections>();
                 XAdES_EPES.Referenca uriAndPath = new XAdES_EPES.Referenca();
                 XAdES_EPES NoviPotpis = new XAdES_EPES();
@@ -450,6 +449,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             break;
                     }
 
+                    FajlZaPotpisVerifikaciju.hashAlgoritam = param.HashAlgoritam;
                     XmlDocument document1 = new XmlDocument();
                     // The first signature starts from the empty Signatures template. Any later
                     // signature adds to the file already on disk at XMLPotpisFajlPath, so that
@@ -469,6 +469,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                     AllCollections Ref = new AllCollections();
                     Ref.Item = uriAndPath;
+                    rf = new List<AllCollections>();
                     rf.Add(Ref);
                     NoviPotpis.FileReferences = rf;
 
@@ -674,6 +675,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 IzlazniKod = PocetniParametri.ExitCodeBezKomitmenta;
                 // Success is reported only after every file was signed, saved and re-verified.
                 opResponse.IsSigningSuccessful = true;
+                opResponse.SigningStatus = "Successful";
+                opResponse.ExitCode = IzlazniKod;
             }
             catch (Exception ex)
             {
@@ -892,6 +895,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             break;
                     }
 
+                    FajlZaPotpisVerifikaciju.hashAlgoritam = param.HashAlgoritam;
                     XmlDocument document1 = new XmlDocument();
                     if (FajlZaPotpisVerifikaciju.PrviPotpis)
                     {
@@ -908,6 +912,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                     AllCollections Ref = new AllCollections();
                     Ref.Item = uriAndPath;
+                    rf = new List<AllCollections>();
                     rf.Add(Ref);
                     NoviPotpis.FileReferences = rf;
 
@@ -1038,6 +1043,10 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     catch (Exception ex)
                     {
                         throw ex;
+                    }
+                    if (!potpisiWebStartResponse.Success)
+                    {
+                        return potpisiWebStartResponse;
                     }
 
                     // Cleared before returning, in the same way as in Potpisi.
@@ -1222,6 +1231,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                     AllCollections Ref = new AllCollections();
                     Ref.Item = uriAndPath;
+                    rf = new List<AllCollections>();
                     rf.Add(Ref);
                     NoviPotpis.FileReferences = rf;
 
@@ -1292,6 +1302,10 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     catch (Exception ex)
                     {
                         throw ex;
+                    }
+                    if (!potpisiWebStartResponse.Success)
+                    {
+                        return potpisiWebStartResponse;
                     }
 
                     if (NoviPotpis.VremeIsteklo)

@@ -96,6 +96,49 @@ public class XadesTests : IClassFixture<Okruzenje>
     }
 
     [Fact]
+    public void Potpisi_SignsEachFileOfABatchWithItsOwnReferenceAndReportsSuccess()
+    {
+        var param = new SigningParameters { HashAlgoritam = EnumAlgoritam.SHA256 };
+        var fajlovi = new List<AllCollections>();
+        SigningRequest zahtev = null;
+        foreach (string ime in new[] { "serija1.txt", "serija2.txt" })
+        {
+            zahtev = okruzenje.Zahtev(new SigningFunctions(), okruzenje.NoviFajl(ime, ime), false);
+            Assert.True(param.SetParameters(zahtev.Language, zahtev.SigningFile, zahtev.SignatureFile, zahtev.FirstSignature, zahtev.Operation, zahtev.Commitments, zahtev.Policies, zahtev.Templates));
+            fajlovi.AddRange(param.FajloviZaPotpisivanje);
+        }
+        param.FajloviZaPotpisivanje.AddRange(fajlovi.Take(1));
+        foreach (FajlZaPotpisVerifikaciju fajl in param.FajloviZaPotpisivanje.Select(a => a.Item))
+        {
+            Assert.True(fajl.UtvrdjivanjeStatusaFajlaZaPotpisVerifikaciju(true, EnumAlgoritam.SHA256));
+            fajl.AzurirajOznakuNovogPotpisa();
+        }
+
+        SigningResponse odgovor = new Potpisivanje((FajlZaPotpisVerifikaciju)fajlovi[1].Item, param).Potpisi(zahtev.SelectedPolicy, default, zahtev.SelectedCertificate, false, zahtev.TimeServers, null);
+
+        Assert.True(odgovor.IsSigningSuccessful, odgovor.ErrorDescription);
+        Assert.Equal(("Successful", PocetniParametri.ExitCodeBezKomitmenta), (odgovor.SigningStatus, odgovor.ExitCode));
+        foreach (FajlZaPotpisVerifikaciju fajl in param.FajloviZaPotpisivanje.Select(a => a.Item))
+        {
+            XmlNode referenca = Ucitaj(fajl.XMLPotpisFajlPath).SelectNodes("//*[local-name()='Reference'][starts-with(@URI,'file:')]").Cast<XmlNode>().Single();
+            Assert.EndsWith(Path.GetFileName(fajl.SadrzajFajlPath), referenca.Attributes["URI"].Value);
+        }
+
+        // Several XML contents in one web start: the signature returned covers the last content alone.
+        var sadrzaji = new List<AllCollections>();
+        foreach (string xml in new[] { "<a/>", "<b/>" })
+        {
+            Assert.True(param.SetParametersXml(zahtev.Language, xml, true, zahtev.Operation, zahtev.Commitments, zahtev.Policies, zahtev.Templates));
+            sadrzaji.AddRange(param.FajloviZaPotpisivanje);
+        }
+        param.FajloviZaPotpisivanje.InsertRange(0, sadrzaji.Take(1));
+        foreach (FajlZaPotpisVerifikaciju sadrzaj in param.FajloviZaPotpisivanje.Select(a => a.Item))
+            Assert.True(sadrzaj.UtvrdjivanjeStatusaXmlStringaZaPotpisVerifikaciju(true, EnumAlgoritam.SHA256));
+        PotpisiWebStartResponse web = new Potpisivanje((FajlZaPotpisVerifikaciju)sadrzaji[1].Item, param).PotpisiWebXml(zahtev.SelectedPolicy, default, zahtev.SelectedCertificate, false, zahtev.TimeServers, null);
+        Assert.Single(web.XMLinProgress.SelectNodes("//*[local-name()='Reference'][@URI='']"));
+    }
+
+    [Fact]
     public void SecondSignerInProcess_GetsOwnIdsAndCountersigns_DeleteRemovesLastThenFile()
     {
         X509Certificate2 petar = okruzenje.Ca.IssueSigningCertificate("Petar");
@@ -302,7 +345,9 @@ public class XadesTests : IClassFixture<Okruzenje>
         okruzenje.Ca.Revoke(opozvan, DateTime.UtcNow.AddMinutes(-5), 1);
         var drugaCa = new CertificationAuthority();
         X509Certificate2 bezOdgovora = drugaCa.IssueSigningCertificate("Potpisnik Bez Odgovora");
-        using var prodavnice = new Stores().Add(StoreName.My, opozvan).Add(StoreName.Root, drugaCa.Root).Add(StoreName.My, bezOdgovora);
+        // A serial of 20 bytes, longer than the signature's decimal serial takes.
+        X509Certificate2 dugSerijski = okruzenje.Ca.IssueSigningCertificate("Potpisnik Dug Serijski", null, "SHA256WithRSA", "7F" + new string('1', 38));
+        using var prodavnice = new Stores().Add(StoreName.My, opozvan).Add(StoreName.Root, drugaCa.Root).Add(StoreName.My, bezOdgovora).Add(StoreName.My, dugSerijski);
         drugaCa.Dispose();
         var funkcije = new SigningFunctions();
         SigningRequest zahtev = okruzenje.Zahtev(funkcije, okruzenje.NoviFajl("odbijen.txt", "x"), false);
@@ -333,6 +378,8 @@ public class XadesTests : IClassFixture<Okruzenje>
             Assert.False(webOdgovor.SuccessfulXadesStart);
             Assert.Contains("opozvan", webOdgovor.ErrorDescription);
         }
+        // A signature that cannot be built fails the web starts too.
+        Assert.All(WebStartovi("web-serijski.txt", dugSerijski), webOdgovor => Assert.False(webOdgovor.SuccessfulXadesStart));
         funkcije = new SigningFunctions();
         zahtev = okruzenje.Zahtev(funkcije, Path.Combine(okruzenje.Folder, "nema.txt"), false);
         WebApiXadesStartResponse nemaFajla = funkcije.WebSignStart(zahtev);

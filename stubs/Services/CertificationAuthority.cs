@@ -52,13 +52,16 @@ public sealed class CertificationAuthority : IDisposable
     /// private key, exportable, so it can go into CurrentUser\My. Its CRL distribution point and
     /// OCSP address are this authority's; pass another authority's Url as revocationUrl to point
     /// them there instead (a test of answers signed by a foreign key). signatureAlgorithm, such as
-    /// "SHA384WithRSA", is the one the root signs the certificate with.
+    /// "SHA384WithRSA", is the one the root signs the certificate with. serialHex, if given, is the
+    /// serial number (hexadecimal) in place of a random one.
     /// </summary>
-    public X509Certificate2 IssueSigningCertificate(string commonName, string revocationUrl = null, string signatureAlgorithm = "SHA256WithRSA")
+    public X509Certificate2 IssueSigningCertificate(string commonName, string revocationUrl = null, string signatureAlgorithm = "SHA256WithRSA", string serialHex = null)
     {
         string baseUrl = revocationUrl ?? Url;
         var key = NewKey();
         var gen = Generator(rootBc.SubjectDN, new X509Name("O=Security tests, CN=" + commonName), key.Public, DateTime.UtcNow.AddYears(1));
+        if (serialHex != null)
+            gen.SetSerialNumber(new BigInteger(serialHex, 16));
         gen.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(false));
         gen.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(KeyUsage.DigitalSignature | KeyUsage.NonRepudiation));
         gen.AddExtension(X509Extensions.SubjectKeyIdentifier, false, X509ExtensionUtilities.CreateSubjectKeyIdentifier(key.Public));
