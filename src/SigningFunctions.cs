@@ -11,9 +11,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 {
     /// <summary>
     /// Entry point for listing signing certificates, signing PDF and XML files, two-step web
-    /// signing and removing signatures. The certificate list and both response objects are static,
-    /// so every instance and every call shares them, and each call overwrites what the previous one
-    /// left there.
+    /// signing and removing signatures. The certificate list is static, so every instance and every
+    /// call shares it. Each operation starts its own response object on its own thread.
     /// </summary>
     public class SigningFunctions
     {
@@ -27,16 +26,18 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         /// is still being filled.
         /// </summary>
         public static List<PocetniParametri.SertifikatSaStatusom> SpisakDozvoljenihSertifikata = new List<PocetniParametri.SertifikatSaStatusom>();
+        [ThreadStatic] private static SigningResponse tekuciOdgovor;
+        [ThreadStatic] private static WebApiXadesStartResponse tekuciWebOdgovor;
         /// <summary>
-        /// Sign and Delete reset this shared object and hand it back to the caller. The object a
-        /// caller received earlier therefore changes when the next operation starts.
+        /// The response of the operation running on this thread. Sign, Delete and the PDF
+        /// signature removals start a new one and hand it back, so the object a caller received
+        /// earlier keeps its result.
         /// </summary>
-        public static SigningResponse opResponse = new SigningResponse();
+        public static SigningResponse opResponse { get => tekuciOdgovor ??= new SigningResponse(); set => tekuciOdgovor = value; }
         /// <summary>
-        /// WebSignStart and WebSignStartXml both return this one shared instance. Fields a call
-        /// does not assign keep the values from the previous call.
+        /// The same for WebSignStart and WebSignStartXml, each of which starts a new one.
         /// </summary>
-        public static WebApiXadesStartResponse webApiXadesStartResponse = new WebApiXadesStartResponse();
+        public static WebApiXadesStartResponse webApiXadesStartResponse { get => tekuciWebOdgovor ??= new WebApiXadesStartResponse(); set => tekuciWebOdgovor = value; }
 
         /// <summary>
         /// Statuses and error texts are loaded before anything else. An empty file holder gives `f`
@@ -126,11 +127,10 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             // 2nd and 5th pass, their keys are "1" and "2".
                             out123 += 1;
                             novi.cert = cert;
-                            // The first certificate whose chain check fails ends the whole scan.
-                            // The list then holds only the certificates accepted before it, and
-                            // the rest of the store is never examined.
+                            // A certificate whose chain check fails is left out, with its key
+                            // number given to the next one, and the scan goes on.
                             if (!Sertifikati.ProveriLanacSertifikata(ref novi, SadasnjeVremeLokalno))
-                                return izlaz;
+                            { out123 -= 1; continue; }
                             // Policies and QC statements are read only after the chain check
                             // passes, so a rejected certificate never gets them filled in.
                             Sertifikati.PopuniCertificatePoliciesFromCert(ref novi);
@@ -224,10 +224,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             novi = new PocetniParametri.SertifikatSaStatusom();
                             out123 += 1;
                             novi.cert = cert;
-                            // As in the other listing, the first chain failure ends the scan with
-                            // a partial list.
+                            // As in the other listing, a chain failure leaves that certificate out.
                             if (!Sertifikati.ProveriLanacSertifikata(ref novi, SadasnjeVremeLokalno))
-                                return izlaz;
+                            { out123 -= 1; continue; }
                             Sertifikati.PopuniCertificatePoliciesFromCert(ref novi);
                             Sertifikati.PopuniQCSFromCert(ref novi);
 
@@ -321,6 +320,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public void Sign(SignaturePolicy selektovanaPolisa, SignaturePolicy.structCommitment selektovaniKomitment, PocetniParametri.SertifikatSaStatusom selektovaniSertifikat, bool includeTimestamp, string TSA)
         {
             string ListOfServerURL;
+            opResponse = new SigningResponse();
             ListOfServerURL = "";
             // The friendly name is upper-cased before matching. An algorithm not in this list, for
             // example an ECDSA one, leaves HashAlgoritam at whatever value it held before.
@@ -373,11 +373,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
         /// <summary>
         /// Chooses PAdES when the file name ends in ".pdf" (case-insensitive) and XAdES otherwise.
-        /// The shared response starts as a failure and is switched to success only on a confirmed
-        /// result.
+        /// The response starts as a failure and is switched to success only on a confirmed result.
         /// </summary>
         public SigningResponse Sign(SigningRequest request)
         {
+            opResponse = new SigningResponse();
             opResponse.AdditionalInfo = "Start. Usli smo u Sign metodu. ";
             opResponse.SigningStatus = "Not Successful";
             opResponse.ErrorCode = "";
@@ -562,12 +562,13 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         }
 
         /// <summary>
-        /// Removes the last XML signature from the file named in the request. It reuses the shared
-        /// response and reports success only when the removal says so.
+        /// Removes the last XML signature from the file named in the request. Its response reports
+        /// success only when the removal says so.
         /// </summary>
         public SigningResponse Delete(SigningRequest request)
         {
             SigningResponse pr = new SigningResponse();
+            opResponse = new SigningResponse();
             opResponse.AdditionalInfo = "Start. Usli smo u Delete metodu. ";
             opResponse.DeletingStatus = "Not Successful";
             opResponse.ErrorCode = "";
@@ -654,6 +655,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         /// </summary>
         public WebApiXadesStartResponse WebSignStart(SigningRequest request)
         {
+            webApiXadesStartResponse = new WebApiXadesStartResponse();
             webApiXadesStartResponse.SuccessfulXadesStart = false;
             webApiXadesStartResponse.AdditionalInfo = "Start. Usli smo u WebSignStart metodu. Usli smo u Sign metodu za web potpisivanje";
             try
@@ -759,6 +761,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         /// </summary>
         public WebApiXadesStartResponse WebSignStartXml(SigningRequest request)
         {
+            webApiXadesStartResponse = new WebApiXadesStartResponse();
             webApiXadesStartResponse.SuccessfulXadesStart = false;
             webApiXadesStartResponse.AdditionalInfo = "Start. Usli smo u WebSignStart metodu. Usli smo u Sign metodu za web potpisivanje";
             try
@@ -821,6 +824,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         {
                             webApiXadesStartResponse.SuccessfulXadesStart = false;
                             webApiXadesStartResponse.ErrorDescription = "Greska pri pozivu metode UtvrdjivanjeStatusaXmlStringaZaPotpisVerifikaciju.";
+                            return webApiXadesStartResponse;
                         }
                     }
                 }
@@ -831,8 +835,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     PotpisiWebStartResponse sr = potpisnik.PotpisiWebXml(request.SelectedPolicy, request.SelectedCommitment, request.SelectedCertificate, request.IncludeTimestamp, request.TimeServers, request.TimeStampServers);
                     webApiXadesStartResponse.BytesToBeSigned = sr.BytesToBeSigned;
                     webApiXadesStartResponse.XmlFileWithSignatureInProgress = sr.XMLinProgress;
-                    // XMLPotpisFajlPath is not set here. It keeps whatever the previous web start
-                    // left in the shared response.
+                    // XMLPotpisFajlPath is not set here; an XML string has no signature file.
                     webApiXadesStartResponse.ErrorDescription = sr.ErrorDescription;
                     webApiXadesStartResponse.SuccessfulXadesStart = sr.Success;
                 }
@@ -875,12 +878,13 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         }
 
         /// <summary>
-        /// Removes a PDF signature that has no field. The shared response reports the removal;
-        /// a failed removal throws.
+        /// Removes a PDF signature that has no field. A new response reports the removal; a failed
+        /// removal throws.
         /// </summary>
         public SigningResponse DeleteSignature(string signedFilePath)
         {
             PdfDevExpressSigning PDFSigning = new PdfDevExpressSigning();
+            opResponse = new SigningResponse();
             opResponse.IsDeletingSuccessful = PDFSigning.deleteSignatureWithoutField(signedFilePath);
             opResponse.DeletingStatus = opResponse.IsDeletingSuccessful ? "Successful" : "Not Successful";
             return opResponse;
@@ -892,6 +896,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public SigningResponse DeleteSignatureWithField(string signedFilePath)
         {
             PdfDevExpressSigning PDFSigning = new PdfDevExpressSigning();
+            opResponse = new SigningResponse();
             opResponse.IsDeletingSuccessful = PDFSigning.deleteSignatureWithField(signedFilePath);
             opResponse.DeletingStatus = opResponse.IsDeletingSuccessful ? "Successful" : "Not Successful";
             return opResponse;

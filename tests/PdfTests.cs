@@ -137,11 +137,13 @@ public class PdfTests : IClassFixture<Okruzenje>
         var funkcije = new SigningFunctions();
         SigningRequest nema = okruzenje.Zahtev(funkcije, Path.Combine(okruzenje.Folder, "nema.txt"), false);
 
-        // Each removal reports itself, whatever the response held before.
-        Assert.False(funkcije.Delete(nema).IsDeletingSuccessful);
-        Assert.True(funkcije.DeleteSignature(jednom).IsDeletingSuccessful);
+        // Each removal reports itself alone, and a later operation leaves an earlier response as it was.
+        SigningResponse neuspeh = funkcije.Delete(nema);
+        SigningResponse odgovor = funkcije.DeleteSignature(jednom);
+        Assert.Equal((true, PocetniParametri.ExitCodeObrisao, null), (odgovor.IsDeletingSuccessful, odgovor.ExitCode, odgovor.ErrorDescription));
         Assert.False(funkcije.Delete(nema).IsDeletingSuccessful);
         Assert.True(funkcije.DeleteSignatureWithField(dvaput).IsDeletingSuccessful);
+        Assert.Equal((false, true), (neuspeh.IsDeletingSuccessful, odgovor.IsDeletingSuccessful));
 
         Assert.Empty(Polja(jednom)[0]);
         Assert.Equal(new[] { new[] { potpisi[1] }, new[] { potpisi[0] } }, Polja(dvaput));

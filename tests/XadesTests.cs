@@ -36,7 +36,7 @@ public class XadesTests : IClassFixture<Okruzenje>
 
     /// <summary>
     /// WebSignStart, then WebSignStartXml, each on its own SigningFunctions, for a new file and "&lt;a/&gt;", with the
-    /// given certificate. Each is yielded before the next starts, as both return the shared response object.
+    /// given certificate.
     /// </summary>
     private IEnumerable<WebApiXadesStartResponse> WebStartovi(string ime, X509Certificate2 sertifikat)
     {
@@ -314,6 +314,7 @@ public class XadesTests : IClassFixture<Okruzenje>
         start = funkcije.WebSignStart(okruzenje.Zahtev(funkcije, fajl, false));
         Assert.False(start.SuccessfulXadesStart);
         Assert.Contains("prethodnih potpisa", start.ErrorDescription);
+        Assert.True(drugi.SuccessfulXadesStart);
     }
 
     [Fact]
@@ -336,6 +337,8 @@ public class XadesTests : IClassFixture<Okruzenje>
 
         zahtev.XmlContent = "";
         Assert.False(funkcije.WebSignStartXml(zahtev).SuccessfulXadesStart);
+        zahtev.XmlContent = "nije XML";
+        Assert.Equal("Greska pri pozivu metode UtvrdjivanjeStatusaXmlStringaZaPotpisVerifikaciju.", funkcije.WebSignStartXml(zahtev).ErrorDescription);
     }
 
     [Fact]
