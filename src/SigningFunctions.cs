@@ -130,7 +130,10 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             // A certificate whose chain check fails is left out, with its key
                             // number given to the next one, and the scan goes on.
                             if (!Sertifikati.ProveriLanacSertifikata(ref novi, SadasnjeVremeLokalno))
-                            { out123 -= 1; continue; }
+                            {
+                                out123 -= 1;
+                                continue;
+                            }
                             // Policies and QC statements are read only after the chain check
                             // passes, so a rejected certificate never gets them filled in.
                             Sertifikati.PopuniCertificatePoliciesFromCert(ref novi);
@@ -226,7 +229,10 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             novi.cert = cert;
                             // As in the other listing, a chain failure leaves that certificate out.
                             if (!Sertifikati.ProveriLanacSertifikata(ref novi, SadasnjeVremeLokalno))
-                            { out123 -= 1; continue; }
+                            {
+                                out123 -= 1;
+                                continue;
+                            }
                             Sertifikati.PopuniCertificatePoliciesFromCert(ref novi);
                             Sertifikati.PopuniQCSFromCert(ref novi);
 
