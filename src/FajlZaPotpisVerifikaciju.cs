@@ -707,6 +707,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
         public bool UtvrdjivanjeStatusaFajlaZaPotpisVerifikaciju(bool IzracunajHash, EnumAlgoritam  hashAlgoritam)
         {
+            // Kept for the re-checks that pass no algorithm, so they hash the file the same way.
+            this.hashAlgoritam = hashAlgoritam;
             bool myRetVal = false;
             myRetVal = false;
             try

@@ -32,8 +32,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public string SaServera;
 
         /// <summary>
-        /// The file object takes param.HashAlgoritam here; Potpisi and PotpisiWeb give each file
-        /// they sign the algorithm their certificate switch selects.
+        /// The file object takes param.HashAlgoritam here. Every file also keeps the algorithm of
+        /// its last check with an algorithm, and the re-checks without one use it.
         /// </summary>
         public Potpisivanje(FajlZaPotpisVerifikaciju f, SigningParameters param)
         {
@@ -449,7 +449,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             break;
                     }
 
-                    FajlZaPotpisVerifikaciju.hashAlgoritam = param.HashAlgoritam;
                     XmlDocument document1 = new XmlDocument();
                     // The first signature starts from the empty Signatures template. Any later
                     // signature adds to the file already on disk at XMLPotpisFajlPath, so that
@@ -895,7 +894,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             break;
                     }
 
-                    FajlZaPotpisVerifikaciju.hashAlgoritam = param.HashAlgoritam;
                     XmlDocument document1 = new XmlDocument();
                     if (FajlZaPotpisVerifikaciju.PrviPotpis)
                     {
