@@ -73,7 +73,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 X509Certificate2Collection certs = null;
                 X509Certificate2 cert = null;
                 int i = 0;
-                int out123 = 0;
+                int brojPrihvacenih = 0;
                 PocetniParametri.SertifikatSaStatusom novi = new PocetniParametri.SertifikatSaStatusom();
 
                 izlaz += "*** Otvaramo Store da procitamo sertifikate.";
@@ -107,7 +107,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 izlaz = izlaz + "*** Ima ukupno sertifikata: " + certs.Count.ToString();
                 if (certs.Count > 0)
                 {
-                    out123 = 0;
+                    brojPrihvacenih = 0;
 
                     for (i = 0; i <= certs.Count - 1; i++)
                     {
@@ -125,13 +125,13 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             // Counts accepted certificates only, so the keys run 1, 2, 3 over the
                             // accepted ones. Example: if the store holds five certificates and the
                             // 2nd and 5th pass, their keys are "1" and "2".
-                            out123 += 1;
+                            brojPrihvacenih += 1;
                             novi.cert = cert;
                             // A certificate whose chain check fails is left out, with its key
                             // number given to the next one, and the scan goes on.
                             if (!Sertifikati.ProveriLanacSertifikata(ref novi, SadasnjeVremeLokalno))
                             {
-                                out123 -= 1;
+                                brojPrihvacenih -= 1;
                                 continue;
                             }
                             // Policies and QC statements are read only after the chain check
@@ -141,7 +141,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                             AllCollections AC = new AllCollections();
                             AC.Item = novi;
-                            AC.Key = out123.ToString();
+                            AC.Key = brojPrihvacenih.ToString();
                             izlaz = izlaz + "*** U spisak dozvoljenih sertifikata dodajemo sertifikat: " + cert.FriendlyName;
                             SpisakDozvoljenihSertifikata.Add(novi);
                             PocetniParametri.SpisakDozvoljenihSertifikata.Add(AC);
@@ -182,7 +182,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 X509Certificate2Collection certs = null;
                 X509Certificate2 cert = null;
                 int i = 0;
-                int out123 = 0;
+                int brojPrihvacenih = 0;
                 PocetniParametri.SertifikatSaStatusom novi = new PocetniParametri.SertifikatSaStatusom();
 
                 izlaz += "*** Otvaramo Store da procitamo sertifikate.";
@@ -212,7 +212,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 izlaz = izlaz + "*** Ima ukupno sertifikata: " + certs.Count.ToString();
                 if (certs.Count > 0)
                 {
-                    out123 = 0;
+                    brojPrihvacenih = 0;
 
                     for (i = 0; i <= certs.Count - 1; i++)
                     {
@@ -225,12 +225,12 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             cert.HasPrivateKey)
                         {
                             novi = new PocetniParametri.SertifikatSaStatusom();
-                            out123 += 1;
+                            brojPrihvacenih += 1;
                             novi.cert = cert;
                             // As in the other listing, a chain failure leaves that certificate out.
                             if (!Sertifikati.ProveriLanacSertifikata(ref novi, SadasnjeVremeLokalno))
                             {
-                                out123 -= 1;
+                                brojPrihvacenih -= 1;
                                 continue;
                             }
                             Sertifikati.PopuniCertificatePoliciesFromCert(ref novi);
@@ -238,7 +238,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                             AllCollections AC = new AllCollections();
                             AC.Item = novi;
-                            AC.Key = out123.ToString();
+                            AC.Key = brojPrihvacenih.ToString();
                             izlaz = izlaz + "*** U spisak dozvoljenih sertifikata dodajemo sertifikat: " + cert.FriendlyName;
                             SpisakDozvoljenihSertifikata.Add(novi);
                             PocetniParametri.SpisakDozvoljenihSertifikata.Add(AC);
@@ -363,9 +363,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             // signed.
             if (param.FajloviZaPotpisivanje.Count != 0)
             {
-                foreach (AllCollections o in param.FajloviZaPotpisivanje)
+                foreach (AllCollections stavka in param.FajloviZaPotpisivanje)
                 {
-                    f = (FajlZaPotpisVerifikaciju)o.Item;
+                    f = (FajlZaPotpisVerifikaciju)stavka.Item;
                     // The first file that fails its status check stops the method without signing
                     // anything, and the caller gets no indication.
                     if (!f.UtvrdjivanjeStatusaFajlaZaPotpisVerifikaciju(true, param.HashAlgoritam))
@@ -373,8 +373,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 }
             }
             opResponse.AdditionalInfo += f.AzurirajOznakuNovogPotpisa();
-            Potpisivanje o1 = new Potpisivanje(f, param);
-            o1.Potpisi(selektovanaPolisa, selektovaniKomitment, selektovaniSertifikat, includeTimestamp, ListOfServerURL, TSA);
+            Potpisivanje potpisnik = new Potpisivanje(f, param);
+            potpisnik.Potpisi(selektovanaPolisa, selektovaniKomitment, selektovaniSertifikat, includeTimestamp, ListOfServerURL, TSA);
         }
 
         /// <summary>
@@ -504,9 +504,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                     if (param.FajloviZaPotpisivanje.Count != 0)
                     {
-                        foreach (AllCollections o in param.FajloviZaPotpisivanje)
+                        foreach (AllCollections stavka in param.FajloviZaPotpisivanje)
                         {
-                            f = (FajlZaPotpisVerifikaciju)o.Item;
+                            f = (FajlZaPotpisVerifikaciju)stavka.Item;
                             opResponse.AdditionalInfo += " *** Radimo proveru fajla koji zelimo da potpisemo ";
                             // A file that fails the check returns the response still marked as
                             // failed, with no error description added.
@@ -524,12 +524,12 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     }
                     opResponse.AdditionalInfo += " *** Uspesno smo izvrsili proveru fajla za potpisivanje ";
                     Potpisivanje potpisnik = new Potpisivanje(f, param);
-                    SigningResponse pr = new SigningResponse();
+                    SigningResponse odgovorPotpisa = new SigningResponse();
                     try
                     {
                         // Exceptions from the signer are caught here so the response reports the
                         // error instead of letting it reach the outer handler.
-                        pr = potpisnik.Potpisi(request.SelectedPolicy, request.SelectedCommitment, request.SelectedCertificate, request.IncludeTimestamp, request.TimeServers,  request.TimeStampServers);
+                        odgovorPotpisa = potpisnik.Potpisi(request.SelectedPolicy, request.SelectedCommitment, request.SelectedCertificate, request.IncludeTimestamp, request.TimeServers,  request.TimeStampServers);
                     }
                     catch (Exception e)
                     {
@@ -540,7 +540,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         return opResponse;
                     }
 
-                    if (pr.IsSigningSuccessful == true)
+                    if (odgovorPotpisa.IsSigningSuccessful == true)
                     {
                         opResponse.SigningStatus = "Successful";
                         opResponse.IsSigningSuccessful = true;
@@ -549,10 +549,10 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     else
                     {
                         opResponse.SigningStatus = "Not successful";
-                        opResponse.IsSigningSuccessful = pr.IsSigningSuccessful;
+                        opResponse.IsSigningSuccessful = odgovorPotpisa.IsSigningSuccessful;
                         opResponse.ExitCode = PocetniParametri.ExitCodeGreska;
                         // Errors are appended to the description rather than replacing it.
-                        opResponse.ErrorDescription += pr.ErrorDescription;
+                        opResponse.ErrorDescription += odgovorPotpisa.ErrorDescription;
 
                     }
                     return opResponse;
@@ -573,7 +573,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         /// </summary>
         public SigningResponse Delete(SigningRequest request)
         {
-            SigningResponse pr = new SigningResponse();
+            SigningResponse odgovorBrisanja = new SigningResponse();
             opResponse = new SigningResponse();
             opResponse.AdditionalInfo = "Start. Usli smo u Delete metodu. ";
             opResponse.DeletingStatus = "Not Successful";
@@ -593,31 +593,31 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     // earlier `f` in place.
                     if (param.FajloviZaPotpisivanje.Count != 0)
                     {
-                        foreach (AllCollections o in param.FajloviZaPotpisivanje)
+                        foreach (AllCollections stavka in param.FajloviZaPotpisivanje)
                         {
-                            f = (FajlZaPotpisVerifikaciju)o.Item;
+                            f = (FajlZaPotpisVerifikaciju)stavka.Item;
                         }
                     }
 
                 try
                 {
-                    // If `f` is null, `pr` stays a new response with its default values, and the
-                    // request ends as not successful.
+                    // If `f` is null, `odgovorBrisanja` stays a new response with its default values,
+                    // and the request ends as not successful.
                     if (f != null)
                     {
-                        pr = XMLOperations.UkloniPoslednjiPotpis(f);
+                        odgovorBrisanja = XMLOperations.UkloniPoslednjiPotpis(f);
                     }
-                    if (pr.IsDeletingSuccessful == true)
+                    if (odgovorBrisanja.IsDeletingSuccessful == true)
                     {
                         opResponse.DeletingStatus = "Successful";
                         opResponse.IsDeletingSuccessful = true;
                         // On success the exit code comes from the removal result, not from a fixed
                         // constant.
-                        opResponse.ExitCode = pr.ExitCode;
+                        opResponse.ExitCode = odgovorBrisanja.ExitCode;
                     }
                     else
                     {
-                        opResponse.ErrorDescription += pr.ErrorDescription;
+                        opResponse.ErrorDescription += odgovorBrisanja.ErrorDescription;
                     }
 
                 }
@@ -711,9 +711,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                     if (param.FajloviZaPotpisivanje.Count != 0)
                     {
-                        foreach (AllCollections o in param.FajloviZaPotpisivanje)
+                        foreach (AllCollections stavka in param.FajloviZaPotpisivanje)
                         {
-                            f = (FajlZaPotpisVerifikaciju)o.Item;
+                            f = (FajlZaPotpisVerifikaciju)stavka.Item;
                             webApiXadesStartResponse.AdditionalInfo += " *** Radimo proveru fajla koji zelimo da potpisemo ";
                             // A failed check ends the start as failed, as in Sign.
                             if (!f.UtvrdjivanjeStatusaFajlaZaPotpisVerifikaciju(true, param.HashAlgoritam))
@@ -734,14 +734,14 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     Potpisivanje potpisnik = new Potpisivanje(f, param);
                     try
                     {
-                        PotpisiWebStartResponse sr = potpisnik.PotpisiWeb(request.SelectedPolicy, request.SelectedCommitment, request.SelectedCertificate, request.IncludeTimestamp, request.TimeServers, request.TimeStampServers);
+                        PotpisiWebStartResponse odgovorStarta = potpisnik.PotpisiWeb(request.SelectedPolicy, request.SelectedCommitment, request.SelectedCertificate, request.IncludeTimestamp, request.TimeServers, request.TimeStampServers);
                         // The caller must keep the XML in progress and its path, because
                         // WebSignEnd needs them to complete the same signature.
-                        webApiXadesStartResponse.BytesToBeSigned = sr.BytesToBeSigned;
-                        webApiXadesStartResponse.XmlFileWithSignatureInProgress = sr.XMLinProgress;
-                        webApiXadesStartResponse.XMLPotpisFajlPath = sr.XMLPotpisFajlPath;
-                        webApiXadesStartResponse.ErrorDescription = sr.ErrorDescription;
-                        webApiXadesStartResponse.SuccessfulXadesStart = sr.Success;
+                        webApiXadesStartResponse.BytesToBeSigned = odgovorStarta.BytesToBeSigned;
+                        webApiXadesStartResponse.XmlFileWithSignatureInProgress = odgovorStarta.XMLinProgress;
+                        webApiXadesStartResponse.XMLPotpisFajlPath = odgovorStarta.XMLPotpisFajlPath;
+                        webApiXadesStartResponse.ErrorDescription = odgovorStarta.ErrorDescription;
+                        webApiXadesStartResponse.SuccessfulXadesStart = odgovorStarta.Success;
                     }
                     catch (Exception e)
                     {
@@ -822,9 +822,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                 if (param.FajloviZaPotpisivanje.Count != 0)
                 {
-                    foreach (AllCollections o in param.FajloviZaPotpisivanje)
+                    foreach (AllCollections stavka in param.FajloviZaPotpisivanje)
                     {
-                        f = (FajlZaPotpisVerifikaciju)o.Item;
+                        f = (FajlZaPotpisVerifikaciju)stavka.Item;
                         webApiXadesStartResponse.AdditionalInfo += " *** Radimo proveru XmlContent koji zelimo da potpisemo ";
                         if (!f.UtvrdjivanjeStatusaXmlStringaZaPotpisVerifikaciju(true, param.HashAlgoritam))
                         {
@@ -838,12 +838,12 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 Potpisivanje potpisnik = new Potpisivanje(f, param);
                 try
                 {
-                    PotpisiWebStartResponse sr = potpisnik.PotpisiWebXml(request.SelectedPolicy, request.SelectedCommitment, request.SelectedCertificate, request.IncludeTimestamp, request.TimeServers, request.TimeStampServers);
-                    webApiXadesStartResponse.BytesToBeSigned = sr.BytesToBeSigned;
-                    webApiXadesStartResponse.XmlFileWithSignatureInProgress = sr.XMLinProgress;
+                    PotpisiWebStartResponse odgovorStarta = potpisnik.PotpisiWebXml(request.SelectedPolicy, request.SelectedCommitment, request.SelectedCertificate, request.IncludeTimestamp, request.TimeServers, request.TimeStampServers);
+                    webApiXadesStartResponse.BytesToBeSigned = odgovorStarta.BytesToBeSigned;
+                    webApiXadesStartResponse.XmlFileWithSignatureInProgress = odgovorStarta.XMLinProgress;
                     // XMLPotpisFajlPath is not set here; an XML string has no signature file.
-                    webApiXadesStartResponse.ErrorDescription = sr.ErrorDescription;
-                    webApiXadesStartResponse.SuccessfulXadesStart = sr.Success;
+                    webApiXadesStartResponse.ErrorDescription = odgovorStarta.ErrorDescription;
+                    webApiXadesStartResponse.SuccessfulXadesStart = odgovorStarta.Success;
                 }
                 catch (Exception e)
                 {
