@@ -65,7 +65,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             {
                 // The static list is replaced, not cleared, so each listing starts from an empty
                 // set.
-                SpisakDozvoljenihSertifikata = null;
                 SpisakDozvoljenihSertifikata = new List<PocetniParametri.SertifikatSaStatusom>();
                 PocetniParametri.SpisakDozvoljenihSertifikata = new List<AllCollections>();
 
@@ -107,8 +106,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 izlaz = izlaz + "*** Ima ukupno sertifikata: " + certs.Count.ToString();
                 if (certs.Count > 0)
                 {
-                    brojPrihvacenih = 0;
-
                     for (i = 0; i <= certs.Count - 1; i++)
                     {
                         cert = certs.Cast<X509Certificate2>().ElementAt(i);
@@ -174,7 +171,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
             try
             {
-                SpisakDozvoljenihSertifikata = null;
                 SpisakDozvoljenihSertifikata = new List<PocetniParametri.SertifikatSaStatusom>();
                 PocetniParametri.SpisakDozvoljenihSertifikata = new List<AllCollections>();
 
@@ -212,8 +208,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 izlaz = izlaz + "*** Ima ukupno sertifikata: " + certs.Count.ToString();
                 if (certs.Count > 0)
                 {
-                    brojPrihvacenih = 0;
-
                     for (i = 0; i <= certs.Count - 1; i++)
                     {
                         cert = certs.Cast<X509Certificate2>().ElementAt(i);
@@ -265,7 +259,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             string retValue;
             string msg = null;
 
-            retValue = null;
             retValue = "";
             if (!Sertifikati.SubjectNameFromCert(cert, ref retValue, ref msg))
                 return msg;
@@ -524,7 +517,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     }
                     opResponse.AdditionalInfo += " *** Uspesno smo izvrsili proveru fajla za potpisivanje ";
                     Potpisivanje potpisnik = new Potpisivanje(f, param);
-                    SigningResponse odgovorPotpisa = new SigningResponse();
+                    SigningResponse odgovorPotpisa;
                     try
                     {
                         // Exceptions from the signer are caught here so the response reports the
@@ -869,8 +862,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public PotpisiWebEndResponse WebSignEnd(string BrPotpisa, XmlDocument SignaturesDocumentInProgress, byte[] signatureValue, bool includeTimestamp, string TSA, string XMLSignatureFilePath)
         {
             XAdES_EPES potpisivanje = new XAdES_EPES();
-            PotpisiWebEndResponse krajRada = potpisivanje.PotpisiWebEnd(BrPotpisa, SignaturesDocumentInProgress, signatureValue, includeTimestamp, TSA, XMLSignatureFilePath);
-            return krajRada;
+            return potpisivanje.PotpisiWebEnd(BrPotpisa, SignaturesDocumentInProgress, signatureValue, includeTimestamp, TSA, XMLSignatureFilePath);
         }
 
         /// <summary>
@@ -879,8 +871,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public PotpisiWebEndResponse WebSignEndXml(string BrPotpisa, XmlDocument SignaturesDocumentInProgress, byte[] signatureValue, bool includeTimestamp, string TSA)
         {
             XAdES_EPES potpisivanje = new XAdES_EPES();
-            PotpisiWebEndResponse krajRada = potpisivanje.PotpisiWebEndXml(BrPotpisa, SignaturesDocumentInProgress, signatureValue, includeTimestamp, TSA);
-            return krajRada;
+            return potpisivanje.PotpisiWebEndXml(BrPotpisa, SignaturesDocumentInProgress, signatureValue, includeTimestamp, TSA);
         }
 
         /// <summary>
