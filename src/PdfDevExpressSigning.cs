@@ -25,7 +25,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             try
             {
                 string commonName = "";
-                string organizationName = "";
+                string greska = "";
 
                 string inputPdfPath = Razno.FixPath(sourcePath);
                 string outputPdfPath = Razno.FixPath(destPath);
@@ -58,7 +58,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     builder.Name = sertifikat.GetContactInfoFromSubject(selectedCertificate.Subject);
                     builder.Reason = reasonParam;
 
-                    Sertifikati.SubjectNameFromCert(selectedCertificate, ref commonName, ref organizationName);
+                    Sertifikati.SubjectNameFromCert(selectedCertificate, ref commonName, ref greska);
 
                     string kontaktInformacije = contactInfoParam;
                     // When no contact info is passed, the subject common name is used instead.
@@ -329,12 +329,12 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 float signFieldSizeHeight = 50;
 
                 // For Letter width 612 this gives x = 612 - 100 - 30 = 482.
-                float xCoordinateXYZ = pageWidth - signFieldSizeWidth - rightMargin;
+                float defaultXCoordinate = pageWidth - signFieldSizeWidth - rightMargin;
                 // The right margin is also added to the bottom offset, so y = 30 + 50 = 80 and the
                 // box spans (482, 80) to (582, 130).
-                float yCoordinateXZY = rightMargin + bottomMargin;
+                float defaultYCoordinate = rightMargin + bottomMargin;
 
-                signatureField.SignatureBounds = new PdfRectangle(xCoordinateXYZ, yCoordinateXZY, xCoordinateXYZ + signFieldSizeWidth, yCoordinateXZY + signFieldSizeHeight);
+                signatureField.SignatureBounds = new PdfRectangle(defaultXCoordinate, defaultYCoordinate, defaultXCoordinate + signFieldSizeWidth, defaultYCoordinate + signFieldSizeHeight);
             }
 
             return signatureField;
@@ -382,16 +382,16 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 {
                     if (lista[i] != null)
                     {
-                        string temp = "";
+                        string signerName = "";
                         if (lista[i].SignerName != null)
                         {
-                            temp = lista[i].SignerName;
+                            signerName = lista[i].SignerName;
                         }
                         else if (lista[i].ContactInfo != null)
                         {
-                            temp = lista[i].ContactInfo;
+                            signerName = lista[i].ContactInfo;
                         }
-                        signers.Add(temp);
+                        signers.Add(signerName);
                     }
                 }
             }
@@ -406,16 +406,16 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             var dates = new List<DateTime>();
             using (PdfDocumentSigner signer = new PdfDocumentSigner(sourcePath))
             {
-                var lista1 = signer.GetSignatureInfo();
-                for (int i = 0; i < lista1.Count; i++)
+                var lista = signer.GetSignatureInfo();
+                for (int i = 0; i < lista.Count; i++)
                 {
-                    if (lista1[i] != null)
+                    if (lista[i] != null)
                     {
-                        if (lista1[i].SigningTime != null)
+                        if (lista[i].SigningTime != null)
                         {
                             // Taking DateTime from the DateTimeOffset drops the offset, so values
                             // keep the signer's local clock time.
-                            DateTime temp = lista1[i].SigningTime.Value.DateTime;
+                            DateTime temp = lista[i].SigningTime.Value.DateTime;
                             dates.Add(temp);
                         }
                     }
