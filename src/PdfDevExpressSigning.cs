@@ -415,8 +415,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         {
                             // Taking DateTime from the DateTimeOffset drops the offset, so values
                             // keep the signer's local clock time.
-                            DateTime temp = lista[i].SigningTime.Value.DateTime;
-                            dates.Add(temp);
+                            dates.Add(lista[i].SigningTime.Value.DateTime);
                         }
                     }
                 }
