@@ -35,10 +35,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         {
             // The signer gets a new X509Certificate2 built from the selected one, with SHA-512 as
             // the digest method.
-            X509Certificate2 cert = new X509Certificate2(selectedCert);
             return new SignatureOptions
             {
-                Certificate = cert,
+                Certificate = new X509Certificate2(selectedCert),
                 DigestMethod = HashAlgorithmType.SHA512
             };
         }
