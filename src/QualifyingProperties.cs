@@ -92,7 +92,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
         public bool ProtumaciQualifyingProperties(XmlElement QualifyingPropertiesXML) {
             bool funkcija = false;
             try {
-                funkcija = false;
                 Greska = "";
                 XmlNode chSignedProperties = null;
                 XmlNode chUnsignedProperties = null;
@@ -166,7 +165,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                                               , ref structSignedProperties SignedSignatureProperties) {
             bool funkcija = false;
             try {
-                funkcija = false;
                 XmlNode chSignedSignatureProperties = null;
                 XmlNode chSignedDataObjectProperties = null;
                 foreach (XmlNode node in SignedPropertiesXML.ChildNodes) {
@@ -242,7 +240,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                                                 , ref structUnsignedProperties UnsignedSignatureProperties) {
             bool funkcija = false;
             try {
-                funkcija = false;
                 XmlNode chUnsignedSignatureProperties = null;
                 foreach (XmlNode node in UnsignedPropertiesXML.ChildNodes) {
                     if (node.NodeType != XmlNodeType.Element) continue;
@@ -296,7 +293,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                                                              SignedSignatureProperties) {
             bool funkcija = false;
             try {
-                funkcija = false;
                 XmlNode chSigningTime = null;
                 XmlNode chSigningCertificate = null;
                 XmlNode chSignaturePolicyIdentifier = null;
@@ -370,7 +366,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                                                                UnsignedSignatureProperties) {
             bool funkcija = false;
             try {
-                funkcija = false;
                 XmlNode chSignatureTimeStamp = null;
                 foreach (XmlNode node in UnsignedSignaturePropertiesXML.ChildNodes) {
                     if (node.NodeType != XmlNodeType.Element) continue;
@@ -409,7 +404,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
         public bool ProtumaciSigningTime(XmlNode SigningTimeXML, ref DateTime SigningTime) {
             bool funkcija = false;
             try {
-                funkcija = false;
                 string stringGreska = null;
                 if (SigningTimeXML.FirstChild.NodeType == XmlNodeType.Text) {
                     // Razno.KonvertujStringUDate reports failure through stringGreska. Any text it
@@ -443,7 +437,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                                                 , ref List<AllCollections> SigningCertificate) {
             bool funkcija = false;
             try {
-                funkcija = false;
                 XmlNode chCert = null;
                 XmlNode chCertDigest = null;
                 XmlNode chIssuerSerial = null;
@@ -674,7 +667,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                                                 , ref structSignatureTimeStamp SignatureTimeStamp) {
             bool funkcija = false;
             try {
-                funkcija = false;
                 XmlNode chCanonicalizationMethod = null;
                 XmlNode chEncapsulatedTimeStamp = null;
                 foreach (XmlNode node in SignatureTimeStampXML.ChildNodes) {
@@ -765,7 +757,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                                                               SignedDataObjectProperties) {
             bool funkcija = false;
             try {
-                funkcija = false;
                 XmlNode chCommitmentTypeIndication = null;
                 foreach (XmlNode node in SignedDataObjectPropertiesXML.ChildNodes) {
                     if (node.NodeType != XmlNodeType.Element) continue;
@@ -826,7 +817,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                                                             CommitmentTypeIndication) {
             bool funkcija = false;
             try {
-                funkcija = false;
                 XmlNode chCommitmentTypeID = null;
                 XmlNode chAllSignedDataObjects = null;
                 structObjectIdentifierType ObjectIdentifierType = new structObjectIdentifierType();
