@@ -100,8 +100,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                 // accepted too. Only the namespace is compared exactly.
                 foreach (XmlNode node in QualifyingPropertiesXML.ChildNodes) {
                     if (node.NodeType != XmlNodeType.Element) continue;
-                    string stringUpperr = node.LocalName.ToUpper();
-                    if (stringUpperr == "SignedProperties".ToUpper()) {
+                    string stringUpper = node.LocalName.ToUpper();
+                    if (stringUpper == "SignedProperties".ToUpper()) {
                         if (chSignedProperties == null) {
                             // A node without a namespace is treated as an empty one, so it fails
                             // the check the same way a wrong namespace does.
@@ -117,7 +117,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                                      + "Repeated element <" + node.LocalName + ">.";
                             return funkcija;
                         }
-                    } else if (stringUpperr == "UnsignedProperties".ToUpper()) {
+                    } else if (stringUpper == "UnsignedProperties".ToUpper()) {
                         if (chUnsignedProperties == null) {
                             if ((node.NamespaceURI != null ? node.NamespaceURI : "")
                                 != "http://uri.etsi.org/01903/v1.3.2#") {
@@ -461,123 +461,123 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                         // inside one Cert, not across several Cert elements.
                         chCertDigest = null;
                         chIssuerSerial = null;
-                        foreach (XmlNode node1 in chCert.ChildNodes) {
-                            if (node1.NodeType != XmlNodeType.Element) continue;
-                            string stringUpper = node1.LocalName.ToUpper();
+                        foreach (XmlNode certNode in chCert.ChildNodes) {
+                            if (certNode.NodeType != XmlNodeType.Element) continue;
+                            string stringUpper = certNode.LocalName.ToUpper();
                             if (stringUpper == "CertDigest".ToUpper()) {
                                 if (chCertDigest == null) {
-                                    if ((node1.NamespaceURI != null ? node1.NamespaceURI : "")
+                                    if ((certNode.NamespaceURI != null ? certNode.NamespaceURI : "")
                                         != "http://uri.etsi.org/01903/v1.3.2#") {
                                         Greska = ElektronskiPotpis.PocetniParametri.TXTPoruke[791] + ": "
-                                                 + "Wrong namespace for element <" + node1.LocalName + ">.";
+                                                 + "Wrong namespace for element <" + certNode.LocalName + ">.";
                                         return funkcija;
                                     }
-                                    chCertDigest = node1;
+                                    chCertDigest = certNode;
                                     // The digest pointers are reset for each CertDigest.
                                     // DigestMethod and DigestValue must be in the xmldsig
                                     // namespace, while their parents are in the XAdES namespace.
                                     chDigestMethod = null;
                                     chDigestValue = null;
-                                    foreach (XmlNode node2 in chCertDigest.ChildNodes) {
-                                        if (node2.NodeType != XmlNodeType.Element) continue;
-                                        string stringUpper1 = node2.LocalName.ToUpper();
-                                        if (stringUpper1 == "DigestMethod".ToUpper()) {
+                                    foreach (XmlNode digestNode in chCertDigest.ChildNodes) {
+                                        if (digestNode.NodeType != XmlNodeType.Element) continue;
+                                        string digestUpper = digestNode.LocalName.ToUpper();
+                                        if (digestUpper == "DigestMethod".ToUpper()) {
                                             if (chDigestMethod == null) {
-                                                if ((node2.NamespaceURI != null ? node2.NamespaceURI : "")
+                                                if ((digestNode.NamespaceURI != null ? digestNode.NamespaceURI : "")
                                                     != "http://www.w3.org/2000/09/xmldsig#") {
                                                     Greska = ElektronskiPotpis.PocetniParametri.TXTPoruke[792]
                                                              + ": " + "Wrong namespace for element <"
-                                                             + node2.LocalName + ">.";
+                                                             + digestNode.LocalName + ">.";
                                                     return funkcija;
                                                 }
-                                                chDigestMethod = node2;
+                                                chDigestMethod = digestNode;
                                             } else {
                                                 Greska = ElektronskiPotpis.PocetniParametri.TXTPoruke[793]
-                                                         + ": " + "Repeated element <" + node2.LocalName + ">.";
+                                                         + ": " + "Repeated element <" + digestNode.LocalName + ">.";
                                                 return funkcija;
                                             }
-                                        } else if (stringUpper1 == "DigestValue".ToUpper()) {
+                                        } else if (digestUpper == "DigestValue".ToUpper()) {
                                             if (chDigestValue == null) {
-                                                if ((node2.NamespaceURI != null ? node2.NamespaceURI : "")
+                                                if ((digestNode.NamespaceURI != null ? digestNode.NamespaceURI : "")
                                                     != "http://www.w3.org/2000/09/xmldsig#") {
                                                     Greska = ElektronskiPotpis.PocetniParametri.TXTPoruke[794]
                                                              + ": " + "Wrong namespace for element <"
-                                                             + node2.LocalName + ">.";
+                                                             + digestNode.LocalName + ">.";
                                                     return funkcija;
                                                 }
-                                                chDigestValue = node2;
+                                                chDigestValue = digestNode;
                                             } else {
                                                 Greska = ElektronskiPotpis.PocetniParametri.TXTPoruke[795]
-                                                         + ": " + "Repeated element <" + node2.LocalName + ">.";
+                                                         + ": " + "Repeated element <" + digestNode.LocalName + ">.";
                                                 return funkcija;
                                             }
                                         } else {
                                             Greska = ElektronskiPotpis.PocetniParametri.TXTPoruke[796] + ": "
-                                                     + "Unknown element <" + node2.LocalName + ">.";
+                                                     + "Unknown element <" + digestNode.LocalName + ">.";
                                             return funkcija;
                                         }
                                     }
                                 } else {
                                     Greska = ElektronskiPotpis.PocetniParametri.TXTPoruke[797] + ": "
-                                             + "Repeated element <" + node1.LocalName + ">.";
+                                             + "Repeated element <" + certNode.LocalName + ">.";
                                     return funkcija;
                                 }
                             } else if (stringUpper == "IssuerSerialV2".ToUpper()) {
                                 if (chIssuerSerial == null) {
-                                    if ((node1.NamespaceURI != null ? node1.NamespaceURI : "")
+                                    if ((certNode.NamespaceURI != null ? certNode.NamespaceURI : "")
                                         != "http://uri.etsi.org/01903/v1.3.2#") {
                                         Greska = ElektronskiPotpis.PocetniParametri.TXTPoruke[798] + ": "
-                                                 + "Wrong namespace for element <" + node1.LocalName + ">.";
+                                                 + "Wrong namespace for element <" + certNode.LocalName + ">.";
                                         return funkcija;
                                     }
-                                    chIssuerSerial = node1;
+                                    chIssuerSerial = certNode;
                                     chX509IssuerName = null;
                                     chX509SerialNumber = null;
                                     // Unlike CertDigest, children of IssuerSerialV2 with any other
                                     // name are silently ignored.
-                                    foreach (XmlNode node2 in chIssuerSerial.ChildNodes) {
-                                        if (node2.NodeType != XmlNodeType.Element) continue;
-                                        string stringUpper1 = node2.LocalName.ToUpper();
-                                        if (stringUpper1 == "X509IssuerName".ToUpper()) {
+                                    foreach (XmlNode serialNode in chIssuerSerial.ChildNodes) {
+                                        if (serialNode.NodeType != XmlNodeType.Element) continue;
+                                        string serialUpper = serialNode.LocalName.ToUpper();
+                                        if (serialUpper == "X509IssuerName".ToUpper()) {
                                             if (chX509IssuerName == null) {
-                                                if ((node2.NamespaceURI != null ? node2.NamespaceURI : "")
+                                                if ((serialNode.NamespaceURI != null ? serialNode.NamespaceURI : "")
                                                     != "http://www.w3.org/2000/09/xmldsig#") {
                                                     Greska = ElektronskiPotpis.PocetniParametri.TXTPoruke[799]
                                                              + ": " + "Wrong namespace for element <"
-                                                             + node2.LocalName + ">.";
+                                                             + serialNode.LocalName + ">.";
                                                     return funkcija;
                                                 }
-                                                chX509IssuerName = node2;
+                                                chX509IssuerName = serialNode;
                                             } else {
                                                 Greska = ElektronskiPotpis.PocetniParametri.TXTPoruke[800]
-                                                         + ": " + "Repeated element <" + node2.LocalName + ">.";
+                                                         + ": " + "Repeated element <" + serialNode.LocalName + ">.";
                                                 return funkcija;
                                             }
-                                        } else if (stringUpper1 == "X509SerialNumber".ToUpper()) {
+                                        } else if (serialUpper == "X509SerialNumber".ToUpper()) {
                                             if (chX509SerialNumber == null) {
-                                                if ((node2.NamespaceURI != null ? node2.NamespaceURI : "")
+                                                if ((serialNode.NamespaceURI != null ? serialNode.NamespaceURI : "")
                                                     != "http://www.w3.org/2000/09/xmldsig#") {
                                                     Greska = ElektronskiPotpis.PocetniParametri.TXTPoruke[801]
                                                              + ": " + "Wrong namespace for element <"
-                                                             + node2.LocalName + ">.";
+                                                             + serialNode.LocalName + ">.";
                                                     return funkcija;
                                                 }
-                                                chX509SerialNumber = node2;
+                                                chX509SerialNumber = serialNode;
                                             } else {
                                                 Greska = ElektronskiPotpis.PocetniParametri.TXTPoruke[802]
-                                                         + ": " + "Repeated element <" + node2.LocalName + ">.";
+                                                         + ": " + "Repeated element <" + serialNode.LocalName + ">.";
                                                 return funkcija;
                                             }
                                         }
                                     }
                                 } else {
                                     Greska = ElektronskiPotpis.PocetniParametri.TXTPoruke[804] + ": "
-                                             + "Repeated element <" + node1.LocalName + ">.";
+                                             + "Repeated element <" + certNode.LocalName + ">.";
                                     return funkcija;
                                 }
                             } else {
                                 Greska = ElektronskiPotpis.PocetniParametri.TXTPoruke[805] + ": "
-                                         + "Unknown element <" + node1.LocalName + ">.";
+                                         + "Unknown element <" + certNode.LocalName + ">.";
                                 return funkcija;
                             }
                         }
@@ -645,9 +645,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                     // is copied into Item when boxed, so each entry keeps the values of its own
                     // Cert. Fields of an earlier Cert are only overwritten because both are
                     // required again.
-                    var tpom = new AllCollections();
-                    tpom.Item = SigningCertificateRef;
-                    SigningCertificate.Add(tpom);
+                    var entry = new AllCollections();
+                    entry.Item = SigningCertificateRef;
+                    SigningCertificate.Add(entry);
                 }
                 funkcija = true;
             } catch (Exception ex) {
@@ -671,8 +671,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                 XmlNode chEncapsulatedTimeStamp = null;
                 foreach (XmlNode node in SignatureTimeStampXML.ChildNodes) {
                     if (node.NodeType != XmlNodeType.Element) continue;
-                    string stringUpperr = node.LocalName.ToUpper();
-                    if (stringUpperr == "CanonicalizationMethod".ToUpper()) {
+                    string stringUpper = node.LocalName.ToUpper();
+                    if (stringUpper == "CanonicalizationMethod".ToUpper()) {
                         if (chCanonicalizationMethod == null) {
                             chCanonicalizationMethod = node;
                         } else {
@@ -682,7 +682,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                                      + "Repeated element <" + node.LocalName + ">.";
                             return funkcija;
                         }
-                    } else if (stringUpperr == "EncapsulatedTimeStamp".ToUpper()) {
+                    } else if (stringUpper == "EncapsulatedTimeStamp".ToUpper()) {
                         if (chEncapsulatedTimeStamp == null) {
                             chEncapsulatedTimeStamp = node;
                         } else {
@@ -760,9 +760,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                 XmlNode chCommitmentTypeIndication = null;
                 foreach (XmlNode node in SignedDataObjectPropertiesXML.ChildNodes) {
                     if (node.NodeType != XmlNodeType.Element) continue;
-                    string stringUpperr = node.LocalName.ToUpper();
-                    if (stringUpperr == "DataObjectFormat".ToUpper()) {
-                    } else if (stringUpperr == "CommitmentTypeIndication".ToUpper()) {
+                    string stringUpper = node.LocalName.ToUpper();
+                    if (stringUpper == "DataObjectFormat".ToUpper()) {
+                    } else if (stringUpper == "CommitmentTypeIndication".ToUpper()) {
                         if (chCommitmentTypeIndication == null) {
                             if ((node.NamespaceURI != null ? node.NamespaceURI : "")
                                 != "http://uri.etsi.org/01903/v1.3.2#") {
@@ -776,15 +776,15 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                                      + "element <CommitmentTypeIndication> is not supported.";
                             return funkcija;
                         }
-                    } else if (stringUpperr == "AllDataObjectsTimeStamp".ToUpper()) {
+                    } else if (stringUpper == "AllDataObjectsTimeStamp".ToUpper()) {
                         Greska = ElektronskiPotpis.PocetniParametri.TXTPoruke[582] + ": " + "Element <" + node.LocalName
                                  + "> is not implemented.";
                         return funkcija;
-                    } else if (stringUpperr == "IndividualDataObjectStamp".ToUpper()) {
+                    } else if (stringUpper == "IndividualDataObjectStamp".ToUpper()) {
                         Greska = ElektronskiPotpis.PocetniParametri.TXTPoruke[583] + ": " + "Element <" + node.LocalName
                                  + "> is not implemented.";
                         return funkcija;
-                    } else if (stringUpperr == "SignerRole".ToUpper()) {
+                    } else if (stringUpper == "SignerRole".ToUpper()) {
                         Greska = ElektronskiPotpis.PocetniParametri.TXTPoruke[584] + ": " + "Element <" + node.LocalName
                                  + "> is not implemented.";
                         return funkcija;
