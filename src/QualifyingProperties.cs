@@ -590,7 +590,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul {
                     // children are scanned. It works on the pointers that scan has just reset and
                     // filled.
                     XmlElement xmlElement;
-                    xmlElement = null;
                     // chCert is always set by this point, because any non-Cert child returned
                     // earlier. That makes this else branch unreachable.
                     if (chCert != null) {
