@@ -24,7 +24,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             // Returns false only when encoding throws, for example when s is null; otherwise b
             // holds the UTF-8 bytes.
             bool bajtoviIzStringaRet = false;
-            bajtoviIzStringaRet = false;
             try
             {
                 UTF8Encoding e = new UTF8Encoding();
@@ -48,7 +47,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             // Invalid UTF-8 sequences are replaced rather than rejected by this encoder, so false
             // appears only for a null array.
             bool stringIzBajtovaRet = false;
-            stringIzBajtovaRet = false;
             try
             {
                 UTF8Encoding e = new UTF8Encoding();
@@ -71,7 +69,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public static bool IntegerIzBajtova(byte[] b, ref int i)
         {
             bool integerIzBajtovaRet = false;
-            integerIzBajtovaRet = false;
             try
             {
                 integerIzBajtovaRet = true;
@@ -96,7 +93,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             Stream str;
             byte[] pvHashBuffer;
             SHA1Managed sh;
-            hashStringFromFileRet = false;
             try
             {
                 SigningFunctions.opResponse.AdditionalInfo += " *** Pokusavamo da kreiramo StreamReader koristeci fajl: " + path;
@@ -259,7 +255,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         {
             bool hashBytesFromStringRet = false;
             byte[] DataBuffer;
-            hashBytesFromStringRet = false;
             try
             {
                 DataBuffer = null;
@@ -296,7 +291,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             SHA256Managed sha256;
             SHA384Managed sha384;
             SHA512Managed sha512;
-            OSASHA1HashBytesRet = false;
             try
             {
                 // An algorithm value other than the four listed leaves HashBytes unchanged while
@@ -344,7 +338,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             bool OSAC14NTransformBytesRet = false;
             XmlDsigC14NTransform xtd;
             byte[] ba;
-            OSAC14NTransformBytesRet = false;
             try
             {
                 // Inclusive C14N without comments; a different transform here would change every
@@ -412,7 +405,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             bool KonvertujStringUDateRet = false;
             try
             {
-                KonvertujStringUDateRet = false;
                 Greska = "";
                 // DateTime.Parse uses the current culture, and ToLocalTime shifts a UTC or
                 // unspecified value into the machine's zone, so the result depends on where it
@@ -444,7 +436,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             bool KonvertujDateUStringRet = false;
             try
             {
-                KonvertujDateUStringRet = false;
                 // The zzz specifier writes the local machine offset, for example +01:00, whatever
                 // Kind the value has, so the offset is not read from dUTC.
                 s = dUTC.ToString("yyyy-MM-ddTHH:mm:sszzz");
@@ -483,7 +474,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             string fn = null;
             try
             {
-                ProcitajConfigRet = false;
                 fn = SupportFolder() + Path.DirectorySeparatorChar + "Config.ini";
                 if (File.Exists(fn))
                 {
@@ -548,14 +538,12 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             int n = 0;
             try
             {
-                ProcitajSpisakTimeServeraRet = false;
                 fn = SupportFolder() + Path.DirectorySeparatorChar + "TimeServers.ini";
                 // A missing file returns false and leaves Servers untouched.
                 if (File.Exists(fn))
                 {
                     FileStream TimeStream = new FileStream(fn, FileMode.Open, FileAccess.Read);
                     StreamReader TimeReader = new StreamReader(TimeStream);
-                    n = 0;
                     s = TimeReader.ReadLine();
                     // The array grows by one per line and the old entries are copied over, so n
                     // lines give an array of length n with each entry trimmed.
@@ -653,7 +641,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             SHA384Managed sha384;
             SHA512Managed sha512;
 
-            BVerifikacijaPotpisaPotpisnikaRet = false;
             try
             {
 
