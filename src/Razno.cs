@@ -108,7 +108,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 {
                     SigningFunctions.opResponse.AdditionalInfo += " *** Nismo uspeli da kreiramo StreamReader. Greska: " + ex.Message;
                 }
-                str = null;
                 pvHashBuffer = null;
                 SigningFunctions.opResponse.AdditionalInfo += " *** sr.BaseStream.Length: " + Convert.ToString(tr.BaseStream.Length);
                 str = tr.BaseStream;
@@ -470,7 +469,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public static bool ProcitajConfig(ref string j)
         {
             bool ProcitajConfigRet = false;
-            string s = null;
             string fn = null;
             try
             {
@@ -481,8 +479,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     StreamReader TimeReader = new StreamReader(TimeStream);
                     // Only the first line of Config.ini is read; an empty file gives j = null with
                     // a true result.
-                    s = TimeReader.ReadLine();
-                    j = s;
+                    j = TimeReader.ReadLine();
                     TimeReader.Close();
                     TimeStream.Close();
                     ProcitajConfigRet = true;
@@ -582,9 +579,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         /// <returns></returns>
         public static bool ConvertHexToString(ref string HexString)
         {
-            int l;
             string s;
-            l = HexString.Length;
             s = HexString.PadLeft(36, Conversions.ToChar("0"));
 
             ulong pomocni_broj;
