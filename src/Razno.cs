@@ -580,7 +580,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public static bool ConvertHexToString(ref string HexString)
         {
             string s;
-            s = HexString.PadLeft(36, Conversions.ToChar("0"));
+            s = HexString.PadLeft(36, '0');
 
             ulong pomocni_broj;
 
