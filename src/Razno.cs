@@ -475,13 +475,13 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 fn = SupportFolder() + Path.DirectorySeparatorChar + "Config.ini";
                 if (File.Exists(fn))
                 {
-                    FileStream TimeStream = new FileStream(fn, FileMode.Open, FileAccess.Read);
-                    StreamReader TimeReader = new StreamReader(TimeStream);
+                    FileStream ConfigStream = new FileStream(fn, FileMode.Open, FileAccess.Read);
+                    StreamReader ConfigReader = new StreamReader(ConfigStream);
                     // Only the first line of Config.ini is read; an empty file gives j = null with
                     // a true result.
-                    j = TimeReader.ReadLine();
-                    TimeReader.Close();
-                    TimeStream.Close();
+                    j = ConfigReader.ReadLine();
+                    ConfigReader.Close();
+                    ConfigStream.Close();
                     ProcitajConfigRet = true;
                 }
             }
@@ -548,11 +548,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     {
                         // Any array passed in is replaced, not extended; an existing file with no
                         // lines leaves Servers as it was and returns true.
-                        string[] NewServers = Servers;
+                        string[] OldServers = Servers;
                         Servers = new string[n + 1];
-                        if ((NewServers != null))
+                        if ((OldServers != null))
                         {
-                            Array.Copy(NewServers, Servers, Math.Min(n + 1, NewServers.Length));
+                            Array.Copy(OldServers, Servers, Math.Min(n + 1, OldServers.Length));
                         }
                         Servers[n] = s.Trim();
                         n += 1;
@@ -630,7 +630,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         /// <returns></returns>
         public static bool OSASHAHashBytesByAlg(string alg, byte[] DataBuffer, ref byte[] HashBytes)
         {
-            bool BVerifikacijaPotpisaPotpisnikaRet = false;
+            bool OSASHAHashBytesByAlgRet = false;
             SHA1Managed sh;
             SHA256Managed sha256;
             SHA384Managed sha384;
@@ -666,12 +666,12 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     HashBytes = sha512.ComputeHash(DataBuffer);
                 }
 
-                BVerifikacijaPotpisaPotpisnikaRet = true;
+                OSASHAHashBytesByAlgRet = true;
             }
             catch (Exception ex)
             {
             }
-            return BVerifikacijaPotpisaPotpisnikaRet;
+            return OSASHAHashBytesByAlgRet;
         }
 
     }
