@@ -324,7 +324,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             bool bOK = false;
             try
             {
-                bOK = false;
                 StatusPotpisa = Statusi.collStatusiPotpisa[(int)BrojStatusa - 1];
                 StatusPotpisa.OpisGreske = OpisGreske;
                 bOK = true;
@@ -630,7 +629,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         bool DodajSignatureValue(X509Certificate2 Certificate, ref XmlElement SignedInfoElement, ref XmlElement SignatureValueElement)
         {
             bool bOK = false;
-            bOK = false;
             try
             {
                 byte[] TransformedBytes = null;
@@ -732,7 +730,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         {
             SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Usli smo u metodu DodajObjekatElement.";
             bool bOK = false;
-            bOK = false;
             try
             {
                 XmlElement ObjectElement = null;
@@ -823,8 +820,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 byte[] Rawdata = Certificate.RawData;
                 byte[] Hash = null;
                 Razno.OSASHA1HashBytes(Rawdata, ref Hash, param.HashAlgoritam);
-                string str3 = null;
-                str3 = Convert.ToBase64String(Hash);
+                string str3 = Convert.ToBase64String(Hash);
 
                 string str4 = Convert.ToBase64String(Certificate.GetCertHash());
                 DigestValueElement.InnerText = str3;
@@ -954,9 +950,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             bool bOK = false;
             try
             {
-                bOK = false;
                 SignatureElement = _SignatureElement;
-                SignedXML = null;
                 SignedXML = new SignedXml();
                 SignedXML.LoadXml(SignatureElement);
                 SignatureID = SignedXML.Signature.Id;
@@ -967,7 +961,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     return bOK;
                 }
                 int BrojQP = 0;
-                BrojQP = 0;
                 XmlNode QualifyingPropertiesNode = null;
                 XmlNode QualifyingPropertiesReferenceNode = null;
                 XmlElement QualifyingPropertiesElement = null;
@@ -1009,8 +1002,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     PostaviStatusPotpisa(Statusi.enumStatusPotpisa.NotUnderstood, PocetniParametri.TXTPoruke[495] + ": Element <QualifyingProperties> can be used only once.");
                     return bOK;
                 }
-                string TextAtributa = "";
-                TextAtributa = null;
+                string TextAtributa = null;
                 if (!ProcitajJedinstveniAtribut(SignatureElement, "QualifyingProperties", "http://uri.etsi.org/01903/v1.3.2#", "Target", ref TextAtributa))
                 {
                     return bOK;
@@ -1045,8 +1037,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
         public bool ProcitajJedinstveniAtribut(XmlElement SourceElement, string ElementName, string ns, string AttrName, ref string Procitao)
         {
-            var bOK = default(bool);
-            bOK = false;
+            bool bOK = false;
             try
             {
                 XmlNodeList ElementList = null;
@@ -1091,7 +1082,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public bool ValidateXades(XmlDocument SignaturesDocument)
         {
             bool bOK = false;
-            bOK = false;
             string OldPath = null;
             try
             {
@@ -1113,7 +1103,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 var rsa = new RSACryptoServiceProvider();
                 bool bValidSign = false;
                 string GreskaText = null;
-                bValidSign = false;
                 if (KolekcijaSertifikata.Count == 1)
                 {
                     SignerCertSaStatusom.cert = (X509Certificate2)KolekcijaSertifikata.ElementAt(0).Item;
@@ -1308,7 +1297,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public bool Verify(XmlDocument SignaturesDocument)
         {
             bool bOK = false;
-            bOK = false;
             string OldPath = null;
             this.SignatureCryptoValid = false;
             this.CertificateValid = false;
@@ -1332,7 +1320,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 Environment.CurrentDirectory = PocetniParametri.LicniDirektorijum;
                 bool bValidSign = false;
                 string GreskaText = null;
-                bValidSign = false;
                 if (KolekcijaSertifikata.Count == 1)
                 {
                     SignerCertSaStatusom.cert = (X509Certificate2)KolekcijaSertifikata.ElementAt(0).Item;
@@ -1476,10 +1463,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 { 
                     var signingCertificateNode = (QualifyingProperties.structSigningCertificate)this.QualifyingProperties.SignedProperties.SignedSignatureProperties.SigningCertificate.ElementAt(0).Item;
                     byte[] Rawdata = SignerCertSaStatusom.cert.RawData;
-                    byte[] Hash = null;
-                    Hash = ((HashAlgorithm)CryptoConfig.CreateFromName(signingCertificateNode.DigestMetod)).ComputeHash(Rawdata);
-                    string base64cert = null;
-                    base64cert = Convert.ToBase64String(Hash);
+                    byte[] Hash = ((HashAlgorithm)CryptoConfig.CreateFromName(signingCertificateNode.DigestMetod)).ComputeHash(Rawdata);
+                    string base64cert = Convert.ToBase64String(Hash);
 
                     if ((signingCertificateNode.DigestValue ?? "") == (base64cert ?? ""))
                     {
@@ -1572,8 +1557,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         }
         public bool OdrediKonacanStatusPotpisa()
         {
-            bool bOK = false;
-            bOK = true;
+            bool bOK = true;
             try
             {
                 //  pretpostavljeno OK
@@ -1611,7 +1595,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             bool bOK = false;
             try
             {
-                bOK = false;
                 if (!ProcitajJedinstveniAtribut(QualifyingPropertiesXML, "SignedProperties", "http://uri.etsi.org/01903/v1.3.2#", "Id", ref SignedPropertiesID))
                 {
                     return bOK;
@@ -1622,7 +1605,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 //    If there are not, the signature MUST be considered invalid  
                 {
                     bool RefOK = false;
-                    RefOK = false;
                     foreach (Reference Reference in SignedXML.SignedInfo.References)
                     {
                         if ((Reference.Type ?? "") == "http://uri.etsi.org/01903#SignedProperties" & (Reference.Uri ?? "") == "#" + SignedPropertiesID)
@@ -1655,8 +1637,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
 
                 XmlElement keyInfo = SignedXML.KeyInfo.GetXml();
-                XmlNodeList certList = null;
-                certList = keyInfo.GetElementsByTagName("X509Certificate", SignedXml.XmlDsigNamespaceUrl);
+                XmlNodeList certList = keyInfo.GetElementsByTagName("X509Certificate", SignedXml.XmlDsigNamespaceUrl);
 
                 X509Certificate2 SignersCert = null;
                 byte[] certBytes = null;
@@ -2019,11 +2000,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     SignaturesDocument.Load(XMLSignatureFilePath);
                 else
                     SignaturesDocument.LoadXml("<Signatures></Signatures>");
-                XmlDocument Doc = new XmlDocument();
-                Doc = SignaturesDocumentInProgress;
+                XmlDocument Doc = SignaturesDocumentInProgress;
 
-                XmlElement SignatureElement = null;
-                SignatureElement = (XmlElement)Doc.FirstChild;
+                XmlElement SignatureElement = (XmlElement)Doc.FirstChild;
                 XmlNode SignatureValueNode = null;
                 if (!XMLOperations.NadjiNode("SignatureValue", SignatureElement, ref SignatureValueNode))
                 {
@@ -2162,11 +2141,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             {
                 XmlDocument SignaturesDocument = new XmlDocument();
                 SignaturesDocument.LoadXml("<Signatures></Signatures>");
-                XmlDocument Doc = new XmlDocument();
-                Doc = SignaturesDocumentInProgress;
+                XmlDocument Doc = SignaturesDocumentInProgress;
 
-                XmlElement SignatureElement = null;
-                SignatureElement = (XmlElement)Doc.FirstChild;
+                XmlElement SignatureElement = (XmlElement)Doc.FirstChild;
                 XmlNode SignatureValueNode = null;
                 if (!XMLOperations.NadjiNode("SignatureValue", SignatureElement, ref SignatureValueNode))
                 {
