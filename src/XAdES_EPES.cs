@@ -612,7 +612,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 }
 
                 SigningFunctions.opResponse.AdditionalInfo += "Dodajemo <Signature> u <Signatures>.";
-                this.SignatureElement = (XmlElement)SignatureElement;
+                this.SignatureElement = SignatureElement;
                 SignaturesDocument.DocumentElement.AppendChild(SignaturesDocument.ImportNode(this.SignatureElement, true));
                 SigningFunctions.opResponse.AdditionalInfo += "Uspesno zavrsavamo metodu Potpisi.";
                 opResponse.IsSigningSuccessful = true;
@@ -2105,7 +2105,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     
                     EncapsulatedTimeStampElement.InnerText = Convert.ToBase64String(tstempres.timeStampToken.GetEncoded());
                 }
-                this.SignatureElement = (XmlElement)SignatureElement;
+                this.SignatureElement = SignatureElement;
                 SignaturesDocument.DocumentElement.AppendChild(SignaturesDocument.ImportNode(this.SignatureElement, true));
                 SigningFunctions.opResponse.AdditionalInfo += " *** Poziv metode UtvrdjivanjeStatusaFajlaZaPotpisVerifikaciju ";
                 SigningFunctions.opResponse.AdditionalInfo += " *** Poziv metode SnimiXMLFajl ";
@@ -2246,7 +2246,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                     EncapsulatedTimeStampElement.InnerText = Convert.ToBase64String(tstempres.timeStampToken.GetEncoded());
                 }
-                this.SignatureElement = (XmlElement)SignatureElement;
+                this.SignatureElement = SignatureElement;
                 SignaturesDocument.DocumentElement.AppendChild(SignaturesDocument.ImportNode(this.SignatureElement, true));
                 endSigningResponse.SignedXmlContent = SignaturesDocument.OuterXml;
 
