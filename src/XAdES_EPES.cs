@@ -376,8 +376,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 case 3: output += "="; break; // One pad char
                 default: throw new Exception("Illegal base64url string!");
             }
-            var converted = Convert.FromBase64String(output); // Standard base64 decoder
-            return converted;
+            return Convert.FromBase64String(output); // Standard base64 decoder
         }
         #endregion
 
@@ -607,7 +606,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     var req = new TimeStamp.Request(hashedBytes, TimeStamp.Oid.SHA512, ba, null, false, 1);
 
                     TimeStampToken tstempres = TimeStampClient.RequestTimeStampToken(TSA, req, null);
-                    string tstempbase64 = Convert.ToBase64String(tstempres.MessageImprint.HashedMessage);
                     SignatureTimeStampElement.InnerText = Convert.ToBase64String(tstempres.timeStampToken.GetEncoded());
                 }
 
@@ -917,7 +915,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 }
                 ulong iTemp1;
                 ulong iTemp2;
-                ulong iTemp3;
                 string output = "";
                 hexString = hexString.PadLeft(36, '0');
                 ulong p0 = ulong.Parse(hexString.Substring(24, 12), NumberStyles.HexNumber);
@@ -1161,7 +1158,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 }
                 signedcanon.ToString();
 
-                AsymmetricAlgorithm asymmetricAlgorithm = null;
                 string SignatureAlgorithm = SignerCertSaStatusom.cert.PublicKey.Key.SignatureAlgorithm;
                 foreach (Reference Ref in SignedXML1.SignedInfo.References)
                 {
@@ -1198,8 +1194,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                 foreach (var item in KolekcijaSertifikata)
                 {
-                    X509Certificate2 test11 = new X509Certificate2();
-                    test11 = (X509Certificate2)item.Item;
+                    X509Certificate2 test11 = (X509Certificate2)item.Item;
                     SignedXML.SigningKey = test11.PublicKey.Key;
                     SignedXML.CheckSignature(test11.PublicKey.Key);
                     SignedXML.CheckSignature();
@@ -1273,17 +1268,13 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     byte[] TransformedBytes = null;
                     var signatureValueDocument = new XmlDocument();
                     XmlNode SignatureValue = null;
-                    XmlElement SignatureDocument = Signature;
-                    XMLOperations.NadjiNode("SignatureValue", SignatureDocument, ref SignatureValue);
+                    XMLOperations.NadjiNode("SignatureValue", Signature, ref SignatureValue);
                     signatureValueDocument.LoadXml(SignatureValue.OuterXml);
                     Razno.OSAC14NTransformBytes(signatureValueDocument, ref TransformedBytes);
                     using (var inputStream = new MemoryStream(TransformedBytes))
                     {
                         Hash = TimeStamp.DigestUtils.ComputeDigest(inputStream, TimeStamp.Oid.SHA512);
                     }
-                    bool hashMatches = Hash.SequenceEqual(token.MessageImprint.HashedMessage);
-                    DateTime? timestampDate = token.Time;
-                    TimeStamp.TsaId tsaName = token.TsaInformation;
                 }
 
                 bOK = true;
@@ -1369,7 +1360,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 var digestAlgorithm = CryptoConfig.CreateFromName(SignatureDescription.DigestAlgorithm) as HashAlgorithm;
                 var deformatter = SignatureDescription.CreateDeformatter(SignerCertSaStatusom.cert.PublicKey.Key);
 
-                AsymmetricAlgorithm asymmetricAlgorithm = null;
                 string SignatureAlgorithm = SignerCertSaStatusom.cert.PublicKey.Key.SignatureAlgorithm;
 
                 RSA key = null;
@@ -1408,8 +1398,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
     
                 foreach (var item in KolekcijaSertifikata)
                 {
-                    X509Certificate2 test11 = new X509Certificate2();
-                    test11 = (X509Certificate2)item.Item;
+                    X509Certificate2 test11 = (X509Certificate2)item.Item;
                     SignedXML.SigningKey = test11.PublicKey.Key;
                     SignedXML.CheckSignature(test11.PublicKey.Key);
                     SignedXML.CheckSignature();
@@ -1489,8 +1478,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     byte[] TransformedBytes = null;
                     var signatureValueDocument = new XmlDocument();
                     XmlNode SignatureValue = null;
-                    XmlElement SignatureDocument = Signature;
-                    XMLOperations.NadjiNode("SignatureValue", SignatureDocument, ref SignatureValue);
+                    XMLOperations.NadjiNode("SignatureValue", Signature, ref SignatureValue);
                     signatureValueDocument.LoadXml(SignatureValue.OuterXml);
                     Razno.OSAC14NTransformBytes(signatureValueDocument, ref TransformedBytes);
                     using (var inputStream = new MemoryStream(TransformedBytes))
@@ -1505,9 +1493,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     {
                         this.TimeStampValid = false;
                     }
-                    DateTime? timestampDate = timestampToken.Time;
                     this.TimestampDateTime = (DateTime)timestampToken.Time;
-                    TimeStamp.TsaId tsaName = timestampToken.TsaInformation;
                     this.TimestampTsaId = timestampToken.TsaInformation;
 
                 }
@@ -1693,7 +1679,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             XmlElement SignatureElement = default;
             XmlNode SignedInfoNode = default;
             XmlNode SignatureValueNode = default;
-            XmlNode KeyInfoNode = default;
             XmlElement KeyInfoElement = default;
             XmlElement X509DataElement = default;
             XmlElement X509CertificateElement = default;
@@ -1835,7 +1820,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 XmlElement SignatureElement = null;
                 XmlNode SignedInfoNode = null;
                 XmlNode SignatureValueNode = null;
-                XmlNode KeyInfoNode = default;
                 XmlElement KeyInfoElement = default;
                 XmlElement X509DataElement = default;
                 XmlElement X509CertificateElement = default;
@@ -2101,7 +2085,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     var req = new TimeStamp.Request(hashedBytes, TimeStamp.Oid.SHA512, ba, null, false, 1);
 
                     TimeStampToken tstempres = TimeStampClient.RequestTimeStampToken(TSA, req, null);
-                    string tstempbase64 = Convert.ToBase64String(tstempres.MessageImprint.HashedMessage);
                     
                     EncapsulatedTimeStampElement.InnerText = Convert.ToBase64String(tstempres.timeStampToken.GetEncoded());
                 }
@@ -2242,7 +2225,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     var req = new TimeStamp.Request(hashedBytes, TimeStamp.Oid.SHA512, ba, null, false, 1);
 
                     TimeStampToken tstempres = TimeStampClient.RequestTimeStampToken(TSA, req, null);
-                    string tstempbase64 = Convert.ToBase64String(tstempres.MessageImprint.HashedMessage);
 
                     EncapsulatedTimeStampElement.InnerText = Convert.ToBase64String(tstempres.timeStampToken.GetEncoded());
                 }
