@@ -398,8 +398,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 XMLtoTransform.LoadXml(XMLTemplateRSASHA);
 
                 XmlElement SignatureElement = null;
-                XmlNode SignedInfoElement = null;
-                XmlNode SignatureValueElement = null;
+                XmlNode SignedInfoNode = null;
+                XmlNode SignatureValueNode = null;
                 XmlElement KeyInfoElement = null;
                 XmlElement X509DataElement = null;
                 XmlElement X509CertificateElement = null;
@@ -416,12 +416,12 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     opResponse.ErrorDescription = opResponse.ErrorDescription + "Greska u DodajAzurirajAtrribute";
                     return opResponse;
                 }
-                if (!XMLOperations.NadjiNode("SignedInfo", SignatureElement, ref SignedInfoElement))
+                if (!XMLOperations.NadjiNode("SignedInfo", SignatureElement, ref SignedInfoNode))
                 {
                     opResponse.ErrorDescription = opResponse.ErrorDescription + "Greska u NadjiNode - SignedInfo";
                     return opResponse;
                 }
-                if (SignedInfoElement == null)
+                if (SignedInfoNode == null)
                 {
                     opResponse.ErrorDescription = opResponse.ErrorDescription + PocetniParametri.TXTPoruke[486];
                     return opResponse;
@@ -447,9 +447,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     return opResponse;
                 }
                 X509CertificateElement.InnerText = Convert.ToBase64String(SignerCertSaStatusom.cert.RawData);
-                var SignedInfoElement1 = (XmlElement)SignedInfoElement;
+                var SignedInfoElement = (XmlElement)SignedInfoNode;
                 SigningFunctions.opResponse.AdditionalInfo += " *** Dodajemo XML referencu ";
-                if (!XMLOperations.DodajXMLReferencu(KeyInfoElement, "#" + KeyInfoID, ref SignedInfoElement1, XMLtoTransform, "", param.HashAlgoritam))
+                if (!XMLOperations.DodajXMLReferencu(KeyInfoElement, "#" + KeyInfoID, ref SignedInfoElement, XMLtoTransform, "", param.HashAlgoritam))
                 {
                     opResponse.ErrorDescription += "Greska u DodajXMLReferencu na KeyInfoElement";
                     return opResponse;
@@ -461,7 +461,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 }
 
                 XmlElement SignedPropertiesElement = (XmlElement)SignatureElement.GetElementsByTagName("SignedProperties", "http://uri.etsi.org/01903/v1.3.2#")[0];
-                if (!XMLOperations.DodajXMLReferencu(SignedPropertiesElement, "#" + SignedPropertiesID, ref SignedInfoElement1, XMLtoTransform, "http://uri.etsi.org/01903#SignedProperties", param.HashAlgoritam))
+                if (!XMLOperations.DodajXMLReferencu(SignedPropertiesElement, "#" + SignedPropertiesID, ref SignedInfoElement, XMLtoTransform, "http://uri.etsi.org/01903#SignedProperties", param.HashAlgoritam))
                 {
                     opResponse.ErrorDescription += "Greska u DodajXMLReferencu na SignedProperties";
                     return opResponse;
@@ -473,7 +473,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     foreach (var item in FileReferences)
                     {
                         Referenca refer = (Referenca)item.Item;
-                        if (!XMLOperations.DodajFileReferencu(refer.Path, "file:.\\" + refer.URI, ref SignedInfoElement1, XMLtoTransform, refer.HASH, param.HashAlgoritam))
+                        if (!XMLOperations.DodajFileReferencu(refer.Path, "file:.\\" + refer.URI, ref SignedInfoElement, XMLtoTransform, refer.HASH, param.HashAlgoritam))
                         {
                             opResponse.ErrorDescription += "Greska u DodajFileReferencu";
                             return opResponse;
@@ -494,7 +494,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         }
                         if (SpoljniSignatureValueElement != null)
                         {
-                            if (!XMLOperations.DodajXMLReferencu(SpoljniSignatureValueElement, "#" + refer.URI, ref SignedInfoElement1, XMLtoTransform, "http://uri.etsi.org/01903#CountersignedSignature", param.HashAlgoritam))
+                            if (!XMLOperations.DodajXMLReferencu(SpoljniSignatureValueElement, "#" + refer.URI, ref SignedInfoElement, XMLtoTransform, "http://uri.etsi.org/01903#CountersignedSignature", param.HashAlgoritam))
                             {
                                 opResponse.ErrorDescription += "Greska u DodajXMLReferencu na SpoljniSignatureValueElement";
                                 return opResponse;
@@ -509,20 +509,20 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 }
 
                 opResponse.AdditionalInfo += "Trazimo Node SignatureValue.";
-                if (!XMLOperations.NadjiNode("SignatureValue", SignatureElement, ref SignatureValueElement))
+                if (!XMLOperations.NadjiNode("SignatureValue", SignatureElement, ref SignatureValueNode))
                 {
                     opResponse.ErrorDescription += "Greska NadjiNode - SignatureValue";
                     return opResponse;
                 }
-                if (SignatureValueElement == null)
+                if (SignatureValueNode == null)
                 {
                     SigningFunctions.opResponse.AdditionalInfo += "Nismo pronasli Node SignatureValue.";
                     opResponse.ErrorDescription += "Nismo pronasli Node SignatureValue.";
                     return opResponse;
                 }
-                XmlElement SignatureValueElement1 = (XmlElement)SignatureValueElement;
+                XmlElement SignatureValueElement = (XmlElement)SignatureValueNode;
                 SigningFunctions.opResponse.AdditionalInfo += " *** Poziv metode DodajSignatureValue ";
-                if (!XMLOperations.DodajAzurirajAtrribute("Id", SignatureValueID, ref SignatureValueElement1, XMLtoTransform))
+                if (!XMLOperations.DodajAzurirajAtrribute("Id", SignatureValueID, ref SignatureValueElement, XMLtoTransform))
                 {
                     opResponse.ErrorDescription += "Greska DodajAzurirajAtrribute - Id";
                     return opResponse;
@@ -530,7 +530,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 SigningFunctions.opResponse.AdditionalInfo += "Red pre poziva DodajSignatureValue.";
                 try
                 {
-                    if (!DodajSignatureValue(SignerCertSaStatusom.cert, ref SignedInfoElement1, ref SignatureValueElement1))
+                    if (!DodajSignatureValue(SignerCertSaStatusom.cert, ref SignedInfoElement, ref SignatureValueElement))
                     {
                         opResponse.ErrorDescription = opResponse.ErrorDescription + "Greska DodajSignatureValue - SignerCertSaStatusom.cert" + Environment.NewLine;
                         opResponse.IsSigningSuccessful = false;
@@ -545,7 +545,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     throw ex;
                 }
 
-                XmlElement SignatureTimeStampElement = default;
+                XmlElement EncapsulatedTimeStampElement = default;
                 XmlElement UnsignedSignaturePropertiesElement = default;
                 XmlNode QualifyingPropertiesNodeSig = default;
                 XmlNode ObjectNodeSig = default;
@@ -566,14 +566,14 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         opResponse.ErrorDescription = "Greska DodajNode - UnsignedSignatureProperties";
                         return opResponse;
                     }
-                    XmlElement SignatureTimeStampElement1 = null;
+                    XmlElement SignatureTimeStampElement = null;
                     XmlElement Canonicalization = null;
-                    if (!XMLOperations.DodajNode("SignatureTimeStamp", ref UnsignedSignaturePropertiesElement, ref SignatureTimeStampElement1, XMLtoTransform, UnsignedSignaturePropertiesElement.NamespaceURI))
+                    if (!XMLOperations.DodajNode("SignatureTimeStamp", ref UnsignedSignaturePropertiesElement, ref SignatureTimeStampElement, XMLtoTransform, UnsignedSignaturePropertiesElement.NamespaceURI))
                     {
                         opResponse.ErrorDescription = "Greska DodajNode - SignatureTimeStamp";
                         return opResponse;
                     }
-                    if (!XMLOperations.DodajNode("ds:CanonicalizationMethod", ref SignatureTimeStampElement1, ref Canonicalization, XMLtoTransform, "http://www.w3.org/2000/09/xmldsig#"))
+                    if (!XMLOperations.DodajNode("ds:CanonicalizationMethod", ref SignatureTimeStampElement, ref Canonicalization, XMLtoTransform, "http://www.w3.org/2000/09/xmldsig#"))
                     {
                         opResponse.ErrorDescription = "Greska DodajNode - ds:CanonicalizationMethod";
                         return opResponse;
@@ -583,7 +583,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         opResponse.ErrorDescription = "Greska DodajNode - Algorithm";
                         return opResponse;
                     }
-                    if (!XMLOperations.DodajNode("EncapsulatedTimeStamp", ref SignatureTimeStampElement1, ref SignatureTimeStampElement, XMLtoTransform, UnsignedSignaturePropertiesElement.NamespaceURI))
+                    if (!XMLOperations.DodajNode("EncapsulatedTimeStamp", ref SignatureTimeStampElement, ref EncapsulatedTimeStampElement, XMLtoTransform, UnsignedSignaturePropertiesElement.NamespaceURI))
                     {
                         opResponse.ErrorDescription = "Greska DodajNode - EncapsulatedTimeStamp";
                         return opResponse;
@@ -593,7 +593,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     byte[] hashedBytes = null;
                     byte[] TransformedBytes = null;
                     var SignatureValueDocument = new XmlDocument();
-                    SignatureValueDocument.LoadXml(SignatureValueElement1.OuterXml);
+                    SignatureValueDocument.LoadXml(SignatureValueElement.OuterXml);
                     if (!Razno.OSAC14NTransformBytes(SignatureValueDocument, ref TransformedBytes))
                     {
                         opResponse.ErrorDescription = "Greska Razno.OSAC14NTransformBytes";
@@ -606,7 +606,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     var req = new TimeStamp.Request(hashedBytes, TimeStamp.Oid.SHA512, ba, null, false, 1);
 
                     TimeStampToken tstempres = TimeStampClient.RequestTimeStampToken(TSA, req, null);
-                    SignatureTimeStampElement.InnerText = Convert.ToBase64String(tstempres.timeStampToken.GetEncoded());
+                    EncapsulatedTimeStampElement.InnerText = Convert.ToBase64String(tstempres.timeStampToken.GetEncoded());
                 }
 
                 SigningFunctions.opResponse.AdditionalInfo += "Dodajemo <Signature> u <Signatures>.";
