@@ -549,19 +549,19 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 XmlElement UnsignedSignaturePropertiesElement = default;
                 XmlNode QualifyingPropertiesNodeSig = default;
                 XmlNode ObjectNodeSig = default;
-                XmlElement UnsignedPropertiesNode = default;
                 XmlElement UnsignedPropertiesElement = default;
+                XmlElement QualifyingPropertiesElement = default;
                 if (this.includeTimestamp)
                 {
                     XMLOperations.NadjiNode("Object", SignatureElement, ref ObjectNodeSig);
                     XMLOperations.NadjiNode("QualifyingProperties", (XmlElement)ObjectNodeSig, ref QualifyingPropertiesNodeSig);
-                    UnsignedPropertiesElement = (XmlElement)QualifyingPropertiesNodeSig;
-                    if (!XMLOperations.DodajNode("UnsignedProperties", ref UnsignedPropertiesElement, ref UnsignedPropertiesNode, XMLtoTransform, UnsignedPropertiesElement.NamespaceURI))
+                    QualifyingPropertiesElement = (XmlElement)QualifyingPropertiesNodeSig;
+                    if (!XMLOperations.DodajNode("UnsignedProperties", ref QualifyingPropertiesElement, ref UnsignedPropertiesElement, XMLtoTransform, QualifyingPropertiesElement.NamespaceURI))
                     {
                         opResponse.ErrorDescription = "Greska DodajNodee - UnsignedProperties";
                         return opResponse;
                     }
-                    if (!XMLOperations.DodajNode("UnsignedSignatureProperties", ref UnsignedPropertiesNode, ref UnsignedSignaturePropertiesElement, XMLtoTransform, UnsignedPropertiesNode.NamespaceURI))
+                    if (!XMLOperations.DodajNode("UnsignedSignatureProperties", ref UnsignedPropertiesElement, ref UnsignedSignaturePropertiesElement, XMLtoTransform, UnsignedPropertiesElement.NamespaceURI))
                     {
                         opResponse.ErrorDescription = "Greska DodajNode - UnsignedSignatureProperties";
                         return opResponse;
@@ -2015,20 +2015,20 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 XmlElement UnsignedSignaturePropertiesElement = default;
                 XmlNode QualifyingPropertiesNodeSig = null;
                 XmlNode ObjectNodeSig = null;
-                XmlElement UnsignedPropertiesNode = null;
                 XmlElement UnsignedPropertiesElement = null;
+                XmlElement QualifyingPropertiesElement = null;
                 if (this.includeTimestamp)
                 {
                     XMLOperations.NadjiNode("Object", SignatureElement, ref ObjectNodeSig);
                     XMLOperations.NadjiNode("QualifyingProperties", (XmlElement)ObjectNodeSig, ref QualifyingPropertiesNodeSig);
-                    UnsignedPropertiesElement = (XmlElement)QualifyingPropertiesNodeSig;
-                    if (!XMLOperations.DodajNode("UnsignedProperties", ref UnsignedPropertiesElement, ref UnsignedPropertiesNode, Doc, UnsignedPropertiesElement.NamespaceURI))
+                    QualifyingPropertiesElement = (XmlElement)QualifyingPropertiesNodeSig;
+                    if (!XMLOperations.DodajNode("UnsignedProperties", ref QualifyingPropertiesElement, ref UnsignedPropertiesElement, Doc, QualifyingPropertiesElement.NamespaceURI))
                     {
                         endSigningResponse.ErrorDescription = "Neuspesno dodavanje node-a UnsignedProperties.";
                         endSigningResponse.Status = "Failed";
                         return endSigningResponse;
                     }
-                    if (!XMLOperations.DodajNode("UnsignedSignatureProperties", ref UnsignedPropertiesNode, ref UnsignedSignaturePropertiesElement, Doc, UnsignedPropertiesNode.NamespaceURI))
+                    if (!XMLOperations.DodajNode("UnsignedSignatureProperties", ref UnsignedPropertiesElement, ref UnsignedSignaturePropertiesElement, Doc, UnsignedPropertiesElement.NamespaceURI))
                     {
                         endSigningResponse.ErrorDescription = "Neuspesno dodavanje node-a UnsignedSignatureProperties.";
                         endSigningResponse.Status = "Failed";
@@ -2156,21 +2156,21 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 XmlElement UnsignedSignaturePropertiesElement = default;
                 XmlNode QualifyingPropertiesNodeSig = null;
                 XmlNode ObjectNodeSig = null;
-                XmlElement UnsignedPropertiesNode = null;
                 XmlElement UnsignedPropertiesElement = null;
+                XmlElement QualifyingPropertiesElement = null;
                 if (this.includeTimestamp && !String.IsNullOrEmpty(TSA))
                 {
                     endSigningResponse.AdditionalInfo = endSigningResponse.AdditionalInfo + " *** Dodajemo timestamp.";
                     XMLOperations.NadjiNode("Object", SignatureElement, ref ObjectNodeSig);
                     XMLOperations.NadjiNode("QualifyingProperties", (XmlElement)ObjectNodeSig, ref QualifyingPropertiesNodeSig);
-                    UnsignedPropertiesElement = (XmlElement)QualifyingPropertiesNodeSig;
-                    if (!XMLOperations.DodajNode("UnsignedProperties", ref UnsignedPropertiesElement, ref UnsignedPropertiesNode, Doc, UnsignedPropertiesElement.NamespaceURI))
+                    QualifyingPropertiesElement = (XmlElement)QualifyingPropertiesNodeSig;
+                    if (!XMLOperations.DodajNode("UnsignedProperties", ref QualifyingPropertiesElement, ref UnsignedPropertiesElement, Doc, QualifyingPropertiesElement.NamespaceURI))
                     {
                         endSigningResponse.ErrorDescription = "Neuspesno dodavanje node-a UnsignedProperties.";
                         endSigningResponse.Status = "Failed";
                         return endSigningResponse;
                     }
-                    if (!XMLOperations.DodajNode("UnsignedSignatureProperties", ref UnsignedPropertiesNode, ref UnsignedSignaturePropertiesElement, Doc, UnsignedPropertiesNode.NamespaceURI))
+                    if (!XMLOperations.DodajNode("UnsignedSignatureProperties", ref UnsignedPropertiesElement, ref UnsignedSignaturePropertiesElement, Doc, UnsignedPropertiesElement.NamespaceURI))
                     {
                         endSigningResponse.ErrorDescription = "Neuspesno dodavanje node-a UnsignedSignatureProperties.";
                         endSigningResponse.Status = "Failed";
