@@ -589,7 +589,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         return opResponse;
                     }
 
-                    byte[] ba = null;
+                    byte[] nonce = null;
                     byte[] hashedBytes = null;
                     byte[] TransformedBytes = null;
                     var SignatureValueDocument = new XmlDocument();
@@ -603,10 +603,10 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     {
                         hashedBytes = TimeStamp.DigestUtils.ComputeDigest(inputStream, TimeStamp.Oid.SHA512);
                     }
-                    var req = new TimeStamp.Request(hashedBytes, TimeStamp.Oid.SHA512, ba, null, false, 1);
+                    var req = new TimeStamp.Request(hashedBytes, TimeStamp.Oid.SHA512, nonce, null, false, 1);
 
-                    TimeStampToken tstempres = TimeStampClient.RequestTimeStampToken(TSA, req, null);
-                    EncapsulatedTimeStampElement.InnerText = Convert.ToBase64String(tstempres.timeStampToken.GetEncoded());
+                    TimeStampToken timestampToken = TimeStampClient.RequestTimeStampToken(TSA, req, null);
+                    EncapsulatedTimeStampElement.InnerText = Convert.ToBase64String(timestampToken.timeStampToken.GetEncoded());
                 }
 
                 SigningFunctions.opResponse.AdditionalInfo += "Dodajemo <Signature> u <Signatures>.";
@@ -818,10 +818,10 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 byte[] Rawdata = Certificate.RawData;
                 byte[] Hash = null;
                 Razno.OSASHA1HashBytes(Rawdata, ref Hash, param.HashAlgoritam);
-                string str3 = Convert.ToBase64String(Hash);
+                string CertDigestBase64 = Convert.ToBase64String(Hash);
 
-                string str4 = Convert.ToBase64String(Certificate.GetCertHash());
-                DigestValueElement.InnerText = str3;
+                string CertHashBase64 = Convert.ToBase64String(Certificate.GetCertHash());
+                DigestValueElement.InnerText = CertDigestBase64;
                 string StrBase10 = "";
                 int BrGr = 0;
                 string TxtGr = "";
@@ -1087,9 +1087,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 var SignedXML = new SignedXml(SignaturesDocument);
                 XmlNodeList nodeList = SignaturesDocument.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
                 XmlElement Signature = null;
-                foreach (var itm1 in nodeList)
+                foreach (var signatureNode in nodeList)
                 {
-                    Signature = (XmlElement)itm1;
+                    Signature = (XmlElement)signatureNode;
                     if ((Signature.Attributes["Id"].Value ?? "") == (SignatureID ?? ""))
                     {
                         SignedXML.LoadXml(Signature);
@@ -1172,13 +1172,13 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 {
                     case "RSA":
                         SigningFunctions.opResponse.AdditionalInfo = SigningFunctions.opResponse.AdditionalInfo + " *** Usli smo u case RSACryptoServiceProvider ";
-                        var key1 = SignerCertSaStatusom.cert.PublicKey;
+                        var publicKey = SignerCertSaStatusom.cert.PublicKey;
                         try
                         {
                             SignedXML1.CheckSignature();
                             SignedXML1.CheckSignature(SignerCertSaStatusom.cert, true);
-                            AsymmetricAlgorithm asymmetricAlgorithm1 = new RSACng();
-                            SignedXML1.CheckSignatureReturningKey(out asymmetricAlgorithm1);
+                            AsymmetricAlgorithm asymmetricAlgorithm = new RSACng();
+                            SignedXML1.CheckSignatureReturningKey(out asymmetricAlgorithm);
                         }
                         catch (Exception)
                         {
@@ -1194,9 +1194,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                 foreach (var item in KolekcijaSertifikata)
                 {
-                    X509Certificate2 test11 = (X509Certificate2)item.Item;
-                    SignedXML.SigningKey = test11.PublicKey.Key;
-                    SignedXML.CheckSignature(test11.PublicKey.Key);
+                    X509Certificate2 sertifikat = (X509Certificate2)item.Item;
+                    SignedXML.SigningKey = sertifikat.PublicKey.Key;
+                    SignedXML.CheckSignature(sertifikat.PublicKey.Key);
                     SignedXML.CheckSignature();
 
                     // Verovatan problem (greska) u CheckSignature((X509Certificate2)item.Item, true) access bits for key container – XML_DSIG_RSA_KEY
@@ -1246,8 +1246,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 }
                 if (this.QualifyingProperties.SignedProperties.SignedSignatureProperties.SigningCertificate != null)
                 {
-                    var item3 = (QualifyingProperties.structSigningCertificate)this.QualifyingProperties.SignedProperties.SignedSignatureProperties.SigningCertificate.ElementAt(0).Item;
-                    if ((item3.DigestValue ?? "") == (Convert.ToBase64String(((HashAlgorithm)CryptoConfig.CreateFromName(item3.DigestMetod)).ComputeHash(SignerCertSaStatusom.cert.RawData)) ?? ""))
+                    var signingCertificateNode = (QualifyingProperties.structSigningCertificate)this.QualifyingProperties.SignedProperties.SignedSignatureProperties.SigningCertificate.ElementAt(0).Item;
+                    if ((signingCertificateNode.DigestValue ?? "") == (Convert.ToBase64String(((HashAlgorithm)CryptoConfig.CreateFromName(signingCertificateNode.DigestMetod)).ComputeHash(SignerCertSaStatusom.cert.RawData)) ?? ""))
                     {
                         PostaviStatusPotpisa(Statusi.enumStatusPotpisa.OK, "");
                     }
@@ -1299,9 +1299,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 var SignedXML = new SignedXml(SignaturesDocument);
                 XmlNodeList nodeList = SignaturesDocument.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
                 XmlElement Signature = null;
-                foreach (var itm1 in nodeList)
+                foreach (var signatureNode in nodeList)
                 {
-                    Signature = (XmlElement)itm1;
+                    Signature = (XmlElement)signatureNode;
                     if ((Signature.Attributes["Id"].Value ?? "") == (SignatureID ?? ""))
                     {
                         SignedXML.LoadXml(Signature);
@@ -1377,13 +1377,13 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 {
                     case "RSA":
                         SigningFunctions.opResponse.AdditionalInfo = SigningFunctions.opResponse.AdditionalInfo + " *** Usli smo u case RSACryptoServiceProvider ";
-                        var key1 = SignerCertSaStatusom.cert.PublicKey;
+                        var publicKey = SignerCertSaStatusom.cert.PublicKey;
                         try
                         {
                             SignedXML1.CheckSignature();
                             SignedXML1.CheckSignature(SignerCertSaStatusom.cert, true);
-                            AsymmetricAlgorithm asymmetricAlgorithm1 = new RSACng();
-                            SignedXML1.CheckSignatureReturningKey(out asymmetricAlgorithm1);
+                            AsymmetricAlgorithm asymmetricAlgorithm = new RSACng();
+                            SignedXML1.CheckSignatureReturningKey(out asymmetricAlgorithm);
                         }
                         catch (Exception)
                         {
@@ -1398,9 +1398,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
     
                 foreach (var item in KolekcijaSertifikata)
                 {
-                    X509Certificate2 test11 = (X509Certificate2)item.Item;
-                    SignedXML.SigningKey = test11.PublicKey.Key;
-                    SignedXML.CheckSignature(test11.PublicKey.Key);
+                    X509Certificate2 sertifikat = (X509Certificate2)item.Item;
+                    SignedXML.SigningKey = sertifikat.PublicKey.Key;
+                    SignedXML.CheckSignature(sertifikat.PublicKey.Key);
                     SignedXML.CheckSignature();
 
                     // Verovatan problem (greska) u CheckSignature((X509Certificate2)item.Item, true) access bits for key container – XML_DSIG_RSA_KEY
@@ -1528,11 +1528,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     this.FinalTimeStampStatus = 877;
                 }
             }
-            catch (Exception exx)
+            catch (Exception ex)
             {
                 this.ValidationSuccessful = false;
-                this.Greska = exx.Message;
-                this.GreskaStackTrace=exx.StackTrace;
+                this.Greska = ex.Message;
+                this.GreskaStackTrace=ex.StackTrace;
                 return bOK;
             }
         
@@ -2062,7 +2062,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         return endSigningResponse;
                     }
 
-                    byte[] ba = null;
+                    byte[] nonce = null;
                     byte[] hashedBytes = null;
                     byte[] TransformedBytes = null;
 
@@ -2082,11 +2082,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         hashedBytes = TimeStamp.DigestUtils.ComputeDigest(inputStream, TimeStamp.Oid.SHA512);
                     }
 
-                    var req = new TimeStamp.Request(hashedBytes, TimeStamp.Oid.SHA512, ba, null, false, 1);
+                    var req = new TimeStamp.Request(hashedBytes, TimeStamp.Oid.SHA512, nonce, null, false, 1);
 
-                    TimeStampToken tstempres = TimeStampClient.RequestTimeStampToken(TSA, req, null);
+                    TimeStampToken timestampToken = TimeStampClient.RequestTimeStampToken(TSA, req, null);
                     
-                    EncapsulatedTimeStampElement.InnerText = Convert.ToBase64String(tstempres.timeStampToken.GetEncoded());
+                    EncapsulatedTimeStampElement.InnerText = Convert.ToBase64String(timestampToken.timeStampToken.GetEncoded());
                 }
                 this.SignatureElement = SignatureElement;
                 SignaturesDocument.DocumentElement.AppendChild(SignaturesDocument.ImportNode(this.SignatureElement, true));
@@ -2204,7 +2204,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         return endSigningResponse;
                     }
 
-                    byte[] ba = null;
+                    byte[] nonce = null;
                     byte[] hashedBytes = null;
                     byte[] TransformedBytes = null;
 
@@ -2222,11 +2222,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         hashedBytes = TimeStamp.DigestUtils.ComputeDigest(inputStream, TimeStamp.Oid.SHA512);
                     }
 
-                    var req = new TimeStamp.Request(hashedBytes, TimeStamp.Oid.SHA512, ba, null, false, 1);
+                    var req = new TimeStamp.Request(hashedBytes, TimeStamp.Oid.SHA512, nonce, null, false, 1);
 
-                    TimeStampToken tstempres = TimeStampClient.RequestTimeStampToken(TSA, req, null);
+                    TimeStampToken timestampToken = TimeStampClient.RequestTimeStampToken(TSA, req, null);
 
-                    EncapsulatedTimeStampElement.InnerText = Convert.ToBase64String(tstempres.timeStampToken.GetEncoded());
+                    EncapsulatedTimeStampElement.InnerText = Convert.ToBase64String(timestampToken.timeStampToken.GetEncoded());
                 }
                 this.SignatureElement = SignatureElement;
                 SignaturesDocument.DocumentElement.AppendChild(SignaturesDocument.ImportNode(this.SignatureElement, true));
