@@ -671,9 +671,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         opResponse.ErrorDescription += PocetniParametri.TXTPoruke[832];
                         return false;
                     }
-                    byte[] Sha1HashBytes = null;
+                    byte[] HashBytes = null;
                     SigningFunctions.opResponse.AdditionalInfo += " *** Razno.OSASHA1HashBytes ";
-                    if (!Razno.OSASHA1HashBytes(DataBytes, ref Sha1HashBytes, param.HashAlgoritam))
+                    if (!Razno.OSASHA1HashBytes(DataBytes, ref HashBytes, param.HashAlgoritam))
                     {
                         return false;
                     }
@@ -700,7 +700,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     try
                     {
                         SigningFunctions.opResponse.AdditionalInfo += " *** Pozivamo rsa.SignHash ";
-                        SignatureBytes = rsa.SignHash(Sha1HashBytes, hashAlgorithm, RSASignaturePadding.Pkcs1);
+                        SignatureBytes = rsa.SignHash(HashBytes, hashAlgorithm, RSASignaturePadding.Pkcs1);
                         return true;
                     }
                     catch (Exception ex)
