@@ -15,14 +15,14 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
     public class Hash
     {
         X509Certificate cert;
-        private void m()
+        private void inicijalizacijaSignera()
         {
-            AsymmetricKeyParameter publicKey = null;
-            AsymmetricKeyParameter privateKey = cert.GetPublicKey();
+            AsymmetricKeyParameter signingKey = null;
+            AsymmetricKeyParameter verificationKey = cert.GetPublicKey();
             //sign
             ISigner signer = SignerUtilities.GetSigner(cert.SigAlgName);
-            signer.Init(true, publicKey);
-            signer.Init(false, privateKey);
+            signer.Init(true, signingKey);
+            signer.Init(false, verificationKey);
         }
 
         /// <summary>
