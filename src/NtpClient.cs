@@ -32,30 +32,30 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         /// </summary>
         public static DateTime GetNetworkTime(IPEndPoint ep)
         {
-            using Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            s.ReceiveTimeout = 10000;
-            s.Connect(ep);
-            byte[] b = new byte[48];
+            using Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            socket.ReceiveTimeout = 10000;
+            socket.Connect(ep);
+            byte[] ntpData = new byte[48];
             // 0x1B is the first NTP header byte: leap indicator 0, version 3, mode 3 (client). The
             // other 47 bytes stay 0.
-            b[0] = 0x1B;
+            ntpData[0] = 0x1B;
             for (int i = 1; i < 48; i++)
-                b[i] = 0;
-            s.Send(b);
-            s.Receive(b);
+                ntpData[i] = 0;
+            socket.Send(ntpData);
+            socket.Receive(ntpData);
             // Bytes 40 to 47 of the reply hold the transmit timestamp: 32 bits of seconds since
             // 1900, then 32 bits of fraction, both big-endian.
             const byte serverReplyTime = 40;
             ulong intpart = 0;
             ulong fractpart = 0;
             for (int i = 0; i <= 3; i++)
-                intpart = 256 * intpart + b[serverReplyTime + i];
+                intpart = 256 * intpart + ntpData[serverReplyTime + i];
             for (int i = 4; i <= 7; i++)
-                fractpart = 256 * fractpart + b[serverReplyTime + i];
+                fractpart = 256 * fractpart + ntpData[serverReplyTime + i];
             // The fraction is in units of 2^32 per second. For example, a fraction of 0x80000000
             // gives 0x80000000 * 1000 / 2^32 = 500 ms, which is added to seconds * 1000.
             ulong milliseconds = (intpart * 1000 + (fractpart * 1000) / 0x100000000L);
-            s.Close();
+            socket.Close();
             TimeSpan timeSpan = TimeSpan.FromTicks((long)milliseconds * TimeSpan.TicksPerMillisecond);
             DateTime dateTime = new DateTime(1900, 1, 1);
             dateTime += timeSpan;
