@@ -91,17 +91,14 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
             try
             {
-                ret = false;
                 bool found = false;
                 string pom = null;
                 int i = 0;
                 SertifikatSaStatusom izabrani = new SertifikatSaStatusom();
-                i = 0;
                 int count = PocetniParametri.SpisakDozvoljenihSertifikata.Count;
                 for (i = 1; i <= count; i++)
                 {
                     pom = i.ToString();
-                    izabrani = new SertifikatSaStatusom();
                     izabrani = (SertifikatSaStatusom)PocetniParametri.SpisakDozvoljenihSertifikata.Where(x => x.Key == pom).Select(x => x.Item).FirstOrDefault();
 
                     // Only certificates that have a root and are OKToSign or BadCA are
@@ -176,13 +173,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         private bool PopuniListuSertifikata()
         {
             bool retValue = false;
-            retValue = false;
 
             try
             {
                // All earlier entries are dropped, together with any statuses CAOk or a signing
                // call gave them.
-               PocetniParametri.SpisakDozvoljenihSertifikata = null;
                PocetniParametri.SpisakDozvoljenihSertifikata = new List<AllCollections>();
 
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
@@ -197,8 +192,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                 if (certificates.Count > 0)
                 {
-                    j = 0;                    
-
                     for (i = 0; i <= certificates.Count - 1; i++)
                     {
                         cert = certificates.Cast<X509Certificate2>().ElementAt(i);
@@ -299,7 +292,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 var commitment = selektovaniKomitment;
                 var SignerCertificateSa = selektovaniSertifikat;
                 DateTime Pom2 = new DateTime();
-                Pom2 = new DateTime();
 
                 // A file may be signed only if it has no earlier signatures, or if all of them
                 // verified or are still in the grace period. One file that fails this stops the
@@ -400,7 +392,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     SigningFunctions.opResponse.AdditionalInfo += " *** Usli smo u foreach petlju. ";
 
                     FajlZaPotpisVerifikaciju FajlZaPotpisVerifikaciju = (FajlZaPotpisVerifikaciju)o.Item;
-                    NoviPotpis = null;
                     NoviPotpis = new XAdES_EPES();
                     NoviPotpis.PolisaPotpisa = SignaturePolicy;
                     NoviPotpis.Commitment = commitment;
@@ -478,7 +469,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     // signatures already in the file.
                     if (FajlZaPotpisVerifikaciju.SpisakPrethodnihPotpisa.Count != 0)
                     {
-                        rf = null;
                         rf = new List<AllCollections>();
                         
                         foreach (AllCollections k in FajlZaPotpisVerifikaciju.SpisakPrethodnihPotpisa)
@@ -670,7 +660,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     }
                 }
 
-                IzlazniKod = NoviPotpis.Commitment.ExitCode;
                 IzlazniKod = PocetniParametri.ExitCodeBezKomitmenta;
                 // Success is reported only after every file was signed, saved and re-verified.
                 opResponse.IsSigningSuccessful = true;
@@ -701,7 +690,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         {
             bool ret = false;
 
-            ret = false;
             try {  
                 
                 ret = true;
@@ -751,7 +739,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 var commitment = selektovaniKomitment;
                 var SignerCertSaStatusom = selektovaniSertifikat;
                 DateTime Pom2 = new DateTime();
-                Pom2 = new DateTime();
 
                 foreach (AllCollections dd in param.FajloviZaPotpisivanje)
                 {
@@ -839,7 +826,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Usli smo u foreach petlju. ";
                     FajlZaPotpisVerifikaciju FajlZaPotpisVerifikaciju = (FajlZaPotpisVerifikaciju)o.Item;
                     xMLPotpisFajlPath = FajlZaPotpisVerifikaciju.XMLPotpisFajlPath;
-                    NoviPotpis = null;
                     NoviPotpis = new XAdES_EPES();
                     NoviPotpis.param = param;
 
@@ -917,7 +903,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** SpisakPrethodnihPotpisa: " + FajlZaPotpisVerifikaciju.SpisakPrethodnihPotpisa.Count;
                     if (FajlZaPotpisVerifikaciju.SpisakPrethodnihPotpisa.Count != 0)
                     {
-                        rf = null;
                         rf = new List<AllCollections>();
 
                         foreach (AllCollections k in FajlZaPotpisVerifikaciju.SpisakPrethodnihPotpisa)
