@@ -495,7 +495,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         if (PrviPotpis.DatumPotpisaLokal.CompareTo(Pom2) != 0 && SadasnjeVremeLokalno.CompareTo(PrviPotpis.DatumPotpisaLokal) < 0)
                         {
                            
-                            opResponse.ErrorDescription += System.Convert.ToString(PocetniParametri.TXTPoruke[649]+" (" + SadasnjeVremeLokalno.ToString() + ") "+PocetniParametri.TXTPoruke[650]+" (") + PrviPotpis.DatumPotpisaLokal.ToString() + ").";
+                            opResponse.ErrorDescription += PocetniParametri.TXTPoruke[649]+" (" + SadasnjeVremeLokalno.ToString() + ") "+PocetniParametri.TXTPoruke[650]+" (" + PrviPotpis.DatumPotpisaLokal.ToString() + ").";
                             return opResponse;
                         }
                     }
