@@ -92,14 +92,14 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             try
             {
                 bool found = false;
-                string pom = null;
+                string kljuc = null;
                 int i = 0;
                 SertifikatSaStatusom izabrani = new SertifikatSaStatusom();
                 int count = PocetniParametri.SpisakDozvoljenihSertifikata.Count;
                 for (i = 1; i <= count; i++)
                 {
-                    pom = i.ToString();
-                    izabrani = (SertifikatSaStatusom)PocetniParametri.SpisakDozvoljenihSertifikata.Where(x => x.Key == pom).Select(x => x.Item).FirstOrDefault();
+                    kljuc = i.ToString();
+                    izabrani = (SertifikatSaStatusom)PocetniParametri.SpisakDozvoljenihSertifikata.Where(x => x.Key == kljuc).Select(x => x.Item).FirstOrDefault();
 
                     // Only certificates that have a root and are OKToSign or BadCA are
                     // re-evaluated. This lets an earlier BadCA become OKToSign again when
@@ -139,18 +139,18 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         // loop does not break the enumeration. The entry is removed and added
                         // again under the same key, so it moves to the end of the list. Lookup is
                         // by key, not position, so the outer loop still finds every key.
-                        foreach (AllCollections certificateTrustPoint in PocetniParametri.SpisakDozvoljenihSertifikata.ToList())
+                        foreach (AllCollections postojeca in PocetniParametri.SpisakDozvoljenihSertifikata.ToList())
                         {
-                            if (certificateTrustPoint.Key == pom)
+                            if (postojeca.Key == kljuc)
                             {
-                                PocetniParametri.SpisakDozvoljenihSertifikata.Remove(certificateTrustPoint);
+                                PocetniParametri.SpisakDozvoljenihSertifikata.Remove(postojeca);
                             }
                         }
 
-                        AllCollections ct1 = new AllCollections();
-                        ct1.Item = izabrani;
-                        ct1.Key = pom;
-                        PocetniParametri.SpisakDozvoljenihSertifikata.Add(ct1);
+                        AllCollections stavka = new AllCollections();
+                        stavka.Item = izabrani;
+                        stavka.Key = kljuc;
+                        PocetniParametri.SpisakDozvoljenihSertifikata.Add(stavka);
                     }
                 }
 
@@ -228,10 +228,10 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                                 PromeniVelicinu();   
                             }
 
-                            AllCollections formule = new AllCollections();
-                            formule.Item = novi;
-                            formule.Key = j.ToString();
-                            PocetniParametri.SpisakDozvoljenihSertifikata.Add(formule);
+                            AllCollections stavka = new AllCollections();
+                            stavka.Item = novi;
+                            stavka.Key = j.ToString();
+                            PocetniParametri.SpisakDozvoljenihSertifikata.Add(stavka);
                         }
                     }
                 }
@@ -563,21 +563,21 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         
                         // The global list entry with key Key is replaced, so the list carries the
                         // revoked status and message id 719.
-                        foreach (AllCollections certificateTrustPoint in PocetniParametri.SpisakDozvoljenihSertifikata.ToList())
+                        foreach (AllCollections postojeca in PocetniParametri.SpisakDozvoljenihSertifikata.ToList())
                         {
-                            if (certificateTrustPoint.Key == Key)
+                            if (postojeca.Key == Key)
                             {
-                                PocetniParametri.SpisakDozvoljenihSertifikata.Remove(certificateTrustPoint);
+                                PocetniParametri.SpisakDozvoljenihSertifikata.Remove(postojeca);
                             }
                         }
 
                         SignerCertificateSa.StatusSertifikata.IdPoruke = 719;
 
-                        AllCollections x = new AllCollections();
-                        x.Item = SignerCertificateSa;
-                        x.Key = Key;
+                        AllCollections stavka = new AllCollections();
+                        stavka.Item = SignerCertificateSa;
+                        stavka.Key = Key;
 
-                        PocetniParametri.SpisakDozvoljenihSertifikata.Add(x);
+                        PocetniParametri.SpisakDozvoljenihSertifikata.Add(stavka);
 
                         SigningFunctions.opResponse.SigningStatus = "Not successful";
                         SigningFunctions.opResponse.IsSigningSuccessful = false;
@@ -992,21 +992,21 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Sertifikat nije u redu: " + SignerCertSaStatusom.StatusSertifikata.BrojStatusa;
                         potpisiWebStartResponse.ErrorDescription += " *** Sertifikat nije u redu: " + SignerCertSaStatusom.StatusSertifikata.BrojStatusa;
 
-                        foreach (AllCollections certificateTrustPoint in PocetniParametri.SpisakDozvoljenihSertifikata.ToList())
+                        foreach (AllCollections postojeca in PocetniParametri.SpisakDozvoljenihSertifikata.ToList())
                         {
-                            if (certificateTrustPoint.Key == Key)
+                            if (postojeca.Key == Key)
                             {
-                                PocetniParametri.SpisakDozvoljenihSertifikata.Remove(certificateTrustPoint);
+                                PocetniParametri.SpisakDozvoljenihSertifikata.Remove(postojeca);
                             }
                         }
 
                         SignerCertSaStatusom.StatusSertifikata.IdPoruke = 719;
 
-                        AllCollections x = new AllCollections();
-                        x.Item = SignerCertSaStatusom;
-                        x.Key = Key;
+                        AllCollections stavka = new AllCollections();
+                        stavka.Item = SignerCertSaStatusom;
+                        stavka.Key = Key;
 
-                        PocetniParametri.SpisakDozvoljenihSertifikata.Add(x);
+                        PocetniParametri.SpisakDozvoljenihSertifikata.Add(stavka);
 
                         SigningFunctions.webApiXadesStartResponse.SigningStatus = "Not successful";
                         SigningFunctions.webApiXadesStartResponse.IsSigningSuccessful = false;
