@@ -296,11 +296,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 // A file may be signed only if it has no earlier signatures, or if all of them
                 // verified or are still in the grace period. One file that fails this stops the
                 // whole batch before anything is written.
-                foreach (AllCollections dd in param.FajloviZaPotpisivanje)
+                foreach (AllCollections stavkaFajla in param.FajloviZaPotpisivanje)
                 {
-                    if ( !(((FajlZaPotpisVerifikaciju)dd.Item).KonacanStatusPrethodnihPotpisa.BrojStatusa == Statusi.enumStatusGrupePotpisa.UspesnaVerifikacijaSvihPotpisa |
-                        ((FajlZaPotpisVerifikaciju)dd.Item).KonacanStatusPrethodnihPotpisa.BrojStatusa == Statusi.enumStatusGrupePotpisa.NijeIstekaoGracePeriod |
-                        ((FajlZaPotpisVerifikaciju)dd.Item).SpisakPrethodnihPotpisa.Count == 0))
+                    if ( !(((FajlZaPotpisVerifikaciju)stavkaFajla.Item).KonacanStatusPrethodnihPotpisa.BrojStatusa == Statusi.enumStatusGrupePotpisa.UspesnaVerifikacijaSvihPotpisa |
+                        ((FajlZaPotpisVerifikaciju)stavkaFajla.Item).KonacanStatusPrethodnihPotpisa.BrojStatusa == Statusi.enumStatusGrupePotpisa.NijeIstekaoGracePeriod |
+                        ((FajlZaPotpisVerifikaciju)stavkaFajla.Item).SpisakPrethodnihPotpisa.Count == 0))
                     {
                         opResponse.ErrorDescription += PocetniParametri.TXTPoruke[192];    //Greska pri proveri prethodnih potpisa.
                         return opResponse;
@@ -365,11 +365,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 SigningFunctions.opResponse.AdditionalInfo += " *** Sertifikat je u redu. ";
 
                 //Ponovo se utvrdjuje status fajlova za potpisivanje
-                foreach (AllCollections f1 in param.FajloviZaPotpisivanje)
+                foreach (AllCollections stavkaFajla in param.FajloviZaPotpisivanje)
                 {
                     // This re-check uses the hash algorithm param holds before the certificate
                     // switch below adjusts it.
-                    if (!((FajlZaPotpisVerifikaciju)f1.Item).UtvrdjivanjeStatusaFajlaZaPotpisVerifikaciju(false,param.HashAlgoritam))
+                    if (!((FajlZaPotpisVerifikaciju)stavkaFajla.Item).UtvrdjivanjeStatusaFajlaZaPotpisVerifikaciju(false,param.HashAlgoritam))
                     {
                         opResponse.ErrorDescription += PocetniParametri.TXTPoruke[196];    //  Provere se nisu izvrsile
                         return opResponse;
@@ -387,11 +387,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                 SigningFunctions.opResponse.AdditionalInfo += " *** Ukupno Fajlova za potpisivanje: " + param.FajloviZaPotpisivanje.Count;
                 //Ukoliko je za potpisivanje izabrano vise fajlova vrsi se potpisivanje za svaki
-                foreach (AllCollections o in param.FajloviZaPotpisivanje)
+                foreach (AllCollections stavkaFajla in param.FajloviZaPotpisivanje)
                 {
                     SigningFunctions.opResponse.AdditionalInfo += " *** Usli smo u foreach petlju. ";
 
-                    FajlZaPotpisVerifikaciju FajlZaPotpisVerifikaciju = (FajlZaPotpisVerifikaciju)o.Item;
+                    FajlZaPotpisVerifikaciju FajlZaPotpisVerifikaciju = (FajlZaPotpisVerifikaciju)stavkaFajla.Item;
                     NoviPotpis = new XAdES_EPES();
                     NoviPotpis.PolisaPotpisa = SignaturePolicy;
                     NoviPotpis.Commitment = commitment;
@@ -471,31 +471,31 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     {
                         rf = new List<AllCollections>();
                         
-                        foreach (AllCollections k in FajlZaPotpisVerifikaciju.SpisakPrethodnihPotpisa)
+                        foreach (AllCollections prethodni in FajlZaPotpisVerifikaciju.SpisakPrethodnihPotpisa)
                         {
-                            XAdES_EPES PrviPotpis = (XAdES_EPES)k.Item;
+                            XAdES_EPES prethodniPotpis = (XAdES_EPES)prethodni.Item;
                             //Upisuje se vrednost SignatureValue taga prethodnog potpisa
                             
-                            uriAndPath.URI = PrviPotpis.SignatureValueID;   
+                            uriAndPath.URI = prethodniPotpis.SignatureValueID;   
                             uriAndPath.Path = "";
                             uriAndPath.HASH = "";
 
-                            AllCollections Ref1 = new AllCollections();
-                            Ref1.Item = uriAndPath;
+                            AllCollections counterRef = new AllCollections();
+                            counterRef.Item = uriAndPath;
                             
-                            rf.Add(Ref1);
+                            rf.Add(counterRef);
                         }
                         NoviPotpis.CounterReferences = rf;
                     }
 
-                    foreach (AllCollections k in FajlZaPotpisVerifikaciju.SpisakPrethodnihPotpisa)
+                    foreach (AllCollections prethodni in FajlZaPotpisVerifikaciju.SpisakPrethodnihPotpisa)
                     {
-                        XAdES_EPES PrviPotpis = (XAdES_EPES)k.Item;
+                        XAdES_EPES prethodniPotpis = (XAdES_EPES)prethodni.Item;
                         //Poslednja provera da li je vreme potpisivanja novog potpisa posle vremena potpisivanja prethodnog potpisa
-                        if (PrviPotpis.DatumPotpisaLokal.CompareTo(Pom2) != 0 && SadasnjeVremeLokalno.CompareTo(PrviPotpis.DatumPotpisaLokal) < 0)
+                        if (prethodniPotpis.DatumPotpisaLokal.CompareTo(Pom2) != 0 && SadasnjeVremeLokalno.CompareTo(prethodniPotpis.DatumPotpisaLokal) < 0)
                         {
                            
-                            opResponse.ErrorDescription += PocetniParametri.TXTPoruke[649]+" (" + SadasnjeVremeLokalno.ToString() + ") "+PocetniParametri.TXTPoruke[650]+" (" + PrviPotpis.DatumPotpisaLokal.ToString() + ").";
+                            opResponse.ErrorDescription += PocetniParametri.TXTPoruke[649]+" (" + SadasnjeVremeLokalno.ToString() + ") "+PocetniParametri.TXTPoruke[650]+" (" + prethodniPotpis.DatumPotpisaLokal.ToString() + ").";
                             return opResponse;
                         }
                     }
@@ -646,12 +646,12 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     }
 
                     //Novi potpis se dodaje u spisak prethodnih potpisa fajla
-                    AllCollections s = new AllCollections();
-                    s.Item = NoviPotpis;
+                    AllCollections stavkaPotpisa = new AllCollections();
+                    stavkaPotpisa.Item = NoviPotpis;
                     // Keys stay 1-based and consecutive. With 2 earlier signatures the new key is
                     // "3".
-                    s.Key = System.Convert.ToString(FajlZaPotpisVerifikaciju.SpisakPrethodnihPotpisa.Count + 1);
-                    FajlZaPotpisVerifikaciju.SpisakPrethodnihPotpisa.Add(s);
+                    stavkaPotpisa.Key = System.Convert.ToString(FajlZaPotpisVerifikaciju.SpisakPrethodnihPotpisa.Count + 1);
+                    FajlZaPotpisVerifikaciju.SpisakPrethodnihPotpisa.Add(stavkaPotpisa);
                     FajlZaPotpisVerifikaciju.PrviPotpis = false;
                     if (!FajlZaPotpisVerifikaciju.UtvrdjivanjeKonacnogStatusaPrethodnihPotpisa())
                     {
@@ -740,11 +740,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 var SignerCertSaStatusom = selektovaniSertifikat;
                 DateTime Pom2 = new DateTime();
 
-                foreach (AllCollections dd in param.FajloviZaPotpisivanje)
+                foreach (AllCollections stavkaFajla in param.FajloviZaPotpisivanje)
                 {
-                    if (!(((FajlZaPotpisVerifikaciju)dd.Item).KonacanStatusPrethodnihPotpisa.BrojStatusa == Statusi.enumStatusGrupePotpisa.UspesnaVerifikacijaSvihPotpisa |
-                        ((FajlZaPotpisVerifikaciju)dd.Item).KonacanStatusPrethodnihPotpisa.BrojStatusa == Statusi.enumStatusGrupePotpisa.NijeIstekaoGracePeriod |
-                        ((FajlZaPotpisVerifikaciju)dd.Item).SpisakPrethodnihPotpisa.Count == 0))
+                    if (!(((FajlZaPotpisVerifikaciju)stavkaFajla.Item).KonacanStatusPrethodnihPotpisa.BrojStatusa == Statusi.enumStatusGrupePotpisa.UspesnaVerifikacijaSvihPotpisa |
+                        ((FajlZaPotpisVerifikaciju)stavkaFajla.Item).KonacanStatusPrethodnihPotpisa.BrojStatusa == Statusi.enumStatusGrupePotpisa.NijeIstekaoGracePeriod |
+                        ((FajlZaPotpisVerifikaciju)stavkaFajla.Item).SpisakPrethodnihPotpisa.Count == 0))
                     {
                         // Success is set explicitly on this path, while some later early returns
                         // set only ErrorDescription.
@@ -800,10 +800,10 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 SadasnjeVremeLokalno = SadasnjeVremeUTC;
 
                 //Ponovo se utvrdjuje status fajlova za potpisivanje
-                foreach (AllCollections f1 in param.FajloviZaPotpisivanje)
+                foreach (AllCollections stavkaFajla in param.FajloviZaPotpisivanje)
                 {
                     // This re-check does not pass a hash algorithm, unlike the one in Potpisi.
-                    if (!((FajlZaPotpisVerifikaciju)f1.Item).UtvrdjivanjeStatusaFajlaZaPotpisVerifikaciju(false))
+                    if (!((FajlZaPotpisVerifikaciju)stavkaFajla.Item).UtvrdjivanjeStatusaFajlaZaPotpisVerifikaciju(false))
                     {
                         potpisiWebStartResponse.Success = false;
                         potpisiWebStartResponse.ErrorDescription = "Greska pri pozivu UtvrdjivanjeStatusaFajlaZaPotpisVerifikaciju.";
@@ -821,10 +821,10 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                 SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Ukupno Fajlova za potpisivanje: " + param.FajloviZaPotpisivanje.Count;
                 //Ukoliko je za potpisivanje izabrano vise fajlova vrsi se potpisivanje za svaki
-                foreach (AllCollections o in param.FajloviZaPotpisivanje)
+                foreach (AllCollections stavkaFajla in param.FajloviZaPotpisivanje)
                 {
                     SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Usli smo u foreach petlju. ";
-                    FajlZaPotpisVerifikaciju FajlZaPotpisVerifikaciju = (FajlZaPotpisVerifikaciju)o.Item;
+                    FajlZaPotpisVerifikaciju FajlZaPotpisVerifikaciju = (FajlZaPotpisVerifikaciju)stavkaFajla.Item;
                     xMLPotpisFajlPath = FajlZaPotpisVerifikaciju.XMLPotpisFajlPath;
                     NoviPotpis = new XAdES_EPES();
                     NoviPotpis.param = param;
@@ -905,28 +905,28 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     {
                         rf = new List<AllCollections>();
 
-                        foreach (AllCollections k in FajlZaPotpisVerifikaciju.SpisakPrethodnihPotpisa)
+                        foreach (AllCollections prethodni in FajlZaPotpisVerifikaciju.SpisakPrethodnihPotpisa)
                         {
-                            XAdES_EPES PrviPotpis = (XAdES_EPES)k.Item;
+                            XAdES_EPES prethodniPotpis = (XAdES_EPES)prethodni.Item;
                             //Upisuje se vrednost SignatureValue taga prethodnog potpisa
 
-                            uriAndPath.URI = PrviPotpis.SignatureValueID;
+                            uriAndPath.URI = prethodniPotpis.SignatureValueID;
                             uriAndPath.Path = "";
                             uriAndPath.HASH = "";
 
-                            AllCollections Ref1 = new AllCollections();
-                            Ref1.Item = uriAndPath;
+                            AllCollections counterRef = new AllCollections();
+                            counterRef.Item = uriAndPath;
 
-                            rf.Add(Ref1);
+                            rf.Add(counterRef);
                         }
                         NoviPotpis.CounterReferences = rf;
                     }
 
-                    foreach (AllCollections k in FajlZaPotpisVerifikaciju.SpisakPrethodnihPotpisa)
+                    foreach (AllCollections prethodni in FajlZaPotpisVerifikaciju.SpisakPrethodnihPotpisa)
                     {
-                        XAdES_EPES PrviPotpis = (XAdES_EPES)k.Item;
+                        XAdES_EPES prethodniPotpis = (XAdES_EPES)prethodni.Item;
                         //Poslednja provera da li je vreme potpisivanja novog potpisa posle vremena potpisivanja prethodnog potpisa
-                        if (PrviPotpis.DatumPotpisaLokal.CompareTo(Pom2) != 0 && SadasnjeVremeLokalno.CompareTo(PrviPotpis.DatumPotpisaLokal) < 0)
+                        if (prethodniPotpis.DatumPotpisaLokal.CompareTo(Pom2) != 0 && SadasnjeVremeLokalno.CompareTo(prethodniPotpis.DatumPotpisaLokal) < 0)
                         {
                             potpisiWebStartResponse.Success = false;
                             potpisiWebStartResponse.ErrorDescription = "Greska pri pozivu proveri vremena.";
@@ -1117,11 +1117,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Ukupno XML-ova za potpisivanje: " + param.FajloviZaPotpisivanje.Count;
 
                 // Obrada svakog XML sadržaja
-                foreach (AllCollections o in param.FajloviZaPotpisivanje)
+                foreach (AllCollections stavkaFajla in param.FajloviZaPotpisivanje)
                 {
                     SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Usli smo u foreach petlju.";
 
-                    FajlZaPotpisVerifikaciju FajlZaPotpisVerifikaciju = (FajlZaPotpisVerifikaciju)o.Item;
+                    FajlZaPotpisVerifikaciju FajlZaPotpisVerifikaciju = (FajlZaPotpisVerifikaciju)stavkaFajla.Item;
 
                     // Proveravamo da li XML sadržaj postoji
                     if (string.IsNullOrEmpty(FajlZaPotpisVerifikaciju.XmlContent))
