@@ -291,7 +291,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 var SignaturePolicy = selektovanaPolisa;
                 var commitment = selektovaniKomitment;
                 var SignerCertificateSa = selektovaniSertifikat;
-                DateTime Pom2 = new DateTime();
+                DateTime prazanDatum = new DateTime();
 
                 // A file may be signed only if it has no earlier signatures, or if all of them
                 // verified or are still in the grace period. One file that fails this stops the
@@ -440,17 +440,17 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             break;
                     }
 
-                    XmlDocument document1 = new XmlDocument();
+                    XmlDocument xmlDocument = new XmlDocument();
                     // The first signature starts from the empty Signatures template. Any later
                     // signature adds to the file already on disk at XMLPotpisFajlPath, so that
                     // file must exist and be valid XML.
                     if (FajlZaPotpisVerifikaciju.PrviPotpis)
                     {
-                        document1.LoadXml(FajlZaPotpisVerifikaciju.SignatursEmpty);    //Ako je ovo prvi potpis ucitava se prazan Signatures element
+                        xmlDocument.LoadXml(FajlZaPotpisVerifikaciju.SignatursEmpty);    //Ako je ovo prvi potpis ucitava se prazan Signatures element
                     }
                     else
                     {
-                        document1.Load(FajlZaPotpisVerifikaciju.XMLPotpisFajlPath);    //Ako postoje prethodni potpisi ucitava se postojeci fajl sa potpisima
+                        xmlDocument.Load(FajlZaPotpisVerifikaciju.XMLPotpisFajlPath);    //Ako postoje prethodni potpisi ucitava se postojeci fajl sa potpisima
                     }
 
                     uriAndPath.URI = FajlZaPotpisVerifikaciju.SadrzajFajl;
@@ -492,7 +492,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     {
                         XAdES_EPES prethodniPotpis = (XAdES_EPES)prethodni.Item;
                         //Poslednja provera da li je vreme potpisivanja novog potpisa posle vremena potpisivanja prethodnog potpisa
-                        if (prethodniPotpis.DatumPotpisaLokal.CompareTo(Pom2) != 0 && SadasnjeVremeLokalno.CompareTo(prethodniPotpis.DatumPotpisaLokal) < 0)
+                        if (prethodniPotpis.DatumPotpisaLokal.CompareTo(prazanDatum) != 0 && SadasnjeVremeLokalno.CompareTo(prethodniPotpis.DatumPotpisaLokal) < 0)
                         {
                            
                             opResponse.ErrorDescription += PocetniParametri.TXTPoruke[649]+" (" + SadasnjeVremeLokalno.ToString() + ") "+PocetniParametri.TXTPoruke[650]+" (" + prethodniPotpis.DatumPotpisaLokal.ToString() + ").";
@@ -511,7 +511,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     }
 
                     InfoOGresci = "";
-                    string InfoOGresci1 = "";
+                    string imePotpisnika = "";
 
                     SigningFunctions.opResponse.AdditionalInfo += " *** Proveravamo sertifikat: " + SignerCertificateSa.cert.FriendlyName + " Thumbprint: " + SignerCertificateSa.cert.Thumbprint;
                     CRLCheck cRLCheck = new CRLCheck();
@@ -524,13 +524,13 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                     if (detailsOfRevokedCertificate_noInternet.OverallStatus == CRLCheck.RevocationOverallStatus.Revoked)
                     {
-                        Sertifikati.SubjectNameFromCert(SignerCertificateSa.cert, ref InfoOGresci1, ref InfoOGresci);
+                        Sertifikati.SubjectNameFromCert(SignerCertificateSa.cert, ref imePotpisnika, ref InfoOGresci);
 
                         Sertifikati.PostaviStatusSertifikata
                             (
                             enumStatusSertifikata.Revocked,
                             PocetniParametri.TXTPoruke[719] + ": " + SadasnjeVremeLokalno + Environment.NewLine +
-                            PocetniParametri.TXTPoruke[722] + ": " + InfoOGresci1 + Environment.NewLine +
+                            PocetniParametri.TXTPoruke[722] + ": " + imePotpisnika + Environment.NewLine +
                             PocetniParametri.TXTPoruke[723] + ": " + SignerCertificateSa.cert.SerialNumber + Environment.NewLine +
                             PocetniParametri.TXTPoruke[729] + ": " + detailsOfRevokedCertificate_noInternet.revocationDateTime + Environment.NewLine +
                             PocetniParametri.TXTPoruke[730] + ": " + detailsOfRevokedCertificate_noInternet.revocationReasonCode,                                
@@ -592,9 +592,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                     try
                     {
-                        // The UTC time is passed in, and document1 is passed by reference. The new
-                        // signature is added into document1, which is saved below.
-                        response = NoviPotpis.Potpisi(FajlZaPotpisVerifikaciju.OznakaNovogPotpisa, ref document1, SadasnjeVremeUTC, includeTimestamp, TSA);
+                        // The UTC time is passed in, and xmlDocument is passed by reference. The new
+                        // signature is added into xmlDocument, which is saved below.
+                        response = NoviPotpis.Potpisi(FajlZaPotpisVerifikaciju.OznakaNovogPotpisa, ref xmlDocument, SadasnjeVremeUTC, includeTimestamp, TSA);
                         if (!response.IsSigningSuccessful)
                         {
                             opResponse.ErrorDescription += response.ErrorDescription;
@@ -630,7 +630,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                     // Overwrites XMLPotpisFajlPath with the document that now holds every earlier
                     // signature plus the new one.
-                    if (!XMLOperations.SnimiXMLFajl(FajlZaPotpisVerifikaciju.XMLPotpisFajlPath, document1))
+                    if (!XMLOperations.SnimiXMLFajl(FajlZaPotpisVerifikaciju.XMLPotpisFajlPath, xmlDocument))
                     {
                         opResponse.ErrorDescription += "Greska: SnimiXMLFajl ";
                         return opResponse;
@@ -738,7 +738,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 var SignaturePolicy = selektovanaPolisa;
                 var commitment = selektovaniKomitment;
                 var SignerCertSaStatusom = selektovaniSertifikat;
-                DateTime Pom2 = new DateTime();
+                DateTime prazanDatum = new DateTime();
 
                 foreach (AllCollections stavkaFajla in param.FajloviZaPotpisivanje)
                 {
@@ -880,14 +880,14 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             break;
                     }
 
-                    XmlDocument document1 = new XmlDocument();
+                    XmlDocument xmlDocument = new XmlDocument();
                     if (FajlZaPotpisVerifikaciju.PrviPotpis)
                     {
-                        document1.LoadXml(FajlZaPotpisVerifikaciju.SignatursEmpty);    //Ako je ovo prvi potpis ucitava se prazan Signatures element
+                        xmlDocument.LoadXml(FajlZaPotpisVerifikaciju.SignatursEmpty);    //Ako je ovo prvi potpis ucitava se prazan Signatures element
                     }
                     else
                     {
-                        document1.Load(FajlZaPotpisVerifikaciju.XMLPotpisFajlPath);    //Ako postoje prethodni potpisi ucitava se postojeci fajl sa potpisima
+                        xmlDocument.Load(FajlZaPotpisVerifikaciju.XMLPotpisFajlPath);    //Ako postoje prethodni potpisi ucitava se postojeci fajl sa potpisima
                     }
 
                     uriAndPath.URI = FajlZaPotpisVerifikaciju.SadrzajFajl;
@@ -926,7 +926,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     {
                         XAdES_EPES prethodniPotpis = (XAdES_EPES)prethodni.Item;
                         //Poslednja provera da li je vreme potpisivanja novog potpisa posle vremena potpisivanja prethodnog potpisa
-                        if (prethodniPotpis.DatumPotpisaLokal.CompareTo(Pom2) != 0 && SadasnjeVremeLokalno.CompareTo(prethodniPotpis.DatumPotpisaLokal) < 0)
+                        if (prethodniPotpis.DatumPotpisaLokal.CompareTo(prazanDatum) != 0 && SadasnjeVremeLokalno.CompareTo(prethodniPotpis.DatumPotpisaLokal) < 0)
                         {
                             potpisiWebStartResponse.Success = false;
                             potpisiWebStartResponse.ErrorDescription = "Greska pri pozivu proveri vremena.";
@@ -943,7 +943,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     }
 
                     string InfoOGresci = "";
-                    string InfoOGresci1 = "";
+                    string imePotpisnika = "";
 
                     SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Proveravamo sertifikat: " + SignerCertSaStatusom.cert.FriendlyName + " Thumbprint: " + SignerCertSaStatusom.cert.Thumbprint;
                     CRLCheck cRLCheck = new CRLCheck();
@@ -953,13 +953,13 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                     if (detailsOfRevokedCertificate_noInternet.OverallStatus == CRLCheck.RevocationOverallStatus.Revoked)
                     {
-                        Sertifikati.SubjectNameFromCert(SignerCertSaStatusom.cert, ref InfoOGresci1, ref InfoOGresci);
+                        Sertifikati.SubjectNameFromCert(SignerCertSaStatusom.cert, ref imePotpisnika, ref InfoOGresci);
 
                         Sertifikati.PostaviStatusSertifikata
                             (
                             enumStatusSertifikata.Revocked,
                             PocetniParametri.TXTPoruke[719] + ": " + SadasnjeVremeLokalno + Environment.NewLine +
-                            PocetniParametri.TXTPoruke[722] + ": " + InfoOGresci1 + Environment.NewLine +
+                            PocetniParametri.TXTPoruke[722] + ": " + imePotpisnika + Environment.NewLine +
                             PocetniParametri.TXTPoruke[723] + ": " + SignerCertSaStatusom.cert.SerialNumber + Environment.NewLine +
                             PocetniParametri.TXTPoruke[729] + ": " + detailsOfRevokedCertificate_noInternet.revocationDateTime + Environment.NewLine +
                             PocetniParametri.TXTPoruke[730] + ": " + detailsOfRevokedCertificate_noInternet.revocationReasonCode,
@@ -1021,7 +1021,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     {
                         // The returned object replaces potpisiWebStartResponse, so any text
                         // written to it earlier is lost.
-                        potpisiWebStartResponse = NoviPotpis.PotpisiWebStart(FajlZaPotpisVerifikaciju.OznakaNovogPotpisa, ref document1, SadasnjeVremeUTC, includeTimestamp, TSA);
+                        potpisiWebStartResponse = NoviPotpis.PotpisiWebStart(FajlZaPotpisVerifikaciju.OznakaNovogPotpisa, ref xmlDocument, SadasnjeVremeUTC, includeTimestamp, TSA);
                     }
                     catch (Exception ex)
                     {
@@ -1220,7 +1220,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                     // Proveravamo sertifikat (isti test kao i u drugim metodama)
                     string InfoOGresci = "";
-                    string InfoOGresci1 = "";
+                    string imePotpisnika = "";
 
                     SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Proveravamo sertifikat: " + SignerCertSaStatusom.cert.FriendlyName;
                     CRLCheck cRLCheck = new CRLCheck();
@@ -1230,12 +1230,12 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                     if (detailsOfRevokedCertificate_noInternet.OverallStatus == CRLCheck.RevocationOverallStatus.Revoked)
                     {
-                        Sertifikati.SubjectNameFromCert(SignerCertSaStatusom.cert, ref InfoOGresci1, ref InfoOGresci);
+                        Sertifikati.SubjectNameFromCert(SignerCertSaStatusom.cert, ref imePotpisnika, ref InfoOGresci);
 
                         Sertifikati.PostaviStatusSertifikata(
                             enumStatusSertifikata.Revocked,
                             $"{PocetniParametri.TXTPoruke[719]}: {SadasnjeVremeLokalno}\n" +
-                            PocetniParametri.TXTPoruke[722] + ": " + InfoOGresci1 + "\n" +
+                            PocetniParametri.TXTPoruke[722] + ": " + imePotpisnika + "\n" +
                             PocetniParametri.TXTPoruke[723] + ": " + SignerCertSaStatusom.cert.SerialNumber + "\n" +
                             $"{PocetniParametri.TXTPoruke[729]}: {detailsOfRevokedCertificate_noInternet.revocationDateTime}\n" +
                             $"{PocetniParametri.TXTPoruke[730]}: {detailsOfRevokedCertificate_noInternet.revocationReasonCode}",
