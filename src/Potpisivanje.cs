@@ -320,14 +320,14 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     return opResponse;
                 }
 
-                // timeout is a number of attempts, not a duration. There are at most 3 attempts of
+                // maxAttempts is a number of attempts, not a duration. There are at most 3 attempts of
                 // 5000 ms each, so the wait for time can reach about 15 s. A timed-out task keeps
                 // running and its result is ignored.
-                int timeout = 3;
+                int maxAttempts = 3;
                 bool success = false;
                 DateTime timeNow = DateTime.Now;
 
-                for (int i = 0; i < timeout && !success; i++)
+                for (int i = 0; i < maxAttempts && !success; i++)
                 {
                     SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Zovemo GetNetworkTime za timeServer:  " + timeServers;
 
@@ -344,7 +344,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     }
                     else
                     {
-                        SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " TIMEOUT (pokušaj " + (i + 1) + "/" + timeout + ")";
+                        SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " TIMEOUT (pokušaj " + (i + 1) + "/" + maxAttempts + ")";
                     }
                 }
 
@@ -518,11 +518,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     // Revocation is checked with OCSP first and CRL second, at the time fetched
                     // above. The result has three outcomes: Revoked, Undetermined, or anything
                     // else, which counts as good.
-                    CRLCheck.DetailsOfRevokedCertificate detailsOfRevokedCertificate_noInternet = cRLCheck.CertificateRevocationStatusOcspThenCrl(SignerCertificateSa.cert, SadasnjeVremeLokalno);
+                    CRLCheck.DetailsOfRevokedCertificate detailsOfRevokedCertificate = cRLCheck.CertificateRevocationStatusOcspThenCrl(SignerCertificateSa.cert, SadasnjeVremeLokalno);
 
-                    SigningFunctions.opResponse.AdditionalInfo += " *** Revocation status: " + detailsOfRevokedCertificate_noInternet.OverallStatus.ToString();
+                    SigningFunctions.opResponse.AdditionalInfo += " *** Revocation status: " + detailsOfRevokedCertificate.OverallStatus.ToString();
 
-                    if (detailsOfRevokedCertificate_noInternet.OverallStatus == CRLCheck.RevocationOverallStatus.Revoked)
+                    if (detailsOfRevokedCertificate.OverallStatus == CRLCheck.RevocationOverallStatus.Revoked)
                     {
                         Sertifikati.SubjectNameFromCert(SignerCertificateSa.cert, ref imePotpisnika, ref InfoOGresci);
 
@@ -532,12 +532,12 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             PocetniParametri.TXTPoruke[719] + ": " + SadasnjeVremeLokalno + Environment.NewLine +
                             PocetniParametri.TXTPoruke[722] + ": " + imePotpisnika + Environment.NewLine +
                             PocetniParametri.TXTPoruke[723] + ": " + SignerCertificateSa.cert.SerialNumber + Environment.NewLine +
-                            PocetniParametri.TXTPoruke[729] + ": " + detailsOfRevokedCertificate_noInternet.revocationDateTime + Environment.NewLine +
-                            PocetniParametri.TXTPoruke[730] + ": " + detailsOfRevokedCertificate_noInternet.revocationReasonCode,                                
+                            PocetniParametri.TXTPoruke[729] + ": " + detailsOfRevokedCertificate.revocationDateTime + Environment.NewLine +
+                            PocetniParametri.TXTPoruke[730] + ": " + detailsOfRevokedCertificate.revocationReasonCode,                                
                             ref SignerCertificateSa
                             );
                     }
-                    else if (detailsOfRevokedCertificate_noInternet.OverallStatus == CRLCheck.RevocationOverallStatus.Undetermined)
+                    else if (detailsOfRevokedCertificate.OverallStatus == CRLCheck.RevocationOverallStatus.Undetermined)
                     {
                         // OCSP i CRL oba nedostupni — obustaviti potpisivanje.
                         SigningFunctions.opResponse.AdditionalInfo += " *** Status opozvanosti se ne moze utvrditi - obustava.";
@@ -765,11 +765,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     return potpisiWebStartResponse;
                 }
 
-                int timeout = 3;
+                int maxAttempts = 3;
                 bool success = false;
                 DateTime timeNow = DateTime.Now;
 
-                for (int i = 0; i < timeout && !success; i++)
+                for (int i = 0; i < maxAttempts && !success; i++)
                 { 
                     SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Zovemo GetNetworkTime za timeServer:  " + timeServers;
 
@@ -783,7 +783,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     }
                     else
                     {
-                        SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " TIMEOUT (pokušaj " + (i + 1) + "/" + timeout + ")";
+                        SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " TIMEOUT (pokušaj " + (i + 1) + "/" + maxAttempts + ")";
                     }
                 }
 
@@ -947,11 +947,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                     SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Proveravamo sertifikat: " + SignerCertSaStatusom.cert.FriendlyName + " Thumbprint: " + SignerCertSaStatusom.cert.Thumbprint;
                     CRLCheck cRLCheck = new CRLCheck();
-                    CRLCheck.DetailsOfRevokedCertificate detailsOfRevokedCertificate_noInternet = cRLCheck.CertificateRevocationStatusOcspThenCrl(SignerCertSaStatusom.cert, SadasnjeVremeLokalno);
+                    CRLCheck.DetailsOfRevokedCertificate detailsOfRevokedCertificate = cRLCheck.CertificateRevocationStatusOcspThenCrl(SignerCertSaStatusom.cert, SadasnjeVremeLokalno);
 
-                    SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Revocation status: " + detailsOfRevokedCertificate_noInternet.OverallStatus.ToString();
+                    SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Revocation status: " + detailsOfRevokedCertificate.OverallStatus.ToString();
 
-                    if (detailsOfRevokedCertificate_noInternet.OverallStatus == CRLCheck.RevocationOverallStatus.Revoked)
+                    if (detailsOfRevokedCertificate.OverallStatus == CRLCheck.RevocationOverallStatus.Revoked)
                     {
                         Sertifikati.SubjectNameFromCert(SignerCertSaStatusom.cert, ref imePotpisnika, ref InfoOGresci);
 
@@ -961,8 +961,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             PocetniParametri.TXTPoruke[719] + ": " + SadasnjeVremeLokalno + Environment.NewLine +
                             PocetniParametri.TXTPoruke[722] + ": " + imePotpisnika + Environment.NewLine +
                             PocetniParametri.TXTPoruke[723] + ": " + SignerCertSaStatusom.cert.SerialNumber + Environment.NewLine +
-                            PocetniParametri.TXTPoruke[729] + ": " + detailsOfRevokedCertificate_noInternet.revocationDateTime + Environment.NewLine +
-                            PocetniParametri.TXTPoruke[730] + ": " + detailsOfRevokedCertificate_noInternet.revocationReasonCode,
+                            PocetniParametri.TXTPoruke[729] + ": " + detailsOfRevokedCertificate.revocationDateTime + Environment.NewLine +
+                            PocetniParametri.TXTPoruke[730] + ": " + detailsOfRevokedCertificate.revocationReasonCode,
                             ref SignerCertSaStatusom
                             );
 
@@ -971,7 +971,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         potpisiWebStartResponse.ErrorDescription = "Sertifikat je opozvan";
                         return potpisiWebStartResponse;
                     }
-                    else if (detailsOfRevokedCertificate_noInternet.OverallStatus == CRLCheck.RevocationOverallStatus.Undetermined)
+                    else if (detailsOfRevokedCertificate.OverallStatus == CRLCheck.RevocationOverallStatus.Undetermined)
                     {
                         // OCSP i CRL oba nedostupni — obustaviti potpisivanje.
                         SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Status opozvanosti se ne moze utvrditi - obustava.";
@@ -1077,11 +1077,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     return potpisiWebStartResponse;
                 }
 
-                int timeout = 3;
+                int maxAttempts = 3;
                 bool success = false;
                 DateTime timeNow = DateTime.Now;
 
-                for (int i = 0; i < timeout && !success; i++)
+                for (int i = 0; i < maxAttempts && !success; i++)
                 {
                     SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Zovemo GetNetworkTime za timeServer:  " + timeServers;
 
@@ -1095,7 +1095,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     }
                     else
                     {
-                        SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " TIMEOUT (pokušaj " + (i + 1) + "/" + timeout + ")";
+                        SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " TIMEOUT (pokušaj " + (i + 1) + "/" + maxAttempts + ")";
                     }
                 }
 
@@ -1224,11 +1224,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                     SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Proveravamo sertifikat: " + SignerCertSaStatusom.cert.FriendlyName;
                     CRLCheck cRLCheck = new CRLCheck();
-                    CRLCheck.DetailsOfRevokedCertificate detailsOfRevokedCertificate_noInternet = cRLCheck.CertificateRevocationStatusOcspThenCrl(SignerCertSaStatusom.cert, SadasnjeVremeLokalno);
+                    CRLCheck.DetailsOfRevokedCertificate detailsOfRevokedCertificate = cRLCheck.CertificateRevocationStatusOcspThenCrl(SignerCertSaStatusom.cert, SadasnjeVremeLokalno);
 
-                    SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Revocation status: " + detailsOfRevokedCertificate_noInternet.OverallStatus.ToString();
+                    SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Revocation status: " + detailsOfRevokedCertificate.OverallStatus.ToString();
 
-                    if (detailsOfRevokedCertificate_noInternet.OverallStatus == CRLCheck.RevocationOverallStatus.Revoked)
+                    if (detailsOfRevokedCertificate.OverallStatus == CRLCheck.RevocationOverallStatus.Revoked)
                     {
                         Sertifikati.SubjectNameFromCert(SignerCertSaStatusom.cert, ref imePotpisnika, ref InfoOGresci);
 
@@ -1237,15 +1237,15 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             $"{PocetniParametri.TXTPoruke[719]}: {SadasnjeVremeLokalno}\n" +
                             PocetniParametri.TXTPoruke[722] + ": " + imePotpisnika + "\n" +
                             PocetniParametri.TXTPoruke[723] + ": " + SignerCertSaStatusom.cert.SerialNumber + "\n" +
-                            $"{PocetniParametri.TXTPoruke[729]}: {detailsOfRevokedCertificate_noInternet.revocationDateTime}\n" +
-                            $"{PocetniParametri.TXTPoruke[730]}: {detailsOfRevokedCertificate_noInternet.revocationReasonCode}",
+                            $"{PocetniParametri.TXTPoruke[729]}: {detailsOfRevokedCertificate.revocationDateTime}\n" +
+                            $"{PocetniParametri.TXTPoruke[730]}: {detailsOfRevokedCertificate.revocationReasonCode}",
                             ref SignerCertSaStatusom
                         );
 
                         potpisiWebStartResponse.ErrorDescription = "Sertifikat je opozvan.";
                         return potpisiWebStartResponse;
                     }
-                    else if (detailsOfRevokedCertificate_noInternet.OverallStatus == CRLCheck.RevocationOverallStatus.Undetermined)
+                    else if (detailsOfRevokedCertificate.OverallStatus == CRLCheck.RevocationOverallStatus.Undetermined)
                     {
                         // OCSP i CRL oba nedostupni — obustaviti potpisivanje.
                         SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Status opozvanosti se ne moze utvrditi - obustava.";
