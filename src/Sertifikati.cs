@@ -64,7 +64,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     // revocation is checked separately through CRLCheck.
                     chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                     chain.ChainPolicy.VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid;
-                    IsValid = chain.Build((X509Certificate2)SsaS.cert);
+                    IsValid = chain.Build(SsaS.cert);
                     txt = "";
                     X509ChainElementEnumerator enumerator = chain.ChainElements.GetEnumerator();
                     while (enumerator.MoveNext())
@@ -75,9 +75,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         // period. The first element that fails stops the loop.
                         if (CheckDateLocal <= oChainElement.Certificate.NotBefore)
                         {
-                            SubjectNameFromCert((X509Certificate2)oChainElement.Certificate, ref SubjectName, ref SerialNumber);
+                            SubjectNameFromCert(oChainElement.Certificate, ref SubjectName, ref SerialNumber);
                             txt = PocetniParametri.TXTPoruke[719] + ": " + CheckDateLocal + System.Environment.NewLine + PocetniParametri.TXTPoruke[722] + ": " + SubjectName + System.Environment.NewLine + PocetniParametri.TXTPoruke[723] + ": " + oChainElement.Certificate.SerialNumber + System.Environment.NewLine + PocetniParametri.TXTPoruke[726] + System.Environment.NewLine;
-                            PostaviStatusSertifikata(Statusi.enumStatusSertifikata.NotValid, (string)txt, ref SsaS);
+                            PostaviStatusSertifikata(Statusi.enumStatusSertifikata.NotValid, txt, ref SsaS);
                             // true means the check ran, not that the certificate is valid. The
                             // verdict is in SsaS.StatusSertifikata. The method returns false only
                             // from the catch block.
@@ -86,9 +86,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         }
                         if (CheckDateLocal >= oChainElement.Certificate.NotAfter)
                         {
-                            SubjectNameFromCert((X509Certificate2)oChainElement.Certificate, ref SubjectName, ref SerialNumber);
+                            SubjectNameFromCert(oChainElement.Certificate, ref SubjectName, ref SerialNumber);
                             txt = PocetniParametri.TXTPoruke[719] + ": " + CheckDateLocal + System.Environment.NewLine + PocetniParametri.TXTPoruke[722] + ": " + SubjectName + System.Environment.NewLine + PocetniParametri.TXTPoruke[723] + ": " + oChainElement.Certificate.SerialNumber + System.Environment.NewLine + PocetniParametri.TXTPoruke[727] + System.Environment.NewLine;
-                            PostaviStatusSertifikata(Statusi.enumStatusSertifikata.NotValid, (string)txt, ref SsaS);
+                            PostaviStatusSertifikata(Statusi.enumStatusSertifikata.NotValid, txt, ref SsaS);
                             ReturnValue = true;
                             return ReturnValue;
                         }
@@ -109,23 +109,23 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         GrLen = chain.ChainStatus.Length - 1;
                         for (GrIndex = 0; GrIndex <= GrLen; GrIndex++)
                         {
-                            txt = (string)(txt + (PocetniParametri.TXTPoruke[724] + ": " + PrevodStatusa(chain.ChainStatus[GrIndex].Status) + System.Environment.NewLine));
+                            txt = txt + (PocetniParametri.TXTPoruke[724] + ": " + PrevodStatusa(chain.ChainStatus[GrIndex].Status) + System.Environment.NewLine);
                         }
-                        txt = (string)(txt + System.Environment.NewLine);
+                        txt = txt + System.Environment.NewLine;
                         enumerator = chain.ChainElements.GetEnumerator();
                         while (enumerator.MoveNext())
                         {
                             X509ChainElement oChainElement = enumerator.Current;
                             if (oChainElement.ChainElementStatus.Length > 0)
                             {
-                                SubjectNameFromCert((X509Certificate2)oChainElement.Certificate, ref SubjectName, ref SerialNumber);
-                                txt = (string)(txt + PocetniParametri.TXTPoruke[722] + ": " + SubjectName + System.Environment.NewLine + PocetniParametri.TXTPoruke[723] + ": " + oChainElement.Certificate.SerialNumber + System.Environment.NewLine);
+                                SubjectNameFromCert(oChainElement.Certificate, ref SubjectName, ref SerialNumber);
+                                txt = txt + PocetniParametri.TXTPoruke[722] + ": " + SubjectName + System.Environment.NewLine + PocetniParametri.TXTPoruke[723] + ": " + oChainElement.Certificate.SerialNumber + System.Environment.NewLine;
                                 GrLen = oChainElement.ChainElementStatus.Length - 1;
                                 for (GrIndex = 0; GrIndex <= GrLen; GrIndex++)
                                 {
-                                    txt = (string)(txt + PocetniParametri.TXTPoruke[725] + ": " + PrevodStatusa(oChainElement.ChainElementStatus[GrIndex].Status) + System.Environment.NewLine);
+                                    txt = txt + PocetniParametri.TXTPoruke[725] + ": " + PrevodStatusa(oChainElement.ChainElementStatus[GrIndex].Status) + System.Environment.NewLine;
                                 }
-                                txt = (string)(txt + System.Environment.NewLine);
+                                txt = txt + System.Environment.NewLine;
                             }
                         }
                         PostaviStatusSertifikata(Statusi.enumStatusSertifikata.NotValid, txt + System.Environment.NewLine, ref SsaS);
@@ -201,7 +201,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     ReturnValue = PocetniParametri.TXTPoruke[754];
                     break;
                 default:
-                    ReturnValue = (string)StatusFlag.ToString();
+                    ReturnValue = StatusFlag.ToString();
                     break;
             }
             return ReturnValue;
@@ -239,7 +239,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             // for display. On revocation the status set here is not changed;
                             // callers read Revoked.
                             LocalRevocationDate = System.DateTime.SpecifyKind(DetailsOfRevokedCert.revocationDateTime, DateTimeKind.Utc).ToLocalTime();
-                            RevocationReason = (string)DetailsOfRevokedCert.revocationReasonCode.ToString();
+                            RevocationReason = DetailsOfRevokedCert.revocationReasonCode.ToString();
                         }
                         else if (DetailsOfRevokedCert.OverallStatus == CRLCheck.RevocationOverallStatus.Undetermined)
                         {
@@ -500,7 +500,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             {
                 if (!string.IsNullOrEmpty(hex))
                 {
-                    int loopTo = (int)(hex.Length - 1);
+                    int loopTo = hex.Length - 1;
                     for (i = 0; i <= loopTo; i++)
                     {
                         k = Convert.ToInt16(hex[i].ToString(), 16);
@@ -717,7 +717,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 {
                     if ((SsaS.cert.Extensions[i].Oid.Value ?? "") == "1.3.6.1.5.5.7.1.3")
                     {
-                        ProcessAsn1Elements(Asn1Sequence.GetInstance((object)SsaS.cert.Extensions[i].RawData),
+                        ProcessAsn1Elements(Asn1Sequence.GetInstance(SsaS.cert.Extensions[i].RawData),
                             ref Statement1,
                             ref Statement2,
                             ref Statement3,
