@@ -20,7 +20,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             bool rezultat = false;
             try
             {
-                rezultat = false;
                 StatusSertifikata StatusSert = new StatusSertifikata();
                 // Status enum values start at 1 and map to collStatusiSertifikata[value - 1]. A
                 // value of 0, or one past the collection, throws, and the exception is rethrown to
@@ -47,7 +46,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public static bool ProveriLanacSertifikata(ref PocetniParametri.SertifikatSaStatusom SsaS, System.DateTime CheckDateLocal)
         {
             bool ReturnValue = false;
-            ReturnValue = false;
             try
             {
                 bool IsValid = false;
@@ -215,11 +213,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public static bool UtvrdiStatusSertifikataIzPotpisa(ref PocetniParametri.SertifikatSaStatusom SsaS, List<AllCollections> SignertTrustTrees, System.DateTime CheckDateLocal, bool ZanemariCache, ref bool Revoked, ref System.DateTime LocalRevocationDate, ref string RevocationReason)
         {
             bool ReturnValue = false;
-            ReturnValue = false;
             try
             {
                 bool Nadjen = false;
-                Nadjen = false;
                 if (SsaS.cert != null)
                 {
                     if (!ProveriLanacSertifikata(ref SsaS, CheckDateLocal))
@@ -313,7 +309,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public static bool SadrziDigitalSignatureInKeyUsage(X509Certificate2 Cert)
         {
             bool Rezultat = false;
-            Rezultat = false;
             try
             {
                 int i = 0;
@@ -384,7 +379,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public static bool SadrziNonRepudiationInKeyUsage(X509Certificate2 Cert)
         {
             bool Rezultat = false;
-            Rezultat = false;
             try
             {
                 int i = 0;
@@ -448,7 +442,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public static bool SadrziTemplate(X509Certificate2 Cert, string[] TemplateSpisak)
         {
             bool Rezultat = false;
-            Rezultat = false;
             // A null template list means no restriction, so any certificate passes.
             if (TemplateSpisak == null)
             {
@@ -557,7 +550,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public static bool SubjectNameFromCert(X509Certificate2 cert, ref string Name, ref string Greska)
         {
             bool Rezultat = false;
-            Rezultat = false;
             Name = "";
             try
             {
@@ -661,8 +653,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 SsaS.CertificatePolicyLocation = "";
                 string txt = null;
                 int j = 0;
-                var withBlock = SsaS.cert;
-                int loopTo = withBlock.Extensions.Count - 1;
+                int loopTo = SsaS.cert.Extensions.Count - 1;
                 for (i = 0; i <= loopTo; i++)
                 {
                     if ((SsaS.cert.Extensions[i].Oid.FriendlyName ?? "") == "Certificate Policies")
@@ -711,8 +702,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 string Statement4 = "";
                 string Greska = "";
                 SsaS.QC = PocetniParametri.TXTPoruke[835];
-                var withBlock = SsaS.cert;
-                int loopTo = withBlock.Extensions.Count - 1;
+                int loopTo = SsaS.cert.Extensions.Count - 1;
                 for (i = 0; i <= loopTo; i++)
                 {
                     if ((SsaS.cert.Extensions[i].Oid.Value ?? "") == "1.3.6.1.5.5.7.1.3")
@@ -880,7 +870,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                                             }
                                             if (TempByteArray1[1] == 19)
                                             {
-                                                TempByteArrayFull1 = new byte[TempByteArray1[2] - 1 + 1];
+                                                TempByteArrayFull1 = new byte[TempByteArray1[2]];
                                                 Array.Clear(TempByteArrayFull1, 0, TempByteArrayFull1.Length);
                                                 int loopTo5 = TempByteArray1[2] - 1;
                                                 for (k = 0; k <= loopTo5; k++)
@@ -1036,12 +1026,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                                         {
                                             TransactionLimitasn = sequence[1];
                                         }
-                                        var TransactionLimitObj = TransactionLimitasn;
                                         string CurrencyPrint = null;
                                         int Count = 0;
                                         int Exponent = 0;
                                         double Transaction = 0d;
-                                        if (TransactionLimitObj is object)
+                                        if (TransactionLimitasn is object)
                                         {
                                             // Asn1Sequence.ToString renders the value as "[a, b,
                                             // c]". Splitting on the brackets and commas, and
@@ -1050,7 +1039,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                                             // gives a limit of 1,000,000.00 RSD. The parts keep
                                             // their leading space, but int.Parse accepts
                                             // surrounding whitespace.
-                                            string[] ss = TransactionLimitObj.ToString().Split(new char[] { '[', ',', ']' }, StringSplitOptions.RemoveEmptyEntries);
+                                            string[] ss = TransactionLimitasn.ToString().Split(new char[] { '[', ',', ']' }, StringSplitOptions.RemoveEmptyEntries);
                                             if (ss.Length == 3)
                                             {
                                                 // Only the two currency forms checked here are
@@ -1089,12 +1078,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                                         {
                                             RetentionPeriodAsn = null;
                                         }
-                                        var RetentionPeriodObj = RetentionPeriodAsn;
-                                        if (RetentionPeriodObj is object)
+                                        if (RetentionPeriodAsn is object)
                                         {
                                             // The retention value is printed with its ASN.1
                                             // ToString text, followed by the localized unit.
-                                            RetentionPeriod = PocetniParametri.TXTPoruke[861] + ": " + RetentionPeriodObj.ToString() + " " + PocetniParametri.TXTPoruke[862];
+                                            RetentionPeriod = PocetniParametri.TXTPoruke[861] + ": " + RetentionPeriodAsn.ToString() + " " + PocetniParametri.TXTPoruke[862];
                                         }
                                         return;
                                     }
