@@ -933,11 +933,10 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                                                         TempByteArrayFull1[loopTo8 - k] = TempByteArray1[k + l + 2];
                                                     }
                                                     Exponent = BitConverter.ToInt32(TempByteArrayFull1, 0);
-                                                    double temp = 0D;
                                                     // The limit is Count * 10^Exponent. For example,
                                                     // Count 5 and Exponent 3 give 5,000.00 when
                                                     // formatted with N2.
-                                                    temp = Count * Math.Pow(10, Exponent);
+                                                    double temp = Count * Math.Pow(10, Exponent);
                                                     TransactionLimit = PocetniParametri.TXTPoruke[857] + ": " + temp.ToString("N2") + " " + Currency
                                                         + " (" + PocetniParametri.TXTPoruke[858] + ": " + Count.ToString() + ", "
                                                         + PocetniParametri.TXTPoruke[859] + ": " + Exponent.ToString() + ", " + PocetniParametri.TXTPoruke[860] + ": " + Currency + ")";
