@@ -51,7 +51,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 bool IsValid = false;
                 string txt = null;
                 string SubjectName = null;
-                string SerialNumber = null;
+                string Greska = null;
                 int GrIndex = 0;
                 int GrLen = 0;
                 if (SsaS.cert != null)
@@ -73,7 +73,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         // period. The first element that fails stops the loop.
                         if (CheckDateLocal <= oChainElement.Certificate.NotBefore)
                         {
-                            SubjectNameFromCert(oChainElement.Certificate, ref SubjectName, ref SerialNumber);
+                            SubjectNameFromCert(oChainElement.Certificate, ref SubjectName, ref Greska);
                             txt = PocetniParametri.TXTPoruke[719] + ": " + CheckDateLocal + System.Environment.NewLine + PocetniParametri.TXTPoruke[722] + ": " + SubjectName + System.Environment.NewLine + PocetniParametri.TXTPoruke[723] + ": " + oChainElement.Certificate.SerialNumber + System.Environment.NewLine + PocetniParametri.TXTPoruke[726] + System.Environment.NewLine;
                             PostaviStatusSertifikata(Statusi.enumStatusSertifikata.NotValid, txt, ref SsaS);
                             // true means the check ran, not that the certificate is valid. The
@@ -84,7 +84,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         }
                         if (CheckDateLocal >= oChainElement.Certificate.NotAfter)
                         {
-                            SubjectNameFromCert(oChainElement.Certificate, ref SubjectName, ref SerialNumber);
+                            SubjectNameFromCert(oChainElement.Certificate, ref SubjectName, ref Greska);
                             txt = PocetniParametri.TXTPoruke[719] + ": " + CheckDateLocal + System.Environment.NewLine + PocetniParametri.TXTPoruke[722] + ": " + SubjectName + System.Environment.NewLine + PocetniParametri.TXTPoruke[723] + ": " + oChainElement.Certificate.SerialNumber + System.Environment.NewLine + PocetniParametri.TXTPoruke[727] + System.Environment.NewLine;
                             PostaviStatusSertifikata(Statusi.enumStatusSertifikata.NotValid, txt, ref SsaS);
                             ReturnValue = true;
@@ -116,7 +116,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             X509ChainElement oChainElement = enumerator.Current;
                             if (oChainElement.ChainElementStatus.Length > 0)
                             {
-                                SubjectNameFromCert(oChainElement.Certificate, ref SubjectName, ref SerialNumber);
+                                SubjectNameFromCert(oChainElement.Certificate, ref SubjectName, ref Greska);
                                 txt = txt + PocetniParametri.TXTPoruke[722] + ": " + SubjectName + System.Environment.NewLine + PocetniParametri.TXTPoruke[723] + ": " + oChainElement.Certificate.SerialNumber + System.Environment.NewLine;
                                 GrLen = oChainElement.ChainElementStatus.Length - 1;
                                 for (GrIndex = 0; GrIndex <= GrLen; GrIndex++)
@@ -736,7 +736,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
         /// <summary>
         /// Parses the qcStatements DER bytes by hand. The input is copied into a 1-based array, so
-        /// x1[1] is the first byte and x1[i + 1] is the byte after x1[i]. Every tag and length here
+        /// bajtovi[1] is the first byte and bajtovi[i + 1] is the byte after bajtovi[i]. Every tag and length here
         /// is one byte, so only short-form DER lengths are handled.
         /// </summary>
         public static void ConvertQCfromASN1toString(byte[] b, ref string QCStatement, ref string SSCD, ref string TransactionLimit, ref string RetentionPeriod, ref string Greska)
@@ -750,30 +750,30 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 byte[] TempByteArrayFull = null;
                 byte[] TempByteArrayFull1 = null;
                 byte[] TempByteArray1 = null;
-                byte[] x1 = new byte[b.Length + 1];
+                byte[] bajtovi = new byte[b.Length + 1];
                 int loopTo = b.Length;
                 for (i = 1; i <= loopTo; i++)
                 {
-                    x1[i] = b[i - 1];
+                    bajtovi[i] = b[i - 1];
                 }
-                // 48 is the DER SEQUENCE tag, so the outer value must be a SEQUENCE. x1.Length - 3
+                // 48 is the DER SEQUENCE tag, so the outer value must be a SEQUENCE. bajtovi.Length - 3
                 // equals b.Length - 2, so a 20-byte input must carry 18 in its length byte.
-                if (x1[1] != 48)
+                if (bajtovi[1] != 48)
                 {
                     Greska = PocetniParametri.TXTPoruke[837] + ": " + PocetniParametri.TXTPoruke[834];
                     return;
                 }
-                else if (x1[2] != x1.Length - 3)
+                else if (bajtovi[2] != bajtovi.Length - 3)
                 {
                     Greska = PocetniParametri.TXTPoruke[838] + ": " + PocetniParametri.TXTPoruke[834];
                     return;
                 }
-                int loopTo1 = x1.Length - 1;
+                int loopTo1 = bajtovi.Length - 1;
                 for (i = 3; i <= loopTo1; i++)
                 {
                     // Each statement inside the outer sequence must itself begin with the SEQUENCE
                     // tag. Any other byte ends parsing with a message in Greska.
-                    if (x1[i] != 48)
+                    if (bajtovi[i] != 48)
                     {
                         Greska = PocetniParametri.TXTPoruke[839] + ": " + PocetniParametri.TXTPoruke[834];
                         return;
@@ -782,12 +782,12 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     {
                         // TempByteArrayFull is also 1-based. It holds the statement's content
                         // bytes in positions 1 to the statement length.
-                        TempByteArrayFull = new byte[x1[i + 1] + 1];
+                        TempByteArrayFull = new byte[bajtovi[i + 1] + 1];
                         Array.Clear(TempByteArrayFull, 0, TempByteArrayFull.Length);
-                        byte loopTo2 = x1[i + 1];
+                        byte loopTo2 = bajtovi[i + 1];
                         for (j = 1; j <= loopTo2; j++)
                         {
-                            TempByteArrayFull[j] = x1[i + j + 1];
+                            TempByteArrayFull[j] = bajtovi[i + j + 1];
                         }
                         if (TempByteArrayFull.Length < 9)
                         {
@@ -936,8 +936,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                                                     // The limit is Count * 10^Exponent. For example,
                                                     // Count 5 and Exponent 3 give 5,000.00 when
                                                     // formatted with N2.
-                                                    double temp = Count * Math.Pow(10, Exponent);
-                                                    TransactionLimit = PocetniParametri.TXTPoruke[857] + ": " + temp.ToString("N2") + " " + Currency
+                                                    double Limit = Count * Math.Pow(10, Exponent);
+                                                    TransactionLimit = PocetniParametri.TXTPoruke[857] + ": " + Limit.ToString("N2") + " " + Currency
                                                         + " (" + PocetniParametri.TXTPoruke[858] + ": " + Count.ToString() + ", "
                                                         + PocetniParametri.TXTPoruke[859] + ": " + Exponent.ToString() + ", " + PocetniParametri.TXTPoruke[860] + ": " + Currency + ")";
                                                 }
@@ -1003,7 +1003,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     if (element is DerObjectIdentifier oid)
                     {
                         {
-                            Asn1Encodable TransactionLimitasn;
+                            Asn1Encodable TransactionLimitAsn;
                             Asn1Encodable RetentionPeriodAsn;
                             switch (oid.Id)
                             {
@@ -1019,17 +1019,17 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                                         // the sequence holds only the OID, no limit is written.
                                         if (sequence.Count <= 1)
                                         {
-                                            TransactionLimitasn = null;
+                                            TransactionLimitAsn = null;
                                         }
                                         else
                                         {
-                                            TransactionLimitasn = sequence[1];
+                                            TransactionLimitAsn = sequence[1];
                                         }
                                         string CurrencyPrint = null;
                                         int Count = 0;
                                         int Exponent = 0;
                                         double Transaction = 0d;
-                                        if (TransactionLimitasn is object)
+                                        if (TransactionLimitAsn is object)
                                         {
                                             // Asn1Sequence.ToString renders the value as "[a, b,
                                             // c]". Splitting on the brackets and commas, and
@@ -1038,7 +1038,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                                             // gives a limit of 1,000,000.00 RSD. The parts keep
                                             // their leading space, but int.Parse accepts
                                             // surrounding whitespace.
-                                            string[] ss = TransactionLimitasn.ToString().Split(new char[] { '[', ',', ']' }, StringSplitOptions.RemoveEmptyEntries);
+                                            string[] ss = TransactionLimitAsn.ToString().Split(new char[] { '[', ',', ']' }, StringSplitOptions.RemoveEmptyEntries);
                                             if (ss.Length == 3)
                                             {
                                                 // Only the two currency forms checked here are
