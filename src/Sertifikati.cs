@@ -318,7 +318,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 {
                     return Rezultat;
                 }
-                sKeyUsage = GetCertificateKeyUsageExtension(Cert).Split(Strings.ChrW(44));
+                sKeyUsage = GetCertificateKeyUsageExtension(Cert).Split(',');
                 int loopTo = sKeyUsage.Length - 1;
                 for (i = 0; i <= loopTo; i++)
                 {
@@ -388,7 +388,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 {
                     return Rezultat;
                 }
-                sKeyUsage = GetCertificateKeyUsageExtension(Cert).Split(Strings.ChrW(44));
+                sKeyUsage = GetCertificateKeyUsageExtension(Cert).Split(',');
                 int loopTo = sKeyUsage.Length - 1;
                 for (i = 0; i <= loopTo; i++)
                 {
