@@ -276,7 +276,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 }
                 ReturnValue = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return ReturnValue;
@@ -336,7 +336,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             sKeyUsage[i] = sKeyUsage[i].Substring(0, sKeyUsage[i].LastIndexOf("("));
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                     }
                     sKeyUsage[i] = sKeyUsage[i].Trim().ToUpper();
@@ -366,7 +366,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return Rezultat;
@@ -403,7 +403,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             sKeyUsage[i] = sKeyUsage[i].Substring(0, sKeyUsage[i].LastIndexOf("("));
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                     }
                     sKeyUsage[i] = sKeyUsage[i].Trim().ToUpper();
@@ -433,7 +433,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return Rezultat;
@@ -469,7 +469,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
 
@@ -536,7 +536,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 ReturnValue = false;
             }
