@@ -166,13 +166,13 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 reference.AddTransform(c14);
 
                 KeyInfo keyInfo = new KeyInfo();
-                KeyInfoX509Data keyInfoRSAKeyValueClauseData = new KeyInfoX509Data(cert);
+                KeyInfoX509Data keyInfoX509Data = new KeyInfoX509Data(cert);
                 KeyInfoName keyInfoSigningNameClauseData = new KeyInfoName();
                 keyInfoSigningNameClauseData.Value = "Public key of certificate";
-                RSAKeyValue rsaKeyValueSuffix = new RSAKeyValue(cert.GetRSAPrivateKey());
+                RSAKeyValue rsaKeyValue = new RSAKeyValue(cert.GetRSAPrivateKey());
                 keyInfo.AddClause(keyInfoSigningNameClauseData);
-                keyInfo.AddClause(rsaKeyValueSuffix);
-                keyInfo.AddClause(keyInfoRSAKeyValueClauseData);
+                keyInfo.AddClause(rsaKeyValue);
+                keyInfo.AddClause(keyInfoX509Data);
 
                 signedXml.KeyInfo = keyInfo;
 
