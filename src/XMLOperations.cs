@@ -27,7 +27,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             bool functionReturnValue = false;
             try
             {
-                functionReturnValue = false;
                 int I = 0;
                 int LastINT_32 = ParentNode.ChildNodes.Count - 1;
                 for (I = 0; I <= LastINT_32; I++)
@@ -55,7 +54,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         {
             object NodeElement = null;
             bool FunctionReturnValue = false;
-            FunctionReturnValue = false;
 
             try
             {
@@ -79,8 +77,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         {
             XmlAttribute attr = null;
             bool FunctionReturnValue = false;
-
-            FunctionReturnValue = false;
 
             try
             {
@@ -107,7 +103,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public static bool DodajFileReferencu(string path, string NazivFajla, ref XmlElement SignedInfoElement, XmlDocument XMLDocument, string HASHString, EnumAlgoritam ea)
         {
             bool FunctionReturnValue = false;
-            FunctionReturnValue = false;
 
             try
             {
@@ -262,7 +257,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Usli smo u metodu DodajXMLReferencu.";
 
             bool FunctionReturnValue = false;
-            FunctionReturnValue = false;
 
             try
             {
@@ -331,7 +325,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Usli smo u metodu DodajXMLReferencu.";
 
             bool FunctionReturnValue = false;
-            FunctionReturnValue = false;
 
             try
             {
@@ -416,8 +409,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
             try
             {
-                FunctionReturnValue = false;
-
                 byte[] byteArray = null;           // C14N stream
                 byte[] bHashValue = null;          // Hash value stream
                 XmlDocument Doc = new XmlDocument();    // Privremeni dokument
@@ -434,8 +425,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 bool AddedXmlnsDS = false;
                 bool foundXmlnsDS = false;
 
-                AddedXmlnsDS = false;
-                foundXmlnsDS = false;
                 foreach (XmlAttribute ats in Element.Attributes)
                 {
                     if (ats.Equals(dsAttribute))
@@ -491,8 +480,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
             try
             {
-                FunctionReturnValue = false;
-
                 byte[] byteArray = null;           // C14N stream
                 byte[] bHashValue = null;          // Hash value stream
                 XmlDocument Doc = new XmlDocument();    // Privremeni dokument
@@ -508,8 +495,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 bool AddedXmlnsDS = false;
                 bool foundXmlnsDS = false;
 
-                AddedXmlnsDS = false;
-                foundXmlnsDS = false;
                 foreach (XmlAttribute ats in Element.Attributes)
                 {
                     if (ats.Equals(dsAttribute))
@@ -564,8 +549,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
             try
             {
-                FunctionReturnValue = false;
-
                 byte[] byteArray = null;           // C14N stream
                 byte[] bHashValue = null;          // Hash value stream
                 XmlDocument Doc = new XmlDocument();    // Privremeni dokument
@@ -584,8 +567,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 bool AddedXmlnsDS = false;
                 bool foundXmlnsDS = false;
 
-                AddedXmlnsDS = false;
-                foundXmlnsDS = false;
                 foreach (XmlAttribute ats in Element.Attributes)
                 {
                     if (ats.Equals(dsAttribute))
@@ -604,8 +585,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 bool AddedXMLNSXades = false;
                 bool foundXMLNSXades = false;
 
-                AddedXMLNSXades = false;
-                foundXMLNSXades = false;
                 foreach (XmlAttribute ats in Element.Attributes)
                 {
                     if (ats.Equals(xadesAttribute))
@@ -888,7 +867,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public static bool SnimiXMLFajl(string path, XmlDocument XMLDocument)
         {
             bool FunctionReturnValue = false;
-            FunctionReturnValue = false;
             try
             {
                 XmlTextWriter xtw;
@@ -912,7 +890,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public static bool VratiElementPoIdiju(XmlDocument doc, string NazivElementa, string ns, string VrednostID, ref XmlElement x)
         {
             bool functionReturnValue = false;
-            functionReturnValue = false;
 
             try
             {
@@ -924,7 +901,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                 if (nodeList.Count != 0)
                 {
-                    found = false;
                     foreach (XmlNode nl in nodeList)
                     {
                         xe = (XmlElement)nl;
