@@ -52,7 +52,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         /// </summary>
         public static bool DodajNode(string NazivNoda, ref XmlElement ParentNode, ref XmlElement AddedNode, XmlDocument XMLDocument, string NameSpaceString)
         {
-            object NodeElement = null;
+            XmlNode NodeElement = null;
             bool FunctionReturnValue = false;
 
             try
@@ -61,7 +61,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 // The namespace comes from NameSpaceString, which callers take from the parent so
                 // the prefix stays bound to the same URI.
                 NodeElement = XMLDocument.CreateNode(XmlNodeType.Element, NazivNoda, NameSpaceString);
-                ParentNode.AppendChild((XmlNode)NodeElement);
+                ParentNode.AppendChild(NodeElement);
                 AddedNode = (XmlElement)NodeElement;
                 FunctionReturnValue = true;
             }
