@@ -28,8 +28,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             try
             {
                 int I = 0;
-                int LastINT_32 = ParentNode.ChildNodes.Count - 1;
-                for (I = 0; I <= LastINT_32; I++)
+                int lastIndex = ParentNode.ChildNodes.Count - 1;
+                for (I = 0; I <= lastIndex; I++)
                 {
                     if ((ParentNode.ChildNodes[I].LocalName ?? "") == (NazivNoda ?? ""))
                     {
@@ -190,7 +190,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 {
                     XmlElement transforms = null;
                     XmlElement transform = null;
-                    XmlElement transform2 = null;
+                    XmlElement xpathTransform = null;
                     XmlElement xpath = null;
                     if (!DodajNode("ds:Transforms", ref reference, ref transforms, XMLDocument, reference.NamespaceURI))
                     {
@@ -206,15 +206,15 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     {
                         return false;
                     }
-                    if (!DodajNode("ds:Transform", ref transforms, ref transform2, XMLDocument, transforms.NamespaceURI))
+                    if (!DodajNode("ds:Transform", ref transforms, ref xpathTransform, XMLDocument, transforms.NamespaceURI))
                     {
                         return false;
                     }
-                    if (!DodajAzurirajAtrribute("Algorithm", "http://www.w3.org/TR/1999/REC-xpath-19991116", ref transform2, XMLDocument))
+                    if (!DodajAzurirajAtrribute("Algorithm", "http://www.w3.org/TR/1999/REC-xpath-19991116", ref xpathTransform, XMLDocument))
                     {
                         return false;
                     }
-                    if (!DodajNode("ds:XPath", ref transform2, ref xpath, XMLDocument, transform2.NamespaceURI))
+                    if (!DodajNode("ds:XPath", ref xpathTransform, ref xpath, XMLDocument, xpathTransform.NamespaceURI))
                     {
                         return false;
                     }
@@ -664,13 +664,13 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 Stream savedStream = new MemoryStream();
                 try
                 {
-                    using (var outputStream = new PdfDocumentSigner(f.SadrzajFajlPath))
+                    using (var pdfSigner = new PdfDocumentSigner(f.SadrzajFajlPath))
                     {
-                        IList<string> fields = outputStream.GetSignatureFieldNames(false);
+                        IList<string> fields = pdfSigner.GetSignatureFieldNames(false);
                         // The last name returned by GetSignatureFieldNames(false) is taken as the
                         // most recent signature.
-                        outputStream.ClearSignatureField(fields.LastOrDefault());
-                        outputStream.SaveDocument(savedStream);
+                        pdfSigner.ClearSignatureField(fields.LastOrDefault());
+                        pdfSigner.SaveDocument(savedStream);
                     }
                     using (FileStream fileStream = File.Create(f.SadrzajFajlPath))
                     {
@@ -757,14 +757,14 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         XmlNode found = null;
                         // Only Signature elements in the XMLDSig namespace are searched, matched
                         // by their Id attribute.
-                        foreach (XmlNode x in XMLFajl.GetElementsByTagName("Signature", "http://www.w3.org/2000/09/xmldsig#"))
+                        foreach (XmlNode signatureNode in XMLFajl.GetElementsByTagName("Signature", "http://www.w3.org/2000/09/xmldsig#"))
                         {
-                            xe = (XmlElement)x;
+                            xe = (XmlElement)signatureNode;
                             if ((xe).HasAttribute("Id"))
                             {
                                 if ((xe.Attributes["Id"].Value ?? "") == (poslednjiPotpisStr ?? ""))
                                 {
-                                    found = x;
+                                    found = signatureNode;
                                     break;
                                 }
                             }
@@ -901,9 +901,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                 if (nodeList.Count != 0)
                 {
-                    foreach (XmlNode nl in nodeList)
+                    foreach (XmlNode node in nodeList)
                     {
-                        xe = (XmlElement)nl;
+                        xe = (XmlElement)node;
                         if (xe.HasAttribute("Id"))
                         {
                             if ((VrednostID ?? "") == (xe.GetAttribute("Id") ?? ""))
