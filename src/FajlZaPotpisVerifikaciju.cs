@@ -54,11 +54,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                 if (ListaPotpisa.Count > 0)
                 {
-                    SpisakPrethodnihPotpisa = null;
                     SpisakPrethodnihPotpisa = new List<AllCollections>();
 
                     int i = 0;
-                    i = 0;
                     XAdES_EPES objXadesEPES = null;
                     int z = SadrzajFajlPath.LastIndexOf(Path.DirectorySeparatorChar);
 
@@ -73,7 +71,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                     foreach (XmlElement ProcitaniPotpis in ListaPotpisa)
                     {
-                        objXadesEPES = null;
                         objXadesEPES = new XAdES_EPES();
                         i = i + 1;
 
@@ -116,13 +113,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                                         var lokVreDatumaPotpCrl = default(DateTime);
                                         bool tspPostoji = false;
-
-                                        tspPostoji = false;
-                                        subjPostoji = false;
-                                        if (object.ReferenceEquals(objXadesEPES.PolisaPotpisa, null) == false)
-                                        {
-                                            object x2 = objXadesEPES.PolisaPotpisa.Commitments;
-                                        }
 
                                         tspPostoji = true;
                                         subjPostoji = true;
@@ -270,13 +260,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         SpisakPrethodnihPotpisa.Add(InsertValue);
                     }
 
-                    objXadesEPES = null;
-                    objXadesEPES_Drugi = null;
-
-                    mojJeste = false;
-                    n = 0;
-                    k = 0;
-
 
                     int loopTo2 = SpisakPrethodnihPotpisa.Count;
                     n = 1;
@@ -286,8 +269,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                         if (objXadesEPES.StatusPotpisa.BrojStatusa == Statusi.enumStatusPotpisa.OK)
                         {
-                            objXadesEPES.PotpisujeDokument = false;
-
                             objXadesEPES.PotpisujeDokument = false;
 
                             XmlDocument docSig2 = new XmlDocument();
@@ -366,15 +347,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public bool UtvrdjivanjeStatusaFajlaZaPotpisVerifikaciju(bool IzracunajHash)
         {
             bool myRetVal = false;
-            myRetVal = false;
             try
             {
 
-                string docHashValue = null;
-                string xdocHashValue = null;
-
-                docHashValue = "";
-                xdocHashValue = "";
+                string docHashValue = "";
+                string xdocHashValue = "";
 
 
                 SigningFunctions.opResponse.AdditionalInfo += " *** Pokusavamo racunanje hash vrednosti fajla. ";
@@ -542,7 +519,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                 myRetVal = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
 
@@ -562,8 +539,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             int max = 0;
             try
             {
-
-                XAdES_Max = 0;
 
                 myRetVal = myRetVal + "*** Prolazimo kroz SpisakPrethodnihPotpisa.";
 
@@ -696,7 +671,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 OznakaNovogPotpisa = XAdES_Max.ToString();
                 myRetVal = myRetVal + "*** Pronasli smo max: " + XAdES_Max.ToString();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
 
@@ -710,15 +685,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             // Kept for the re-checks that pass no algorithm, so they hash the file the same way.
             this.hashAlgoritam = hashAlgoritam;
             bool myRetVal = false;
-            myRetVal = false;
             try
             {
 
-                string docHashValue = null;
-                string xdocHashValue = null;
-
-                docHashValue = "";
-                xdocHashValue = "";
+                string docHashValue = "";
+                string xdocHashValue = "";
 
 
                 SigningFunctions.opResponse.AdditionalInfo += " *** Pokusavamo racunanje hash vrednosti fajla. ";
