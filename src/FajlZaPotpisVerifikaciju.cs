@@ -197,7 +197,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                                                 {
                                                     Sertifikati.SubjectNameFromCert(objXadesEPES.SignerCertSaStatusom.cert, ref subjString, ref subjSubString);
 
-                                                    Sertifikati.PostaviStatusSertifikata(Statusi.enumStatusSertifikata.Revocked, PocetniParametri.TXTPoruke[719] + ": " + SadasnjeVremeLokalno.ToString() + Constants.vbCrLf + PocetniParametri.TXTPoruke[722] + ": " + subjString + Constants.vbCrLf + PocetniParametri.TXTPoruke[723] + ": " + Conversions.ToString(objXadesEPES.SignerCertSaStatusom.cert.SerialNumber) + Constants.vbCrLf + PocetniParametri.TXTPoruke[729] + ": " + vremeRevokacije.ToString() + Constants.vbCrLf + PocetniParametri.TXTPoruke[730] + ": " + issuerName, ref objXadesEPES.SignerCertSaStatusom);
+                                                    Sertifikati.PostaviStatusSertifikata(Statusi.enumStatusSertifikata.Revocked, PocetniParametri.TXTPoruke[719] + ": " + SadasnjeVremeLokalno.ToString() + Constants.vbCrLf + PocetniParametri.TXTPoruke[722] + ": " + subjString + Constants.vbCrLf + PocetniParametri.TXTPoruke[723] + ": " + objXadesEPES.SignerCertSaStatusom.cert.SerialNumber + Constants.vbCrLf + PocetniParametri.TXTPoruke[729] + ": " + vremeRevokacije.ToString() + Constants.vbCrLf + PocetniParametri.TXTPoruke[730] + ": " + issuerName, ref objXadesEPES.SignerCertSaStatusom);
                                                 }
                                                 else
                                                 {
@@ -482,7 +482,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 i = 1;
                 for (; i <= loopTo; i++)
                 {
-                    if ((int)((XAdES_EPES)SpisakPrethodnihPotpisa.ElementAt(i - 1).Item).KonacanStatusPotpisa.BrojStatusa == (int)Statusi.enumKonacniStatusPotpisa.VerifikacijaNeuspesna)
+                    if (((XAdES_EPES)SpisakPrethodnihPotpisa.ElementAt(i - 1).Item).KonacanStatusPotpisa.BrojStatusa == Statusi.enumKonacniStatusPotpisa.VerifikacijaNeuspesna)
                     {
                         this.KonacanStatusPrethodnihPotpisa = Statusi.collStatusiGrupePotpisa[2];
                         break;
@@ -495,7 +495,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     i = 1;
                     for (; i <= loopTo1; i++)
                     {
-                        if ((int)((XAdES_EPES)SpisakPrethodnihPotpisa.ElementAt(i - 1).Item).KonacanStatusPotpisa.BrojStatusa == (int)Statusi.enumKonacniStatusPotpisa.NemamDovoljnoPodataka)
+                        if (((XAdES_EPES)SpisakPrethodnihPotpisa.ElementAt(i - 1).Item).KonacanStatusPotpisa.BrojStatusa == Statusi.enumKonacniStatusPotpisa.NemamDovoljnoPodataka)
                         {
                             this.KonacanStatusPrethodnihPotpisa = Statusi.collStatusiGrupePotpisa[1];
                             break;
@@ -509,7 +509,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     i = 1;
                     for (; i <= loopTo2; i++)
                     {
-                        if ((int)((XAdES_EPES)SpisakPrethodnihPotpisa.ElementAt(i - 1).Item).KonacanStatusPotpisa.BrojStatusa == (int)Statusi.enumKonacniStatusPotpisa.NijeIstekaoGracePeriod)
+                        if (((XAdES_EPES)SpisakPrethodnihPotpisa.ElementAt(i - 1).Item).KonacanStatusPotpisa.BrojStatusa == Statusi.enumKonacniStatusPotpisa.NijeIstekaoGracePeriod)
                         {
                             this.KonacanStatusPrethodnihPotpisa = Statusi.collStatusiGrupePotpisa[3];
                             break;
@@ -556,7 +556,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     {
                         if (char.IsDigit(objXadesEPES_.SignatureID[o]))
                         {
-                            vrednostBroja = vrednostBroja + Conversions.ToString(objXadesEPES_.SignatureID[o]);
+                            vrednostBroja = vrednostBroja + objXadesEPES_.SignatureID[o];
                         }
                         else
                         {
@@ -586,7 +586,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     {
                         if (char.IsDigit(objXadesEPES_.KeyInfoID[o]))
                         {
-                            vrednostBroja = vrednostBroja + Conversions.ToString(objXadesEPES_.KeyInfoID[o]);
+                            vrednostBroja = vrednostBroja + objXadesEPES_.KeyInfoID[o];
                         }
                         else
                         {
@@ -614,7 +614,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     {
                         if (char.IsDigit(objXadesEPES_.SignatureValueID[o]))
                         {
-                            vrednostBroja = vrednostBroja + Conversions.ToString(objXadesEPES_.SignatureValueID[o]);
+                            vrednostBroja = vrednostBroja + objXadesEPES_.SignatureValueID[o];
                         }
                         else
                         {
@@ -643,7 +643,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     {
                         if (char.IsDigit(objXadesEPES_.SignedPropertiesID[o]))
                         {
-                            vrednostBroja = vrednostBroja + Conversions.ToString(objXadesEPES_.SignedPropertiesID[o]);
+                            vrednostBroja = vrednostBroja + objXadesEPES_.SignedPropertiesID[o];
                         }
                         else
                         {
