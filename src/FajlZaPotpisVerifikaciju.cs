@@ -58,9 +58,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                     int i = 0;
                     XAdES_EPES objXadesEPES = null;
-                    int z = SadrzajFajlPath.LastIndexOf(Path.DirectorySeparatorChar);
+                    int pozicijaSeparatora = SadrzajFajlPath.LastIndexOf(Path.DirectorySeparatorChar);
 
-                    PocetniParametri.LicniDirektorijum = SadrzajFajlPath.Substring(0, z);
+                    PocetniParametri.LicniDirektorijum = SadrzajFajlPath.Substring(0, pozicijaSeparatora);
 
                     XAdES_EPES objXadesEPES_Drugi = null;
 
@@ -226,11 +226,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                                 if (nastaviProveru && (objXadesEPES.StatusPotpisa.BrojStatusa == Statusi.enumStatusPotpisa.OK) & SpisakPrethodnihPotpisa.Count > 0)
                                 {
-                                    foreach (var item2 in SpisakPrethodnihPotpisa)
+                                    foreach (var stavka in SpisakPrethodnihPotpisa)
                                     {
-                                        XAdES_EPES objX_ = (XAdES_EPES)item2.Item;
+                                        XAdES_EPES objXadesPrethodni = (XAdES_EPES)stavka.Item;
 
-                                        if (objXadesEPES.DatumPotpisaLokal.CompareTo(objX_.DatumPotpisaLokal) < 0)
+                                        if (objXadesEPES.DatumPotpisaLokal.CompareTo(objXadesPrethodni.DatumPotpisaLokal) < 0)
                                         {
                                             objXadesEPES.PostaviStatusPotpisa(Statusi.enumStatusPotpisa.NotUnderstood, PocetniParametri.TXTPoruke[714]);
                                             nastaviProveru = false;
@@ -271,16 +271,16 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                         {
                             objXadesEPES.PotpisujeDokument = false;
 
-                            XmlDocument docSig2 = new XmlDocument();
+                            XmlDocument docSig = new XmlDocument();
 
-                            docSig2.Load(XMLPotpisFajlPath);
+                            docSig.Load(XMLPotpisFajlPath);
 
-                            Uri baseUri2 = new Uri(docSig2.BaseURI);
+                            Uri baseUri = new Uri(docSig.BaseURI);
 
-                            XmlResolver resolver2 = new XmlUrlResolver();
-                            foreach (System.Security.Cryptography.Xml.Reference x in objXadesEPES.SignedXML.SignedInfo.References)
+                            XmlResolver resolver = new XmlUrlResolver();
+                            foreach (System.Security.Cryptography.Xml.Reference referenca in objXadesEPES.SignedXML.SignedInfo.References)
                             {
-                                if ((resolver2.ResolveUri(baseUri2, x.Uri).LocalPath.ToUpper() ?? "") == (SadrzajFajlPath.ToUpper() ?? ""))
+                                if ((resolver.ResolveUri(baseUri, referenca.Uri).LocalPath.ToUpper() ?? "") == (SadrzajFajlPath.ToUpper() ?? ""))
                                 {
                                     objXadesEPES.PotpisujeDokument = true;
                                     break;
@@ -299,9 +299,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                                         mojJeste = false;
 
-                                        foreach (var x in objXadesEPES.SignedXML.SignedInfo.References)
+                                        foreach (var referenca in objXadesEPES.SignedXML.SignedInfo.References)
                                         {
-                                            if ((((System.Security.Cryptography.Xml.Reference)x).Uri ?? "") == ("#" + objXadesEPES_Drugi.SignatureValueID ?? ""))
+                                            if ((((System.Security.Cryptography.Xml.Reference)referenca).Uri ?? "") == ("#" + objXadesEPES_Drugi.SignatureValueID ?? ""))
                                             {
 
                                                 mojJeste = true;
@@ -535,8 +535,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             string vrednostBroja = null;
 
             int loopTo;
-            int o = 0;
-            int max = 0;
+            int pozicija = 0;
+            int broj = 0;
             try
             {
 
@@ -545,18 +545,18 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 myRetVal = myRetVal + "*** Pregleda se SignatureID, KeyInfoID, SignatureValueID i SignedPropertiesID.";
                 myRetVal = myRetVal + "*** Uzimamo poslednju cifru sa kraja, ako je uopste ima. Najveca od njih ide u max.";
 
-                foreach (var item2 in SpisakPrethodnihPotpisa)
+                foreach (var stavka in SpisakPrethodnihPotpisa)
                 {
-                    XAdES_EPES objXadesEPES_ = (XAdES_EPES)item2.Item;
+                    XAdES_EPES objXadesEPES = (XAdES_EPES)stavka.Item;
 
                     vrednostBroja = "";
-                    loopTo = objXadesEPES_.SignatureID.Length - 1;
-                    o = 0;
-                    for (; o <= loopTo; o++)
+                    loopTo = objXadesEPES.SignatureID.Length - 1;
+                    pozicija = 0;
+                    for (; pozicija <= loopTo; pozicija++)
                     {
-                        if (char.IsDigit(objXadesEPES_.SignatureID[o]))
+                        if (char.IsDigit(objXadesEPES.SignatureID[pozicija]))
                         {
-                            vrednostBroja = vrednostBroja + objXadesEPES_.SignatureID[o];
+                            vrednostBroja = vrednostBroja + objXadesEPES.SignatureID[pozicija];
                         }
                         else
                         {
@@ -566,27 +566,27 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                     if (string.IsNullOrEmpty(vrednostBroja))
                     {
-                        max = 0;
+                        broj = 0;
                     }
                     else
                     {
-                        max = Convert.ToInt16(vrednostBroja);
+                        broj = Convert.ToInt16(vrednostBroja);
                     }
 
 
-                    if (max > XAdES_Max)
+                    if (broj > XAdES_Max)
                     {
-                        XAdES_Max = max;
+                        XAdES_Max = broj;
                     }
 
                     vrednostBroja = "";
-                    loopTo = objXadesEPES_.KeyInfoID.Length - 1;
-                    o = 0;
-                    for (; o <= loopTo; o++)
+                    loopTo = objXadesEPES.KeyInfoID.Length - 1;
+                    pozicija = 0;
+                    for (; pozicija <= loopTo; pozicija++)
                     {
-                        if (char.IsDigit(objXadesEPES_.KeyInfoID[o]))
+                        if (char.IsDigit(objXadesEPES.KeyInfoID[pozicija]))
                         {
-                            vrednostBroja = vrednostBroja + objXadesEPES_.KeyInfoID[o];
+                            vrednostBroja = vrednostBroja + objXadesEPES.KeyInfoID[pozicija];
                         }
                         else
                         {
@@ -595,26 +595,26 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     }
                     if (string.IsNullOrEmpty(vrednostBroja))
                     {
-                        max = 0;
+                        broj = 0;
                     }
                     else
                     {
-                        max = Convert.ToInt16(vrednostBroja);
+                        broj = Convert.ToInt16(vrednostBroja);
                     }
 
-                    if (XAdES_Max < max)
+                    if (XAdES_Max < broj)
                     {
-                        XAdES_Max = max;
+                        XAdES_Max = broj;
                     }
 
                     vrednostBroja = "";
-                    loopTo = objXadesEPES_.SignatureValueID.Length - 1;
-                    o = 0;
-                    for (; o <= loopTo; o++)
+                    loopTo = objXadesEPES.SignatureValueID.Length - 1;
+                    pozicija = 0;
+                    for (; pozicija <= loopTo; pozicija++)
                     {
-                        if (char.IsDigit(objXadesEPES_.SignatureValueID[o]))
+                        if (char.IsDigit(objXadesEPES.SignatureValueID[pozicija]))
                         {
-                            vrednostBroja = vrednostBroja + objXadesEPES_.SignatureValueID[o];
+                            vrednostBroja = vrednostBroja + objXadesEPES.SignatureValueID[pozicija];
                         }
                         else
                         {
@@ -623,27 +623,27 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     }
                     if (string.IsNullOrEmpty(vrednostBroja))
                     {
-                        max = 0;
+                        broj = 0;
                     }
                     else
                     {
-                        max = Convert.ToInt16(vrednostBroja);
+                        broj = Convert.ToInt16(vrednostBroja);
                     }
 
 
-                    if (XAdES_Max < max)
+                    if (XAdES_Max < broj)
                     {
-                        XAdES_Max = max;
+                        XAdES_Max = broj;
                     }
 
                     vrednostBroja = "";
-                    loopTo = objXadesEPES_.SignedPropertiesID.Length - 1;
-                    o = 0;
-                    for (; o <= loopTo; o++)
+                    loopTo = objXadesEPES.SignedPropertiesID.Length - 1;
+                    pozicija = 0;
+                    for (; pozicija <= loopTo; pozicija++)
                     {
-                        if (char.IsDigit(objXadesEPES_.SignedPropertiesID[o]))
+                        if (char.IsDigit(objXadesEPES.SignedPropertiesID[pozicija]))
                         {
-                            vrednostBroja = vrednostBroja + objXadesEPES_.SignedPropertiesID[o];
+                            vrednostBroja = vrednostBroja + objXadesEPES.SignedPropertiesID[pozicija];
                         }
                         else
                         {
@@ -652,17 +652,17 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     }
                     if (string.IsNullOrEmpty(vrednostBroja))
                     {
-                        max = 0;
+                        broj = 0;
                     }
                     else
                     {
-                        max = Convert.ToInt16(vrednostBroja);
+                        broj = Convert.ToInt16(vrednostBroja);
                     }
 
 
-                    if (XAdES_Max < max)
+                    if (XAdES_Max < broj)
                     {
-                        XAdES_Max = max;
+                        XAdES_Max = broj;
                     }
 
                 }
