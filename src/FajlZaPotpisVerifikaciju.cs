@@ -299,9 +299,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                                         mojJeste = false;
 
-                                        foreach (var referenca in objXadesEPES.SignedXML.SignedInfo.References)
+                                        foreach (System.Security.Cryptography.Xml.Reference referenca in objXadesEPES.SignedXML.SignedInfo.References)
                                         {
-                                            if ((((System.Security.Cryptography.Xml.Reference)referenca).Uri ?? "") == ("#" + objXadesEPES_Drugi.SignatureValueID ?? ""))
+                                            if ((referenca.Uri ?? "") == ("#" + objXadesEPES_Drugi.SignatureValueID ?? ""))
                                             {
 
                                                 mojJeste = true;
