@@ -112,7 +112,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 		public static bool ProcitajNizPoruka(string jezik)
 		{
 			bool functionReturnValue = false;
-			functionReturnValue = false;
 
 			string FileName = null;
 			int PozicijaPipe = 0;
@@ -189,8 +188,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 				{
 					fs.Close();
 				}
-				MojStream = null;
-				fs = null;
 			}
 		}
 	}
