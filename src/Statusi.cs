@@ -125,7 +125,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         {
             bool poruka = false;
 
-            poruka = false;
             try
             {
                 // Each fill method assigns a new list rather than clearing the old one, so calling
@@ -158,7 +157,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public static bool PopuniStatusePolise()
         {
             bool poruka = false;
-            poruka = false;
 
             try
             {
@@ -215,7 +213,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public static bool PopuniStatuseSertifikata()
         {
             bool poruka = false;
-            poruka = false;
 
             try
             {
@@ -304,7 +301,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public static bool PopuniStatusePotpisa()
         {
             bool poruka = false;
-            poruka = false;
 
             try
             {
@@ -359,7 +355,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public static bool PopuniKonacneStatusePotpisa()
         {
             bool poruka = false;
-            poruka = false;
 
             try
             {
@@ -403,7 +398,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public static bool PopuniStatuseGrupePotpisa()
         {
             bool poruka = false;
-            poruka = false;
 
             try
             {
@@ -447,7 +441,6 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         public static bool PopuniKonacniStatusiFajlovaZaPotpis()
         {
             bool poruka = false;
-            poruka = false;
 
             try
             {
