@@ -123,7 +123,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         /// </summary>
         public static bool PopuniSveStatuseIGreske()
         {
-            bool poruka = false;
+            bool uspesno = false;
 
             try
             {
@@ -131,32 +131,32 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 // this again rebuilds every list. Any code still holding a reference to an old
                 // list keeps the old entries.
                 if (!PopuniStatusePolise())
-                    return poruka;
+                    return uspesno;
                 if (!PopuniStatuseSertifikata())
-                    return poruka;
+                    return uspesno;
                 if (!PopuniStatusePotpisa())
-                    return poruka;
+                    return uspesno;
                 if (!PopuniKonacneStatusePotpisa())
-                    return poruka;
+                    return uspesno;
                 if (!PopuniStatuseGrupePotpisa())
-                    return poruka;
+                    return uspesno;
                 if (!PopuniKonacniStatusiFajlovaZaPotpis())
-                    return poruka;
+                    return uspesno;
 
-                poruka = true;
+                uspesno = true;
             }
             catch (Exception ex)
             {
                 throw ex;
             }
-            return poruka;
+            return uspesno;
         }
         /// <summary>
         /// Popunjava kolekciju statusa Polise
         /// </summary>
         public static bool PopuniStatusePolise()
         {
-            bool poruka = false;
+            bool uspesno = false;
 
             try
             {
@@ -199,20 +199,20 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 statusPolise.BojaSlova = System.Drawing.Color.Black;
                 collStatusiPolisa.Add(statusPolise);
 
-                poruka = true;
+                uspesno = true;
             }
             catch (Exception ex)
             {
                 throw ex;
             }
-            return poruka;
+            return uspesno;
         }
         /// <summary>
         /// Popunjava kolekciju statusa certifikata
         /// </summary>
         public static bool PopuniStatuseSertifikata()
         {
-            bool poruka = false;
+            bool uspesno = false;
 
             try
             {
@@ -287,20 +287,20 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 collStatusiSertifikata.Add(statusSertifikata);
 
 
-                poruka = true;
+                uspesno = true;
             }
             catch (Exception ex)
             {
                 throw ex;
             }
-            return poruka;
+            return uspesno;
         }
         /// <summary>
         /// Popunjava kolekciju statusa potpisa
         /// </summary>
         public static bool PopuniStatusePotpisa()
         {
-            bool poruka = false;
+            bool uspesno = false;
 
             try
             {
@@ -341,20 +341,20 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 statusPotpisa.BojaSlova = System.Drawing.Color.Black;
                 collStatusiPotpisa.Add(statusPotpisa);
 
-                poruka = true;
+                uspesno = true;
             }
             catch (Exception ex)
             {
                 throw ex;
             }
-            return poruka;
+            return uspesno;
         }
         /// <summary>
         /// Popunjava kolekciju konacnih statusa potpisa
         /// </summary>
         public static bool PopuniKonacneStatusePotpisa()
         {
-            bool poruka = false;
+            bool uspesno = false;
 
             try
             {
@@ -384,20 +384,20 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 konacanStatusPotpisa.BojaSlova = System.Drawing.Color.Black;
                 collKonacniStatusiPotpisa.Add(konacanStatusPotpisa);
 
-                poruka = true;
+                uspesno = true;
             }
             catch (Exception ex)
             {
                 throw ex;
             }
-            return poruka;
+            return uspesno;
         }
         /// <summary>
         /// Popunjava kolekciju konacnih statusa grupe Potpisa
         /// </summary>
         public static bool PopuniStatuseGrupePotpisa()
         {
-            bool poruka = false;
+            bool uspesno = false;
 
             try
             {
@@ -427,30 +427,30 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 statusGrupePotpisa.BojaSlova = System.Drawing.Color.Black;
                 collStatusiGrupePotpisa.Add(statusGrupePotpisa);
 
-                poruka = true;
+                uspesno = true;
             }
             catch (Exception ex)
             {
                 throw ex;
             }
-            return poruka;
+            return uspesno;
         }
         /// <summary>
         /// Popunjava kolekciju konacnih statusa fajlova za potpis
         /// </summary>
         public static bool PopuniKonacniStatusiFajlovaZaPotpis()
         {
-            bool poruka = false;
+            bool uspesno = false;
 
             try
             {
-                poruka = true;
+                uspesno = true;
             }
             catch (Exception ex)
             {
                 throw ex;
             }
-            return poruka;
+            return uspesno;
         }
     }
 }
