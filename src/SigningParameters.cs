@@ -68,11 +68,9 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 string DirektorijumFajlSaPotpisomPutanja;
 
 
-                SigningResponse opResponse = SigningFunctions.opResponse;
-                opResponse.AdditionalInfo += " *** Source parametar kakav smo dobili: "+ FajlZaPotpisPutanja;
+                SigningFunctions.opResponse.AdditionalInfo += " *** Source parametar kakav smo dobili: "+ FajlZaPotpisPutanja;
 
-                WebApiXadesStartResponse webApiXadesStartResponse = SigningFunctions.webApiXadesStartResponse;
-                webApiXadesStartResponse.AdditionalInfo += " *** Source parametar kakav smo dobili: " + FajlZaPotpisPutanja;
+                SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Source parametar kakav smo dobili: " + FajlZaPotpisPutanja;
 
 
                 FajlZaPotpisVerifikaciju.SadrzajFajlPath = FajlZaPotpisPutanja.Replace("\\\\\\\\" , "\\\\");
@@ -87,20 +85,16 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 FajlZaPotpisVerifikaciju.SadrzajFajl = FajlZaPotpisVerifikaciju.SadrzajFajlPath.Substring(PozicijaFajl + 1); 
                 DirektorijumFajlaZaPotpisivanje = FajlZaPotpisVerifikaciju.SadrzajFajlPath.Substring(0, PozicijaFajl);
 
-                opResponse = SigningFunctions.opResponse;
-                opResponse.AdditionalInfo += " *** Putanja fajla za potpisivanje: " + FajlZaPotpisVerifikaciju.SadrzajFajlPath;
-                opResponse.AdditionalInfo += " *** Direktorijum fajla za potpisivanje: " + DirektorijumFajlaZaPotpisivanje;
+                SigningFunctions.opResponse.AdditionalInfo += " *** Putanja fajla za potpisivanje: " + FajlZaPotpisVerifikaciju.SadrzajFajlPath;
+                SigningFunctions.opResponse.AdditionalInfo += " *** Direktorijum fajla za potpisivanje: " + DirektorijumFajlaZaPotpisivanje;
 
-                webApiXadesStartResponse = SigningFunctions.webApiXadesStartResponse;
-                webApiXadesStartResponse.AdditionalInfo += " *** Putanja fajla za potpisivanje: " + FajlZaPotpisVerifikaciju.SadrzajFajlPath;
-                webApiXadesStartResponse.AdditionalInfo += " *** Direktorijum fajla za potpisivanje: " + DirektorijumFajlaZaPotpisivanje;
+                SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Putanja fajla za potpisivanje: " + FajlZaPotpisVerifikaciju.SadrzajFajlPath;
+                SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Direktorijum fajla za potpisivanje: " + DirektorijumFajlaZaPotpisivanje;
 
 
-                opResponse = SigningFunctions.opResponse;
-                opResponse.AdditionalInfo += " *** Destination parametar kakav smo dobili: " + FajlSaPotpisomPutanja;
+                SigningFunctions.opResponse.AdditionalInfo += " *** Destination parametar kakav smo dobili: " + FajlSaPotpisomPutanja;
 
-                webApiXadesStartResponse = SigningFunctions.webApiXadesStartResponse;
-                webApiXadesStartResponse.AdditionalInfo += " *** Destination parametar kakav smo dobili: " + FajlSaPotpisomPutanja;
+                SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Destination parametar kakav smo dobili: " + FajlSaPotpisomPutanja;
 
 
                 FajlZaPotpisVerifikaciju.XMLPotpisFajlPath = FajlSaPotpisomPutanja.Replace("\\\\\\\\", "\\\\");
@@ -115,13 +109,11 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 FajlZaPotpisVerifikaciju.XMLPotpisFajl = FajlZaPotpisVerifikaciju.XMLPotpisFajlPath.Substring(PozicijaFajl + 1); 
                 DirektorijumFajlSaPotpisomPutanja = FajlZaPotpisVerifikaciju.XMLPotpisFajlPath.Substring(0, PozicijaFajl);
 
-                opResponse = SigningFunctions.opResponse;
-                opResponse.AdditionalInfo += " *** Putanja fajla sa potpisima: " + FajlZaPotpisVerifikaciju.XMLPotpisFajlPath;
-                opResponse.AdditionalInfo += " *** Direktorijum fajla sa potpisima: " + DirektorijumFajlSaPotpisomPutanja;
+                SigningFunctions.opResponse.AdditionalInfo += " *** Putanja fajla sa potpisima: " + FajlZaPotpisVerifikaciju.XMLPotpisFajlPath;
+                SigningFunctions.opResponse.AdditionalInfo += " *** Direktorijum fajla sa potpisima: " + DirektorijumFajlSaPotpisomPutanja;
 
-                webApiXadesStartResponse = SigningFunctions.webApiXadesStartResponse;
-                webApiXadesStartResponse.AdditionalInfo += " *** Putanja fajla sa potpisima: " + FajlZaPotpisVerifikaciju.XMLPotpisFajlPath;
-                webApiXadesStartResponse.AdditionalInfo += " *** Direktorijum fajla sa potpisima: " + DirektorijumFajlSaPotpisomPutanja;
+                SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Putanja fajla sa potpisima: " + FajlZaPotpisVerifikaciju.XMLPotpisFajlPath;
+                SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Direktorijum fajla sa potpisima: " + DirektorijumFajlSaPotpisomPutanja;
 
 
 
@@ -150,19 +142,15 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 AllCollectionsFajlovi.Key = "1"; 
                 FajloviZaPotpisivanje.Add(AllCollectionsFajlovi); 
 
-                opResponse = SigningFunctions.opResponse;
-                opResponse.AdditionalInfo += " *** Broj fajlova za potpisivanje posle tumacenja request-a: " + FajloviZaPotpisivanje.Count.ToString();
+                SigningFunctions.opResponse.AdditionalInfo += " *** Broj fajlova za potpisivanje posle tumacenja request-a: " + FajloviZaPotpisivanje.Count.ToString();
 
-                webApiXadesStartResponse = SigningFunctions.webApiXadesStartResponse;
-                webApiXadesStartResponse.AdditionalInfo += " *** Broj fajlova za potpisivanje posle tumacenja request-a: " + FajloviZaPotpisivanje.Count.ToString();
+                SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Broj fajlova za potpisivanje posle tumacenja request-a: " + FajloviZaPotpisivanje.Count.ToString();
 
                 foreach (AllCollections Collect in FajloviZaPotpisivanje)
                 {
-                    opResponse = SigningFunctions.opResponse;
-                    opResponse.AdditionalInfo += " *** Fajl koji potpisujemo: " + ((FajlZaPotpisVerifikaciju)Collect.Item).SadrzajFajlPath;
+                    SigningFunctions.opResponse.AdditionalInfo += " *** Fajl koji potpisujemo: " + ((FajlZaPotpisVerifikaciju)Collect.Item).SadrzajFajlPath;
 
-                    webApiXadesStartResponse = SigningFunctions.webApiXadesStartResponse;
-                    webApiXadesStartResponse.AdditionalInfo += " *** Fajl koji potpisujemo: " + ((FajlZaPotpisVerifikaciju)Collect.Item).SadrzajFajlPath;
+                    SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Fajl koji potpisujemo: " + ((FajlZaPotpisVerifikaciju)Collect.Item).SadrzajFajlPath;
                 }
 
                 SigningFunctions.webApiXadesStartResponse.AdditionalInfo += " *** Postavljamo komitmente, ukoliko ih ima.";
