@@ -54,7 +54,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             string komitmenti, string polise, string templates)
         {
             bool Vratiti = false; 
-            string[] SplittedKomitmenti;
+            string[] SplittedSpisak;
             string[] SplittedParametri = null; 
             try
             {
@@ -160,15 +160,15 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     {
                         SignaturePolicy.structCommitment Commitment = default(SignaturePolicy.structCommitment);
 
-                        SplittedKomitmenti = komitmenti.Split(';'); 
+                        SplittedSpisak = komitmenti.Split(';'); 
 
-                        for (int i = 0; i < SplittedKomitmenti.Length; i++)
+                        for (int i = 0; i < SplittedSpisak.Length; i++)
                         {
                             if (SplittedParametri != null)
                             {
                                 Array.Clear(SplittedParametri, 0, SplittedParametri.Length - 1);
                             }
-                            SplittedParametri = SplittedKomitmenti[i].Split(',');
+                            SplittedParametri = SplittedSpisak[i].Split(',');
                             if (SplittedParametri.Length != 3)
                             {
                                 return Vratiti;
@@ -187,8 +187,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             SpisakDozvoljenihCommitmenta.Add(AllCollectionsCommitments);
                         }
 
-                        if (SplittedKomitmenti != null)
-                            Array.Clear(SplittedKomitmenti, 0, SplittedKomitmenti.Length - 1);
+                        if (SplittedSpisak != null)
+                            Array.Clear(SplittedSpisak, 0, SplittedSpisak.Length - 1);
                         if (SplittedParametri != null)
                             Array.Clear(SplittedParametri, 0, SplittedParametri.Length - 1);
                     }
@@ -201,18 +201,18 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     if (polise != " ")
                     {
 
-                        SplittedKomitmenti = polise.Split(';'); 
+                        SplittedSpisak = polise.Split(';'); 
 
                         ArgumentProsledjenePolise = polise; 
                         if (ArgumentProsledjenePolise != " ")
                         {
-                            for (int i = 0; i < SplittedKomitmenti.Length; i++)
+                            for (int i = 0; i < SplittedSpisak.Length; i++)
                             {
                                 if (SplittedParametri != null)
                                 {
                                     Array.Clear(SplittedParametri, 0, SplittedParametri.Length - 1);
                                 }
-                                SplittedParametri = SplittedKomitmenti[i].Split(',');
+                                SplittedParametri = SplittedSpisak[i].Split(',');
                                 if (SplittedParametri.Length != 3)
                                 {
                                     return Vratiti;
@@ -228,8 +228,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             }
                         }
 
-                        if (SplittedKomitmenti != null)
-                            Array.Clear(SplittedKomitmenti, 0, SplittedKomitmenti.Length - 1);
+                        if (SplittedSpisak != null)
+                            Array.Clear(SplittedSpisak, 0, SplittedSpisak.Length - 1);
                         if (SplittedParametri != null)
                             Array.Clear(SplittedParametri, 0, SplittedParametri.Length - 1);
                     }
@@ -261,7 +261,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             string komitmenti, string polise, string templates)
         {
             bool Vratiti = false; 
-            string[] SplittedKomitmenti;
+            string[] SplittedSpisak;
             string[] SplittedParametri = null; 
             try
             {
@@ -310,15 +310,15 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     {
                         SignaturePolicy.structCommitment Commitment = default(SignaturePolicy.structCommitment);
                         
-                        SplittedKomitmenti = komitmenti.Split(';'); 
+                        SplittedSpisak = komitmenti.Split(';'); 
 
-                        for (int i = 0; i < SplittedKomitmenti.Length; i++)
+                        for (int i = 0; i < SplittedSpisak.Length; i++)
                         {
                             if (SplittedParametri != null)
                             {
                                 Array.Clear(SplittedParametri, 0, SplittedParametri.Length - 1);
                             }
-                            SplittedParametri = SplittedKomitmenti[i].Split(',');
+                            SplittedParametri = SplittedSpisak[i].Split(',');
                             if (SplittedParametri.Length != 3)
                             {
                                 return Vratiti;
@@ -337,8 +337,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             AllCollectionsCommitments.Key = (i + 1).ToString();
                             SpisakDozvoljenihCommitmenta.Add(AllCollectionsCommitments);
                         }
-                        if (SplittedKomitmenti != null)
-                            Array.Clear(SplittedKomitmenti, 0, SplittedKomitmenti.Length - 1);
+                        if (SplittedSpisak != null)
+                            Array.Clear(SplittedSpisak, 0, SplittedSpisak.Length - 1);
                         if (SplittedParametri != null)
                             Array.Clear(SplittedParametri, 0, SplittedParametri.Length - 1);
                     }
@@ -351,18 +351,18 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     if (polise != " ")
                     {
 
-                        SplittedKomitmenti = polise.Split(';'); 
+                        SplittedSpisak = polise.Split(';'); 
 
                         ArgumentProsledjenePolise = polise; 
                         if (ArgumentProsledjenePolise != " ")
                         {
-                            for (int i = 0; i < SplittedKomitmenti.Length; i++)
+                            for (int i = 0; i < SplittedSpisak.Length; i++)
                             {
                                 if (SplittedParametri != null)
                                 {
                                     Array.Clear(SplittedParametri, 0, SplittedParametri.Length - 1);
                                 }
-                                SplittedParametri = SplittedKomitmenti[i].Split(',');
+                                SplittedParametri = SplittedSpisak[i].Split(',');
                                 if (SplittedParametri.Length != 3)
                                 {
                                     return Vratiti;
@@ -378,8 +378,8 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                             }
                         }
 
-                        if (SplittedKomitmenti != null)
-                            Array.Clear(SplittedKomitmenti, 0, SplittedKomitmenti.Length - 1);
+                        if (SplittedSpisak != null)
+                            Array.Clear(SplittedSpisak, 0, SplittedSpisak.Length - 1);
                         if (SplittedParametri != null)
                             Array.Clear(SplittedParametri, 0, SplittedParametri.Length - 1);
                     }
