@@ -156,7 +156,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                ret = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
 
@@ -254,7 +254,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
         private void ListViewCertificates_SelectedIndexChanged(object sender, EventArgs e)
         {
             try {   }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -695,7 +695,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 ret = true;
                 return ret;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return ret;

@@ -30,7 +30,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 b = e.GetBytes(s);
                 bajtoviIzStringaRet = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return bajtoviIzStringaRet;
@@ -53,7 +53,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 s = e.GetString(b);
                 stringIzBajtovaRet = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return stringIzBajtovaRet;
@@ -73,7 +73,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
             {
                 integerIzBajtovaRet = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return integerIzBajtovaRet;
@@ -268,7 +268,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 }
                 hashBytesFromStringRet = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return hashBytesFromStringRet;
@@ -318,7 +318,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 }
                 OSASHA1HashBytesRet = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return OSASHA1HashBytesRet;
@@ -356,7 +356,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 TransformedBytes = ba;
                 OSAC14NTransformBytesRet = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return OSAC14NTransformBytesRet;
@@ -384,7 +384,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 TransformedBytes = ba;
                 OSAC14NExcTransformBytesRet = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return OSAC14NExcTransformBytesRet;
@@ -440,7 +440,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 s = dUTC.ToString("yyyy-MM-ddTHH:mm:sszzz");
                 KonvertujDateUStringRet = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return KonvertujDateUStringRet;
@@ -485,7 +485,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     ProcitajConfigRet = true;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return ProcitajConfigRet;
@@ -508,7 +508,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                 NewForConfig = new StreamWriter(fn, false);
                 NewForConfig.WriteLine(j);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             finally
@@ -565,7 +565,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
                     ProcitajSpisakTimeServeraRet = true;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return ProcitajSpisakTimeServeraRet;
@@ -668,7 +668,7 @@ namespace Torvalix.Nordalio.ElektronskiPotpisStandardModul
 
                 OSASHAHashBytesByAlgRet = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return OSASHAHashBytesByAlgRet;
